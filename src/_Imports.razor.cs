@@ -1,0 +1,11 @@
+global using System;
+global using System.Collections.Generic;
+global using System.Linq;
+global using System.Threading.Tasks;
+global using Microsoft.AspNetCore.Components;
+global using Microsoft.AspNetCore.Components.Web;
+global using Nuages.Components;
+global using Nuages.Components.Layout;
+global using Nuages.Components.Pages;
+global using Nuages.Controls;
+global using Nuages.Services;
