@@ -477,12 +477,12 @@ public class CacheService : IDisposable
         RegisterWithServer(track.Id, cached);
         SaveIndex();
         EnsureBudget();
-        _toast.Show($"Downloaded" + (track.Title is { Length: > 0 } ? ": " + Strings.Truncate(track.Title, 40) : ""), "⬇", DurationMs: 5000);
+        _toast.Show($"Downloaded" + (track.Title is { Length: > 0 } ? ": " + Strings.Truncate(track.Title, 40) : ""), "⬇", duration: 5000);
     }
 
     private void ToastFail(Track track)
     {
-        _toast.Show($"Download failed" + (track.Title is { Length: > 0 } ? ": " + Strings.Truncate(track.Title, 40) : ""), "⚠", DurationMs: 4000);
+        _toast.Show($"Download failed" + (track.Title is { Length: > 0 } ? ": " + Strings.Truncate(track.Title, 40) : ""), "⚠", duration: 4000);
     }
 
     public void RemoveTrack(long trackId)

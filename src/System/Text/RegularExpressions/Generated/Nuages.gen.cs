@@ -643,33 +643,7 @@ namespace Nuages
 
             var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
 
-            builder.Services.AddMemoryCache();
-
-            // Linux implementations of IOAuthProvider, IAudioServer, IMediaSession, IFairPlayPlayer.
-            builder.Services.AddPlatformServices();
-
-            builder.Services.AddSingleton<Services.ToastService>();
-            builder.Services.AddSingleton<Services.DebugLogService>();
-            builder.Services.AddSingleton<Services.DeviceKeyService>();
-            builder.Services.AddSingleton<Services.ImagesQualityService>();
-            builder.Services.AddSingleton<Services.AuthService>();
-            builder.Services.AddSingleton<Services.StreamService>();
-            builder.Services.AddSingleton<Services.SearchService>();
-            builder.Services.AddSingleton<Services.PlayerService>();
-            builder.Services.AddSingleton<Services.LibraryService>();
-            builder.Services.AddSingleton<Services.CacheService>();
-            builder.Services.AddSingleton<Services.TrackLikeService>();
-            builder.Services.AddSingleton<Services.EqStateService>();
-            builder.Services.AddSingleton<Services.EqPresetService>();
-            builder.Services.AddSingleton<Services.PageFilterState>();
-            builder.Services.AddSingleton<Services.SearchActivityState>();
-            builder.Services.AddSingleton<Services.ThemeService>();
-            builder.Services.AddSingleton<Services.LyricsService>();
-            builder.Services.AddSingleton<Services.PreloadService>();
-            builder.Services.AddSingleton<Services.DiscordRichPresenceService>();
-            builder.Services.AddSingleton<Services.BpmService>();
-            builder.Services.AddSingleton<Services.AppVersionService>();
-            builder.Services.AddSingleton<Services.AutoUpdateService>();
+            AddAppServices(builder.Services);
 
             builder.RootComponents.Add<Components.Routes>("#app");
 
@@ -705,6 +679,38 @@ namespace Nuages
             using var sigintRegistration = PosixSignalRegistration.Create(PosixSignal.SIGINT, _ => widevinePlayer.Stop());
 
             app.Run();
+        }
+
+        /// <summary>The app's services, as Main registers them (the tests build the same set).</summary>
+        public static void AddAppServices(IServiceCollection services)
+        {
+            services.AddMemoryCache();
+
+            // Linux implementations of IOAuthProvider, IAudioServer, IMediaSession, IFairPlayPlayer.
+            services.AddPlatformServices();
+
+            services.AddSingleton<Services.ToastService>();
+            services.AddSingleton<Services.DebugLogService>();
+            services.AddSingleton<Services.DeviceKeyService>();
+            services.AddSingleton<Services.ImagesQualityService>();
+            services.AddSingleton<Services.AuthService>();
+            services.AddSingleton<Services.StreamService>();
+            services.AddSingleton<Services.SearchService>();
+            services.AddSingleton<Services.PlayerService>();
+            services.AddSingleton<Services.LibraryService>();
+            services.AddSingleton<Services.CacheService>();
+            services.AddSingleton<Services.TrackLikeService>();
+            services.AddSingleton<Services.EqStateService>();
+            services.AddSingleton<Services.EqPresetService>();
+            services.AddSingleton<Services.PageFilterState>();
+            services.AddSingleton<Services.SearchActivityState>();
+            services.AddSingleton<Services.ThemeService>();
+            services.AddSingleton<Services.LyricsService>();
+            services.AddSingleton<Services.PreloadService>();
+            services.AddSingleton<Services.DiscordRichPresenceService>();
+            services.AddSingleton<Services.BpmService>();
+            services.AddSingleton<Services.AppVersionService>();
+            services.AddSingleton<Services.AutoUpdateService>();
         }
     }
 }

@@ -1,0 +1,7 @@
+namespace Nuages.Services;
+
+/// <summary>The running version, as the update check compares it.</summary>
+public class AppVersionService
+{
+    public string Current => AppVersion.Current;
+}

@@ -1,0 +1,6 @@
+namespace Nuages.Services;
+
+public class AutoUpdateService
+{
+    public Task<string?> CheckAndStageAsync() => throw new NotImplementedException();
+}

@@ -1,0 +1,127 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Nuages.Services;
+
+namespace Nuages.Tests;
+
+public class InfrastructureTests
+{
+    [Fact]
+    public void RemoteMappingRewritesOnlyTheKnownHostsAndOnlyWhenSet()
+    {
+        var before = Environment.GetEnvironmentVariable("NUAGES_REMOTE");
+        try
+        {
+            Environment.SetEnvironmentVariable("NUAGES_REMOTE", "http://127.0.0.1:5080/");
+            Assert.Equal("http://127.0.0.1:5080/api-v2.soundcloud.com/me/likes?limit=5&q=a%20b",
+                SharedHttp.MapUrl("https://api-v2.soundcloud.com/me/likes?limit=5&q=a%20b"));
+            Assert.Equal("https://example.org/x", SharedHttp.MapUrl("https://example.org/x"));
+            Environment.SetEnvironmentVariable("NUAGES_REMOTE", null);
+            Assert.Equal("https://lrclib.net/api/get", SharedHttp.MapUrl("https://lrclib.net/api/get"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("NUAGES_REMOTE", before);
+        }
+    }
+
+    [Fact]
+    public void AesCtrChunksAtRunningOffsetsDecryptAsOneStream()
+    {
+        var key = RandomNumberGenerator.GetBytes(32);
+        var iv = AesCtr.NewIv();
+        iv[8..].AsSpan().Fill(0xFF); // the low counter word carries into the high one
+        var plain = RandomNumberGenerator.GetBytes(10_000);
+        var enc = (byte[])plain.Clone();
+        using (var ctr = new AesCtr(key, iv))
+            for (int done = 0, chunk = 37; done < enc.Length; done += chunk)
+                ctr.Apply(enc, done, Math.Min(chunk, enc.Length - done), done);
+        Assert.NotEqual(plain, enc);
+
+        using var stream = new AesCtrStream(new MemoryStream(enc), key, iv, leaveOpen: false);
+        stream.Position = 4_001;
+        var tail = new byte[enc.Length - 4_001];
+        stream.ReadExactly(tail);
+        Assert.Equal(plain[4_001..], tail);
+    }
+
+    [Fact]
+    public void SecureBlobRefusesTamperedDataAndWrongKey()
+    {
+        var key = RandomNumberGenerator.GetBytes(32);
+        var blob = SecureBlob.Encrypt(Encoding.UTF8.GetBytes("index"), key);
+        Assert.Equal("index", Encoding.UTF8.GetString(SecureBlob.Decrypt(blob, key)!));
+        Assert.Null(SecureBlob.Decrypt(blob, RandomNumberGenerator.GetBytes(32)));
+        blob[^1] ^= 1;
+        Assert.Null(SecureBlob.Decrypt(blob, key));
+    }
+
+    [Fact]
+    public void TrackPagesParseFromObjectsAndArraysAndEndOnAnEmptyLink()
+    {
+        const string track = """{"id":7,"title":"T","duration":1000,"policy":"SNIP","media":{"transcodings":[{"format":{"protocol":"ctr-encrypted-hls"}}]}}""";
+        var (tracks, next) = SoundCloudJson.ParseTrackPage($$"""{"collection":[{{track}}],"next_href":"https://api.soundcloud.com/x?cursor=2"}""");
+        Assert.Equal(7, tracks.Single().Id);
+        Assert.True(tracks[0].IsGoExclusive && tracks[0].IsFullDrm && !tracks[0].IsSoftDrm);
+        Assert.Equal("https://api.soundcloud.com/x?cursor=2", next);
+        Assert.Null(SoundCloudJson.ParseTrackPage($$"""{"collection":[{{track}}],"next_href":""}""").NextHref);
+        Assert.Single(SoundCloudJson.ParseTrackPage($"[{track}]").Tracks);
+    }
+
+    [Fact]
+    public void JsonDiskTreatsMissingAndCorruptFilesAsNoCache()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var path = Path.Combine(dir, "c.json");
+        Exception? error = null;
+        Assert.Null(JsonDisk.TryLoad<List<Track>>(path, ex => error = ex));
+        Assert.Null(error);
+        File.WriteAllText(path, "{not json");
+        Assert.Null(JsonDisk.TryLoad<List<Track>>(path, ex => error = ex));
+        Assert.NotNull(error);
+        var t = new Track(1, "a", new TrackUser(2, "u", null), null, 5, null, 120, null, null, null, null, null, null);
+        Assert.True(JsonDisk.TrySave(path, new List<Track> { t }));
+        Assert.Equal(t with { }, JsonDisk.TryLoad<List<Track>>(path)!.Single() with { Media = null });
+        Assert.True(JsonDisk.FileSize(path) > 0);
+    }
+
+    [Fact]
+    public async Task HlsSegmentsJoinInOrderAndDrmKeysAreReported()
+    {
+        using var listener = new HttpListener();
+        var port = Random.Shared.Next(20000, 40000);
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var files = new Dictionary<string, string>
+        {
+            ["/a.m3u8"] = "#EXTM3U\n#EXT-X-TARGETDURATION:10\n#EXTINF:10,\nseg/0.mp3\n#EXTINF:10,\nseg/1.mp3\n#EXT-X-ENDLIST\n",
+            ["/drm.m3u8"] = "#EXTM3U\n#EXT-X-KEY:METHOD=SAMPLE-AES-CTR,URI=\"skd://x\"\n#EXTINF:10,\nseg/0.mp3\n",
+            ["/seg/0.mp3"] = "first-",
+            ["/seg/1.mp3"] = "second",
+        };
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                var body = Encoding.UTF8.GetBytes(files[ctx.Request.Url!.AbsolutePath]);
+                await ctx.Response.OutputStream.WriteAsync(body);
+                ctx.Response.Close();
+            }
+        });
+        using var http = new HttpClient();
+        var steps = new List<double>();
+        var result = await HlsMediaAssembler.AssembleAsync(http, $"http://127.0.0.1:{port}/a.m3u8", new SyncProgress(steps.Add));
+        Assert.Equal("first-second", Encoding.UTF8.GetString(result!.Data));
+        Assert.Equal("audio/mpeg", result.MimeType);
+        Assert.Equal([0.5, 1.0], steps);
+        Assert.True((await HlsMediaAssembler.AssembleAsync(http, $"http://127.0.0.1:{port}/drm.m3u8"))!.IsDrm);
+        listener.Stop();
+    }
+
+    private sealed class SyncProgress(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
+    }
+}
