@@ -1,6 +1,9 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 
+// The tests share one stand-in server and the app's process-wide preferences.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Nuages.Tests;
 
 /// <summary>
