@@ -23,7 +23,6 @@ public class PlayerService
 
     private List<Track> _queue = [];
     private int _index = -1;
-    private bool _isLiked;
     private long _drmTrackId;
     private double _volume = 0.8;
 
@@ -42,7 +41,7 @@ public class PlayerService
 
     public Track? CurrentTrack => _index >= 0 && _index < _queue.Count ? _queue[_index] : null;
     public bool IsPlaying { get; private set; }
-    public bool IsLiked => CurrentTrack is not null && _isLiked;
+    public bool IsLiked => CurrentTrack is { } t && _likes.IsLiked(t.Id);
     public IReadOnlyList<Track> Queue => _queue;
     public int QueueIndex => _index;
     public bool HasNext => _index < _queue.Count - 1;
@@ -74,7 +73,7 @@ public class PlayerService
     public async Task ToggleLikeAsync()
     {
         if (CurrentTrack is not { } t) return;
-        _isLiked = await _likes.ToggleAsync(t.Id, _isLiked, t.Title);
+        await _likes.ToggleAsync(t.Id, IsLiked, t.Title);
         StateChanged?.Invoke();
     }
 
@@ -232,7 +231,6 @@ public class PlayerService
         var t = _queue[index];
         Position = 0;
         Duration = t.Duration / 1000.0;
-        _isLiked = _likes.IsLiked(t.Id);
         _media.Update(new MediaSessionMetadata(t.Title, t.User?.Username, t.ArtworkUrl, Duration));
         StateChanged?.Invoke();
         return Task.CompletedTask;
