@@ -17,10 +17,10 @@ public static class TestEnv
     [ModuleInitializer]
     public static void Init()
     {
-        Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        // .NET answers "" for an XDG folder that doesn't exist, so they are made first.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, ".config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName);
     }
 
     /// <summary>The services as Program registers them.</summary>
