@@ -75,4 +75,66 @@ public class PlayerTests
         }
         finally { p.SkipDrm = false; }
     }
+
+    private static async Task<PlayerService> SignedInAsync()
+    {
+        var sp = TestEnv.BuildServices();
+        await Remote.SignInAsync(sp);
+        return sp.GetRequiredService<PlayerService>();
+    }
+
+    [Fact]
+    public async Task StreamFollowsTheAudioQualityAndFallsBackWhenThePresetIsMissing()
+    {
+        var p = await SignedInAsync();
+        async Task<string> Url(AudioQuality q, long id, bool download = false)
+        {
+            p.AudioQuality = q;
+            return (await p.GetStreamUrlAsync(id, downloadRequested: download))!.Url;
+        }
+        try
+        {
+            // 2018 has every rendition; 2001 MP3 only (single file and HLS); 2003 the single MP3 file.
+            Assert.Contains("/2018/aac_160/", await Url(AudioQuality.Auto, 2018));
+            Assert.Contains("/2018/opus_64/", await Url(AudioQuality.DataSaver, 2018));
+            Assert.Contains("/2018/aac_96/", await Url(AudioQuality.Aac96, 2018));
+            Assert.Contains("/2018/mp3_128/", await Url(AudioQuality.Mp3_128, 2018));
+            Assert.EndsWith("/2018.mp3", await Url(AudioQuality.Mp3_128, 2018, download: true));
+            Assert.Contains("/2001/mp3_128/", await Url(AudioQuality.Aac160, 2001));
+            Assert.EndsWith("/2003.mp3", await Url(AudioQuality.DataSaver, 2003));
+        }
+        finally { p.AudioQuality = AudioQuality.Auto; }
+    }
+
+    [Fact]
+    public async Task GoPlusTrackGivesThePreviewToAFreeAccount()
+    {
+        var p = await SignedInAsync();
+        Assert.EndsWith("/2014/preview.mp3", (await p.GetStreamUrlAsync(2014))!.Url);
+        Remote.Server.GrantGoPlus();
+        try { Assert.EndsWith("/2014.mp3", (await p.GetStreamUrlAsync(2014))!.Url); }
+        finally { Remote.Server.GrantGoPlus(false); }
+    }
+
+    [Fact]
+    public async Task BlockedTrackThrowsTheMessageOrGivesNull()
+    {
+        var p = await SignedInAsync();
+        var ex = await Assert.ThrowsAsync<StreamUnavailableException>(() => p.GetStreamUrlAsync(2016));
+        Assert.Contains("available", ex.Message);
+        Assert.Null(await p.GetStreamUrlAsync(2016, signalFailure: false));
+    }
+
+    [Fact]
+    public async Task FullDrmTrackGivesItsLicenseUnlessSkippedOrDownloaded()
+    {
+        var p = await SignedInAsync();
+        var info = await p.GetStreamUrlAsync(2015);
+        Assert.Equal("ctr-encrypted-hls", info!.Protocol);
+        Assert.False(string.IsNullOrEmpty(info.LicenseAuthToken));
+        Assert.Null(await p.GetStreamUrlAsync(2015, false, true));
+        p.SkipDrm = true;
+        try { Assert.Null(await p.GetStreamUrlAsync(2015)); }
+        finally { p.SkipDrm = false; }
+    }
 }
