@@ -1,5 +1,7 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Nuages.Components.Layout;
 using Nuages.Services;
 
 namespace Nuages.Tests;
@@ -136,5 +138,110 @@ public class PlayerTests
         p.SkipDrm = true;
         try { Assert.Null(await p.GetStreamUrlAsync(2015)); }
         finally { p.SkipDrm = false; }
+    }
+
+    // The bar as the layout hosts it, signed in to the stand-in, with the web player's calls recorded.
+    private static async Task<(BunitContext Ctx, PlayerService Player, IRenderedComponent<PlayerBar> Bar)> BarAsync(bool online = true)
+    {
+        var ctx = new BunitContext();
+        Program.AddAppServices(ctx.Services);
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.JSInterop.Setup<bool>("nuages.onlineStatus.isOnline").SetResult(online);
+        await Remote.SignInAsync(ctx.Services);
+        return (ctx, ctx.Services.GetRequiredService<PlayerService>(), ctx.Render<PlayerBar>());
+    }
+
+    private static List<object?[]> Js(BunitContext ctx, string fn) =>
+        ctx.JSInterop.Invocations.Where(i => i.Identifier == "window.nuages.player." + fn).Select(i => i.Arguments.ToArray()).ToList();
+
+    [Fact]
+    public async Task PlayingFromAListFillsTheBarAndTheQueue()
+    {
+        var (ctx, player, bar) = await BarAsync();
+        await using var _ = ctx;
+        var list = new List<Track> { T(2001), T(2003), T(2018) };
+        await bar.InvokeAsync(() => player.LoadTrackAsync(list[1], list, 1));
+
+        bar.WaitForAssertion(() => Assert.Single(Js(ctx, "loadAndPlay")));
+        Assert.Equal("Track 2003", bar.Find(".pb-title").TextContent);
+        Assert.Equal("someone", bar.Find(".pb-artist").TextContent);
+        Assert.Equal("1:00", bar.Find("#pb-time-dur").TextContent);
+        Assert.Equal([2001L, 2003, 2018], Ids(player));
+    }
+
+    [Fact]
+    public async Task TransportPausesSeeksSkipsAndSetsTheVolume()
+    {
+        var (ctx, player, bar) = await BarAsync();
+        await using var _ = ctx;
+        var list = new List<Track> { T(2001), T(2003), T(2018) };
+        await bar.InvokeAsync(() => player.LoadTrackAsync(list[1], list, 1));
+        bar.WaitForAssertion(() => Assert.Single(Js(ctx, "loadAndPlay")));
+
+        await bar.InvokeAsync(() => { bar.Instance.OnPlaybackChanged(true); bar.Instance.OnTimeUpdate(30, 60); });
+        bar.Find(".pb-btn--play").Click();
+        Assert.Single(Js(ctx, "pause"));
+        bar.Find("[aria-label='Rewind 10 seconds']").Click();
+        bar.Find("[aria-label='Forward 10 seconds']").Click();
+        bar.Find("#pb-slider").Change("45");
+        Assert.Equal([20.0, 30.0, 45.0], Js(ctx, "seek").Select(a => Convert.ToDouble(a[0])));
+        bar.Find(".pb-vol-slider").Input("0.5");
+        Assert.Equal(0.5, Convert.ToDouble(Js(ctx, "setVolume").Last()[0]));
+
+        // Previous restarts the track past 3 s, else goes back; the end of a track plays the next one.
+        bar.Find("[aria-label='Previous track']").Click();
+        Assert.Equal((2003L, 0.0), (player.CurrentTrack!.Id, Convert.ToDouble(Js(ctx, "seek").Last()[0])));
+        await bar.InvokeAsync(() => bar.Instance.OnTimeUpdate(1, 60));
+        bar.Find("[aria-label='Previous track']").Click();
+        Assert.Equal(2001, player.CurrentTrack!.Id);
+        await bar.InvokeAsync(bar.Instance.OnEnded);
+        bar.WaitForAssertion(() => Assert.Equal(2003, player.CurrentTrack!.Id));
+        bar.Find("[aria-label='Next track']").Click();
+        Assert.Equal(2018, player.CurrentTrack!.Id);
+
+        bar.Find(".pb-artist").Click();
+        Assert.EndsWith("/user/1", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    [Fact]
+    public async Task QueuePanelAndPageJumpMoveRemoveAndClear()
+    {
+        var (ctx, player, bar) = await BarAsync();
+        await using var _ = ctx;
+        var list = new List<Track> { T(2001), T(2003), T(2018), T(2019) };
+        await bar.InvokeAsync(() => player.LoadTrackAsync(list[0], list, 0));
+        bar.Find(".pb-queue-btn").Click();
+        bar.FindAll(".queue-item__move[title='Move down']")[0].Click(); // 2003 below 2018
+        bar.FindAll(".queue-item__remove")[2].Click();                  // 2019
+        Assert.Equal([2001L, 2018, 2003], Ids(player));
+        bar.FindAll(".queue-item")[1].Click();
+        Assert.Equal(2018, player.CurrentTrack!.Id);
+
+        var page = ctx.Render<Nuages.Components.Pages.Queue>();
+        page.FindAll(".queue-page-item__btn[title='Move up']")[2].Click();
+        Assert.Equal([2001L, 2003, 2018], Ids(player));
+        page.FindAll(".queue-page-item")[0].Click();
+        Assert.Equal(2001, player.CurrentTrack!.Id);
+        page.Find(".queue-page__clear-btn").Click();
+        Assert.Equal([2001L], Ids(player));
+    }
+
+    [Fact]
+    public async Task FullDrmTrackFailsAndMovesOnAndOfflineUncachedTrackIsRefused()
+    {
+        var (ctx, player, bar) = await BarAsync();
+        await using var _ = ctx;
+        var toasts = ctx.Services.GetRequiredService<ToastService>();
+        var list = new List<Track> { T(2015, "ctr-encrypted-hls"), T(2003) };
+        await bar.InvokeAsync(() => player.LoadTrackAsync(list[0], list, 0));
+        bar.WaitForAssertion(() => Assert.Equal(2003, player.CurrentTrack!.Id));
+        Assert.Contains(toasts.Toasts, t => t.Message == "This track couldn't be played");
+
+        var (ctx2, player2, bar2) = await BarAsync(online: false);
+        await using var __ = ctx2;
+        await bar2.InvokeAsync(() => player2.LoadTrackAsync(T(2001), [T(2001)]));
+        bar2.WaitForAssertion(() => Assert.Contains(ctx2.Services.GetRequiredService<ToastService>().Toasts,
+            t => t.Message == "Track not downloaded — unavailable offline"));
+        Assert.Empty(Js(ctx2, "loadAndPlay"));
     }
 }
