@@ -169,6 +169,9 @@ public class PlayerTests
         Assert.Equal([2001L, 2003, 2018], Ids(player));
     }
 
+    private static Task Click<TC>(IRenderedComponent<TC> c, string selector, int i = 0) where TC : IComponent =>
+        c.InvokeAsync(() => c.FindAll(selector)[i].Click());
+
     [Fact]
     public async Task TransportPausesSeeksSkipsAndSetsTheVolume()
     {
@@ -179,27 +182,29 @@ public class PlayerTests
         bar.WaitForAssertion(() => Assert.Single(Js(ctx, "loadAndPlay")));
 
         await bar.InvokeAsync(() => { bar.Instance.OnPlaybackChanged(true); bar.Instance.OnTimeUpdate(30, 60); });
-        bar.Find(".pb-btn--play").Click();
+        await Click(bar, ".pb-btn--play");
         Assert.Single(Js(ctx, "pause"));
-        bar.Find("[aria-label='Rewind 10 seconds']").Click();
-        bar.Find("[aria-label='Forward 10 seconds']").Click();
-        bar.Find("#pb-slider").Change("45");
+        await Click(bar, "[aria-label='Rewind 10 seconds']");
+        await Click(bar, "[aria-label='Forward 10 seconds']");
+        await bar.InvokeAsync(() => bar.Find("#pb-slider").Change("45"));
         Assert.Equal([20.0, 30.0, 45.0], Js(ctx, "seek").Select(a => Convert.ToDouble(a[0])));
-        bar.Find(".pb-vol-slider").Input("0.5");
+        await bar.InvokeAsync(() => bar.Find(".pb-vol-slider").Input("0.5"));
         Assert.Equal(0.5, Convert.ToDouble(Js(ctx, "setVolume").Last()[0]));
 
         // Previous restarts the track past 3 s, else goes back; the end of a track plays the next one.
-        bar.Find("[aria-label='Previous track']").Click();
+        await Click(bar, "[aria-label='Previous track']");
         Assert.Equal((2003L, 0.0), (player.CurrentTrack!.Id, Convert.ToDouble(Js(ctx, "seek").Last()[0])));
         await bar.InvokeAsync(() => bar.Instance.OnTimeUpdate(1, 60));
-        bar.Find("[aria-label='Previous track']").Click();
+        await Click(bar, "[aria-label='Previous track']");
         Assert.Equal(2001, player.CurrentTrack!.Id);
+        bar.WaitForAssertion(() => Assert.Equal(2, Js(ctx, "loadAndPlay").Count));
         await bar.InvokeAsync(bar.Instance.OnEnded);
-        bar.WaitForAssertion(() => Assert.Equal(2003, player.CurrentTrack!.Id));
-        bar.Find("[aria-label='Next track']").Click();
+        bar.WaitForAssertion(() => Assert.Equal(3, Js(ctx, "loadAndPlay").Count));
+        Assert.Equal(2003, player.CurrentTrack!.Id);
+        await Click(bar, "[aria-label='Next track']");
         Assert.Equal(2018, player.CurrentTrack!.Id);
 
-        bar.Find(".pb-artist").Click();
+        await Click(bar, ".pb-artist");
         Assert.EndsWith("/user/1", ctx.Services.GetRequiredService<NavigationManager>().Uri);
     }
 
@@ -210,19 +215,22 @@ public class PlayerTests
         await using var _ = ctx;
         var list = new List<Track> { T(2001), T(2003), T(2018), T(2019) };
         await bar.InvokeAsync(() => player.LoadTrackAsync(list[0], list, 0));
-        bar.Find(".pb-queue-btn").Click();
-        bar.FindAll(".queue-item__move[title='Move down']")[0].Click(); // 2003 below 2018
-        bar.FindAll(".queue-item__remove")[2].Click();                  // 2019
+        bar.WaitForAssertion(() => Assert.Single(Js(ctx, "loadAndPlay")));
+        await Click(bar, ".pb-queue-btn");
+        await Click(bar, ".queue-item__move[title='Move down']", 0); // 2003 below 2018
+        await Click(bar, ".queue-item__remove", 2);                  // 2019
         Assert.Equal([2001L, 2018, 2003], Ids(player));
-        bar.FindAll(".queue-item")[1].Click();
+        await Click(bar, ".queue-item", 1);
+        bar.WaitForAssertion(() => Assert.Equal(2, Js(ctx, "loadAndPlay").Count));
         Assert.Equal(2018, player.CurrentTrack!.Id);
 
         var page = ctx.Render<Nuages.Components.Pages.Queue>();
-        page.FindAll(".queue-page-item__btn[title='Move up']")[2].Click();
+        page.WaitForElements(".queue-page-item");
+        await Click(page, ".queue-page-item__btn[title='Move up']", 2);
         Assert.Equal([2001L, 2003, 2018], Ids(player));
-        page.FindAll(".queue-page-item")[0].Click();
-        Assert.Equal(2001, player.CurrentTrack!.Id);
-        page.Find(".queue-page__clear-btn").Click();
+        await Click(page, ".queue-page-item", 0);
+        bar.WaitForAssertion(() => Assert.Equal(3, Js(ctx, "loadAndPlay").Count));
+        await Click(page, ".queue-page__clear-btn");
         Assert.Equal([2001L], Ids(player));
     }
 
