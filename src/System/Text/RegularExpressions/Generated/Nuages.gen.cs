@@ -388,10 +388,10 @@ namespace Microsoft.Maui.Storage
     public static class FileSystem
     {
         public static string AppDataDirectory { get; } = EnsureDir(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Nuages"));
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Nuages"));
 
         public static string CacheDirectory { get; } = EnsureDir(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Nuages", "cache"));
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Nuages", "cache"));
 
         private static string EnsureDir(string p)
         {
