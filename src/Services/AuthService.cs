@@ -1,7 +1,10 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Microsoft.Maui.Storage;
 
 namespace Nuages.Services;
 
@@ -14,15 +17,24 @@ public class AuthService
     private const string ApiBase = "https://api.soundcloud.com";
     private const string ApiV2Base = "https://api-v2.soundcloud.com";
     private const string TokenUrl = "https://secure.soundcloud.com/oauth/token";
+    private const string AuthorizeUrl = "https://secure.soundcloud.com/authorize";
+    private const string RedirectUri = "nuages://callback";
+    private const string WebTokenPrefix = "nuages://webtoken/";
     internal const string ClientId = "nuages-desktop";
 
     private const string AccessKey = "auth_access_token";
     private const string RefreshKey = "auth_refresh_token";
     private const string ExpiresKey = "auth_expires_at";
     private const string WebTokenKey = "auth_web_token";
+    private const string GoOverrideKey = "go_override";
+
+    // HandleIncomingUrl is static (the relay has no container), so it reaches the one instance here.
+    private static AuthService? _instance;
 
     private readonly HttpClient _http = SharedHttp.Default;
     private readonly DebugLogService _log;
+    private readonly IOAuthProvider _oauth;
+    private TaskCompletionSource<bool>? _webTokenWait;
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
     private Task? _init;
 
@@ -33,10 +45,18 @@ public class AuthService
     private SoundCloudUser? _profile;
     private string? _plan;
 
-    public AuthService(DebugLogService log)
+    public AuthService(DebugLogService log, IOAuthProvider oauth)
     {
         _log = log;
+        _oauth = oauth;
+        _instance = this;
     }
+
+    /// <summary>
+    /// An app path to open (a relayed playlist link). A singleton can't navigate, so the shell's
+    /// NavMenu listens and does it. May fire off the UI thread.
+    /// </summary>
+    public event Action<string>? OpenPathRequested;
 
     public bool IsConnected => _accessToken != null;
     public long? UserId => _profile?.Id;
@@ -45,8 +65,10 @@ public class AuthService
     public bool HasWebAuthToken => _webToken != null;
 
     /// <summary>The subscription the web token's profile shows: "Go+", "Go", or null (free).</summary>
-    public string? PlanBadge => _plan;
-    public bool IsGoPlus => _plan != null;
+    /// <summary>The debug override only changes what is shown, never what the server serves.</summary>
+    public string? PlanBadge => _plan ?? (GoOverride ? "Go+" : null);
+    public bool IsGoPlus => PlanBadge != null;
+    public bool GoOverride { get; private set; } = Preferences.Default.Get(GoOverrideKey, false);
 
     public Task InitializeAsync() => _init ??= InitCoreAsync();
 
@@ -154,13 +176,114 @@ public class AuthService
         await AppStorage.SetAsync(ExpiresKey, _expiresAt.ToUnixTimeSeconds().ToString());
     }
 
-    public static void HandleIncomingUrl(string url) => throw new NotImplementedException();
-    public bool GoOverride => throw new NotImplementedException();
-    public Task ConnectWithSoundCloudAsync(CancellationToken ct) => throw new NotImplementedException();
-    public Task DisconnectAsync() => throw new NotImplementedException();
-    public Task SetGoOverrideAsync(bool value) => throw new NotImplementedException();
-    public Task SetWebAuthTokenAsync(string? token) => throw new NotImplementedException();
-    public Task<bool> StartWebTokenListenerAsync(CancellationToken ct) => throw new NotImplementedException();
+    /// <summary>Sign-in: OAuth 2.1 with PKCE; the browser's callback comes back through IOAuthProvider.</summary>
+    public async Task ConnectWithSoundCloudAsync(CancellationToken ct)
+    {
+        var verifier = Base64Url(RandomNumberGenerator.GetBytes(32));
+        var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+        var state = Base64Url(RandomNumberGenerator.GetBytes(16));
+        var url = $"{AuthorizeUrl}?client_id={ClientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}" +
+                  $"&response_type=code&code_challenge={challenge}&code_challenge_method=S256&state={state}";
+        var (callback, _, _) = await _oauth.AuthenticateAsync(new Uri(SharedHttp.MapUrl(url)), ct);
+        if (ct.IsCancellationRequested) throw new TaskCanceledException();
+
+        var query = System.Web.HttpUtility.ParseQueryString(callback.Query);
+        // A callback with another state was not started here (a forged or stale redirect).
+        if (query["state"] != state) throw new InvalidOperationException("the sign-in answer did not match (state)");
+        var code = query["code"] ?? throw new InvalidOperationException(query["error"] ?? "no authorization code");
+        await RequestTokensAsync(new()
+        {
+            ["grant_type"] = "authorization_code",
+            ["client_id"] = ClientId,
+            ["redirect_uri"] = RedirectUri,
+            ["code_verifier"] = verifier,
+            ["code"] = code,
+        });
+        _log.Log("Auth: signed in", LogLevel.Info, LogSource.App);
+        await RefreshProfileAsync();
+    }
+
+    public Task DisconnectAsync()
+    {
+        _accessToken = _refreshToken = _webToken = null;
+        _profile = null;
+        _plan = null;
+        foreach (var key in new[] { AccessKey, RefreshKey, ExpiresKey, WebTokenKey })
+            AppStorage.Remove(key);
+        _log.Log("Auth: signed out", LogLevel.Info, LogSource.App);
+        return Task.CompletedTask;
+    }
+
+    public Task SetGoOverrideAsync(bool value)
+    {
+        GoOverride = value;
+        Preferences.Default.Set(GoOverrideKey, value);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Passing null (or blank) removes the saved token.</summary>
+    public async Task SetWebAuthTokenAsync(string? token)
+    {
+        _plan = null;
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            _webToken = null;
+            AppStorage.Remove(WebTokenKey);
+            return;
+        }
+        _webToken = token.Trim();
+        await AppStorage.SetAsync(WebTokenKey, _webToken);
+    }
+
+    /// <summary>True once a relayed nuages://webtoken/ link has been saved; false when cancelled.</summary>
+    public async Task<bool> StartWebTokenListenerAsync(CancellationToken ct)
+    {
+        var wait = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _webTokenWait = wait;
+        using (ct.Register(() => wait.TrySetResult(false)))
+            return await wait.Task;
+    }
+
+    /// <summary>The relay's nuages:// links other than the sign-in callback.</summary>
+    public static void HandleIncomingUrl(string url)
+    {
+        if (_instance is not { } auth) return;
+        if (url.StartsWith(WebTokenPrefix, StringComparison.OrdinalIgnoreCase))
+            _ = auth.ReceiveWebTokenAsync(Uri.UnescapeDataString(url[WebTokenPrefix.Length..]));
+        else if (System.Text.RegularExpressions.Generated.SetsPathRegex.Instance.IsMatch(url))
+            _ = auth.OpenPlaylistLinkAsync(url);
+        else
+            auth._log.Log($"Auth: ignored link {url}", LogLevel.Warning, LogSource.App);
+    }
+
+    private async Task ReceiveWebTokenAsync(string token)
+    {
+        await SetWebAuthTokenAsync(token);
+        _log.Log("Auth: web token received", LogLevel.Info, LogSource.App);
+        _webTokenWait?.TrySetResult(true);
+    }
+
+    /// <summary>A playlist link (…/sets/slug) is resolved to its id and opened in the library.</summary>
+    private async Task OpenPlaylistLinkAsync(string url)
+    {
+        // A relayed nuages://host/path link names the same page as https://host/path.
+        if (url.StartsWith("nuages://", StringComparison.OrdinalIgnoreCase)) url = "https://" + url[9..];
+        try
+        {
+            using var req = await BuildApiRequestAsync($"{ApiBase}/resolve?url={Uri.EscapeDataString(url)}");
+            using var resp = await _http.SendAsync(req);
+            resp.EnsureSuccessStatusCode();
+            var playlist = await resp.Content.ReadFromJsonAsync<Playlist>();
+            if (playlist is { Id: > 0 }) OpenPathRequested?.Invoke($"/library?playlist={playlist.Id}");
+        }
+        catch (Exception ex)
+        {
+            _log.Log($"Auth: link {url} not resolved — {ex.Message}", LogLevel.Warning, LogSource.App);
+        }
+    }
+
+    private static string Base64Url(byte[] bytes) =>
+        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private record TokenResponse(
         [property: JsonPropertyName("access_token")] string AccessToken,
