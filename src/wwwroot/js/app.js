@@ -39,3 +39,11 @@ window.nuages = window.nuages || {};
 })(window.nuages);
 
 window.getViewportSize = () => ({ w: window.innerWidth, h: window.innerHeight });
+
+// Debug page, after every render: keep the log console at its newest line.
+window.debugConsole = {
+    scrollToBottom() {
+        const el = document.getElementById('debug-console');
+        if (el) el.scrollTop = el.scrollHeight;
+    }
+};

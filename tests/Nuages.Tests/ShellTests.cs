@@ -1,0 +1,275 @@
+using System.Text.RegularExpressions;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Nuages.Components.Pages;
+using Nuages.Controls;
+using Nuages.Services;
+
+namespace Nuages.Tests;
+
+/// <summary>The account jobs (sign in and out, web token, relayed links) and the top bar, against the stand-in.</summary>
+public class ShellTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+
+    /// <summary>
+    /// The browser's part: open the authorize page and hand back where it redirects (the relay's callback).
+    /// Headless, the real provider's browser can't run.
+    /// </summary>
+    private sealed class Browser(Func<Uri, Uri>? tamper = null, bool hang = false) : IOAuthProvider
+    {
+        public async Task<(Uri CallbackUri, string CodeVerifier, string Nonce)> AuthenticateAsync(Uri authUrl, CancellationToken ct = default)
+        {
+            if (hang) await Task.Delay(Timeout.Infinite, ct);
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            using var resp = await http.GetAsync(authUrl, ct);
+            var callback = resp.Headers.Location!;
+            return (tamper?.Invoke(callback) ?? callback, null!, null!);
+        }
+    }
+
+    private static BunitContext NewContext(IOAuthProvider? browser = null)
+    {
+        _ = Remote.Server;
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        Program.AddAppServices(ctx.Services);
+        ctx.Services.AddSingleton(browser ?? new Browser());
+        return ctx;
+    }
+
+    private static async Task<AuthService> SignedOutAsync(IServiceProvider sp)
+    {
+        var auth = sp.GetRequiredService<AuthService>();
+        await auth.DisconnectAsync();
+        await auth.InitializeAsync();
+        return auth;
+    }
+
+    private static string Uri(BunitContext ctx) => ctx.Services.GetRequiredService<NavigationManager>().Uri;
+
+    [Fact]
+    public async Task SignInFromConnectLandsOnHomeAndKeepsTheTokens()
+    {
+        using var ctx = NewContext();
+        var auth = await SignedOutAsync(ctx.Services);
+        var page = ctx.Render<Connect>();
+
+        page.Find("button.btn-img").Click();
+
+        page.WaitForAssertion(() => Assert.EndsWith("/home", Uri(ctx)), Wait);
+        Assert.True(auth.IsConnected);
+        Assert.False(string.IsNullOrEmpty(auth.Username));
+        Assert.NotNull(await AppStorage.GetAsync("auth_access_token"));
+        // A new start restores the account from storage.
+        using var sp = TestEnv.BuildServices();
+        var again = sp.GetRequiredService<AuthService>();
+        await again.InitializeAsync();
+        Assert.Equal(auth.UserId, again.UserId);
+    }
+
+    [Fact]
+    public async Task AProtectedPageSendsToConnectAndSignInReturnsThere()
+    {
+        using var ctx = NewContext();
+        await SignedOutAsync(ctx.Services);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("/user");
+        try { ctx.Render<User>(); } catch (Exception) { /* the page may fail to render once it has redirected */ }
+        Assert.EndsWith("/?returnUrl=%2Fuser", nav.Uri);
+
+        var page = ctx.Render<Connect>();
+        page.Find("button.btn-img").Click();
+
+        page.WaitForAssertion(() => Assert.EndsWith("/user", nav.Uri), Wait);
+    }
+
+    [Fact]
+    public async Task AnExpiredAccessTokenIsRefreshedBeforeUse()
+    {
+        var (access, refresh) = Remote.Server.IssueTokens(TimeSpan.Zero);
+        await AppStorage.SetAsync("auth_access_token", access);
+        await AppStorage.SetAsync("auth_refresh_token", refresh);
+        await AppStorage.SetAsync("auth_expires_at", DateTimeOffset.UtcNow.AddMinutes(-5).ToUnixTimeSeconds().ToString());
+        using var sp = TestEnv.BuildServices();
+        var auth = sp.GetRequiredService<AuthService>();
+
+        await auth.InitializeAsync();
+
+        Assert.False(string.IsNullOrEmpty(auth.Username));
+        Assert.NotEqual(access, await AppStorage.GetAsync("auth_access_token"));
+    }
+
+    [Fact]
+    public async Task ACallbackWithAnotherStateIsRefused()
+    {
+        using var ctx = NewContext(new Browser(cb => new System.Uri(Regex.Replace(cb.ToString(), "state=[^&]*", "state=forged"))));
+        var auth = await SignedOutAsync(ctx.Services);
+        var page = ctx.Render<Connect>();
+
+        page.Find("button.btn-img").Click();
+
+        page.WaitForAssertion(() => Assert.StartsWith("Connection failed: ", page.Find(".text-error").TextContent), Wait);
+        Assert.False(auth.IsConnected);
+        Assert.Null(await AppStorage.GetAsync("auth_access_token"));
+    }
+
+    [Fact]
+    public async Task CancelEndsTheWaitWithoutAnError()
+    {
+        using var ctx = NewContext(new Browser(hang: true));
+        var auth = await SignedOutAsync(ctx.Services);
+        var page = ctx.Render<Connect>();
+
+        page.Find("button.btn-img").Click();
+        page.WaitForElement("button.btn-subtle", Wait).Click();
+
+        page.WaitForElement("button.btn-img", Wait);
+        Assert.Empty(page.FindAll(".text-error"));
+        Assert.False(auth.IsConnected);
+    }
+
+    [Fact]
+    public async Task SignOutFromUserClearsTheAccount()
+    {
+        using var ctx = NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        var auth = ctx.Services.GetRequiredService<AuthService>();
+        await auth.SetWebAuthTokenAsync(Remote.Server.IssueWebToken());
+        var page = ctx.Render<User>();
+
+        page.FindAll("button").First(b => b.TextContent.Contains("Disconnect")).Click();
+
+        page.WaitForAssertion(() => Assert.False(auth.IsConnected), Wait);
+        Assert.EndsWith("/", Uri(ctx));
+        Assert.Null(auth.Username);
+        Assert.False(auth.HasWebAuthToken);
+        foreach (var key in new[] { "auth_access_token", "auth_refresh_token", "auth_web_token" })
+            Assert.Null(await AppStorage.GetAsync(key));
+    }
+
+    [Fact]
+    public async Task AWebTokenRelayedFromTheBrowserIsSavedAndThePlanShowsFree()
+    {
+        using var ctx = NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        var auth = ctx.Services.GetRequiredService<AuthService>();
+        await auth.SetWebAuthTokenAsync(null);
+        var page = ctx.Render<User>();
+        page.FindAll("button").First(b => b.TextContent.Contains("Session token")).Click();
+        page.WaitForAssertion(() => Assert.Contains("Waiting for browser snippet", page.Markup), Wait);
+
+        AuthService.HandleIncomingUrl("nuages://webtoken/" + System.Uri.EscapeDataString(Remote.Server.IssueWebToken()));
+
+        page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent), Wait);
+        Assert.True(auth.HasWebAuthToken);
+        Assert.Equal("Free", page.Find(".plan-badge").TextContent);
+    }
+
+    [Fact]
+    public async Task AWebTokenPastedInTheUserPanelIsSavedAndClearRemovesIt()
+    {
+        using var ctx = NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        var auth = ctx.Services.GetRequiredService<AuthService>();
+        await auth.SetWebAuthTokenAsync(null);
+        var page = ctx.Render<User>();
+        page.FindAll("button").First(b => b.TextContent.Contains("Session token")).Click();
+
+        page.Find("#web-token").Input(Remote.Server.IssueWebToken());
+        page.FindAll("button").First(b => b.TextContent == "Save").Click();
+
+        page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent), Wait);
+        Assert.NotNull(await AppStorage.GetAsync("auth_web_token"));
+        page.Find(".token-clear-btn").Click();
+        Assert.False(auth.HasWebAuthToken);
+        Assert.Null(await AppStorage.GetAsync("auth_web_token"));
+    }
+
+    [Fact]
+    public async Task PlanBadgeFollowsTheSubscriptionAndTheOverrideOnlyChangesTheDisplay()
+    {
+        using var sp = TestEnv.BuildServices();
+        await Remote.SignInAsync(sp);
+        var auth = sp.GetRequiredService<AuthService>();
+        await auth.SetWebAuthTokenAsync(Remote.Server.IssueWebToken());
+        await auth.SetGoOverrideAsync(false);
+        try
+        {
+            await auth.RefreshProfileAsync();
+            Assert.Null(auth.PlanBadge);
+            Assert.False(auth.IsGoPlus);
+
+            await auth.SetGoOverrideAsync(true);
+            Assert.True(auth.IsGoPlus);
+            Assert.Equal("Go+", auth.PlanBadge);
+            using var sp2 = TestEnv.BuildServices();
+            Assert.True(sp2.GetRequiredService<AuthService>().GoOverride);
+            await auth.SetGoOverrideAsync(false);
+
+            Remote.Server.GrantGoPlus();
+            await auth.RefreshProfileAsync();
+            Assert.Equal("Go+", auth.PlanBadge);
+        }
+        finally
+        {
+            Remote.Server.GrantGoPlus(false);
+            await auth.SetGoOverrideAsync(false);
+            await auth.SetWebAuthTokenAsync(null);
+        }
+    }
+
+    [Fact]
+    public async Task TheWebTokenListenerEndsFalseWhenCancelled()
+    {
+        using var sp = TestEnv.BuildServices();
+        var auth = sp.GetRequiredService<AuthService>();
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(100));
+        Assert.False(await auth.StartWebTokenListenerAsync(cts.Token));
+    }
+
+    [Fact]
+    public async Task ARelayedPlaylistLinkOpensThePlaylistInTheLibrary()
+    {
+        using var ctx = NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        var auth = ctx.Services.GetRequiredService<AuthService>();
+        using var resp = await SharedHttp.Default.SendAsync(await auth.BuildApiRequestAsync("https://api.soundcloud.com/me/playlists"));
+        var playlist = (await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<List<Playlist>>(resp.Content))![0];
+        var slug = Regex.Replace(playlist.Title!.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+        var menu = ctx.Render<NavMenu>();
+
+        AuthService.HandleIncomingUrl($"nuages://soundcloud.com/someone/sets/{slug}?si=abc");
+
+        menu.WaitForAssertion(() => Assert.EndsWith($"/library?playlist={playlist.Id}", Uri(ctx)), Wait);
+    }
+
+    [Fact]
+    public void TopBarFiltersASubscribedPageAndElsewhereOpensSearch()
+    {
+        using var ctx = NewContext();
+        var filter = ctx.Services.GetRequiredService<PageFilterState>();
+        var activity = ctx.Services.GetRequiredService<SearchActivityState>();
+        var bar = ctx.Render<TopSearchBar>();
+
+        filter.Subscribe("Library", null);
+        bar.WaitForAssertion(() => Assert.Equal("Search in Library", bar.Find("input").GetAttribute("placeholder")));
+        bar.Find("input").Input("daft");
+        Assert.Equal("daft", filter.Query);
+        Assert.Equal("Library", activity.Tab);
+        bar.Find("input").KeyDown("Enter");
+        Assert.DoesNotContain("/search", Uri(ctx));
+
+        filter.Unsubscribe();
+        bar.WaitForAssertion(() => Assert.Equal("", bar.Find("input").GetAttribute("value") ?? ""));
+        bar.Find("input").Input("daft punk");
+        Assert.Equal("", filter.Query);
+        bar.Find("input").KeyDown("Enter");
+        Assert.EndsWith("/search?q=daft%20punk", Uri(ctx));
+
+        filter.SetSearchHidden(true);
+        bar.WaitForAssertion(() => Assert.Empty(bar.FindAll("input")));
+        filter.SetSearchHidden(false);
+    }
+}
