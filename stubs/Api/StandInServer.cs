@@ -33,7 +33,7 @@ sealed record SeedLikes(JsonElement[][] Tracks, JsonElement[][] Playlists);
 sealed record Seed(long Me, Dictionary<string, int> Media, SeedUser[] Users, Dictionary<string, long[]> Followings,
     SeedTrack[] Tracks, SeedPlaylist[] Playlists, Dictionary<string, SeedLikes> Likes, long[][] History, SeedLyrics[] Lyrics);
 
-public sealed class StandInServer
+public sealed partial class StandInServer
 {
     const string V1 = "api.soundcloud.com", V2 = "api-v2.soundcloud.com";
     static readonly JsonSerializerOptions Opts = new() { PropertyNamingPolicy = null, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -210,6 +210,7 @@ public sealed class StandInServer
     void MapApi(WebApplication app)
     {
         RouteGroupBuilder v1 = Api(app, V1, false), v2 = Api(app, V2, true);
+        MapResolve(v1);
         foreach (var g in new[] { v1, v2 })
         {
             g.MapGet("/me", (HttpContext c) =>

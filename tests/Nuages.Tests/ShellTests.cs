@@ -234,10 +234,8 @@ public class ShellTests
     {
         using var ctx = NewContext();
         await Remote.SignInAsync(ctx.Services);
-        var auth = ctx.Services.GetRequiredService<AuthService>();
-        using var resp = await SharedHttp.Default.SendAsync(await auth.BuildApiRequestAsync("https://api.soundcloud.com/me/playlists"));
-        var playlist = (await System.Net.Http.Json.HttpContentJsonExtensions.ReadFromJsonAsync<List<Playlist>>(resp.Content))![0];
-        var slug = Regex.Replace(playlist.Title!.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+        var playlist = Remote.Server.Playlists[^1];
+        var slug = Regex.Replace(playlist.Title.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
         var menu = ctx.Render<NavMenu>();
 
         AuthService.HandleIncomingUrl($"nuages://soundcloud.com/someone/sets/{slug}?si=abc");
