@@ -183,7 +183,7 @@ public class ShellTests
         page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent), Wait);
         Assert.NotNull(await AppStorage.GetAsync("auth_web_token"));
         page.Find(".token-clear-btn").Click();
-        Assert.False(auth.HasWebAuthToken);
+        page.WaitForAssertion(() => Assert.False(auth.HasWebAuthToken), Wait);
         Assert.Null(await AppStorage.GetAsync("auth_web_token"));
     }
 
