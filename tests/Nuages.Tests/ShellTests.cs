@@ -76,7 +76,7 @@ public class ShellTests
         await SignedOutAsync(ctx.Services);
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
         nav.NavigateTo("/user");
-        try { ctx.Render<User>(); } catch (Exception) { /* the page may fail to render once it has redirected */ }
+        ctx.Render<User>();
         Assert.EndsWith("/?returnUrl=%2Fuser", nav.Uri);
 
         var page = ctx.Render<Connect>();
