@@ -10,7 +10,7 @@ public class SearchService
 {
     private const string TracksUrl = "https://api.soundcloud.com/tracks";
     private const string PlaylistsUrl = "https://api.soundcloud.com/playlists";
-    private const int PageSize = 30;
+    private const int PageSize = 10;
 
     private readonly HttpClient _http = SharedHttp.Api;
     private readonly AuthService _auth;
