@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Nuages.Components.Pages;
@@ -129,5 +130,30 @@ public class LyricsTests
         Assert.Null(dawn.Track);
         Assert.Equal("Harbor Lights", dawn.Artist);
         Assert.Equal("morning on the water", (await lyrics.SearchGlobalAsync("morning", default)).Single().Snippet);
+    }
+
+    [Theory]
+    [InlineData(200, 2.0)] // the stream is twice as long as the lyrics were timed for
+    [InlineData(101, 1.0)] // within 2 s: times are left alone
+    public async Task The_page_scales_line_times_to_the_stream_length(double streamSeconds, double scale)
+    {
+        using var ctx = new BunitContext();
+        Program.AddAppServices(ctx.Services);
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        await Remote.SignInAsync(ctx.Services);
+        var track = MakeTrack(99020, "Timed", "someone", 100);
+        ctx.Services.GetRequiredService<LyricsService>().ApplyMatch(track, Match(2, "[00:10.00] one\n[00:50.00] two", duration: 100));
+        var player = ctx.Services.GetRequiredService<PlayerService>();
+        await player.LoadTrackAsync(track, [track]);
+        player.UpdatePosition(0, streamSeconds);
+        double? seek = null;
+        player.SeekRequested += s => seek = s;
+
+        var page = ctx.Render<Lyrics>();
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".lyric-line").Count));
+        var init = ctx.JSInterop.Invocations["nuages.lyrics.init"].Last().Arguments[0]!;
+        Assert.Equal([10 * scale, 50 * scale], JsonSerializer.SerializeToElement(init).EnumerateArray().Select(l => l.GetProperty("time").GetDouble()));
+        page.FindAll(".lyric-line")[1].Click();
+        Assert.Equal(50 * scale, seek);
     }
 }
