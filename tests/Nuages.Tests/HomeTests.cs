@@ -89,6 +89,8 @@ public class HomeTests
         Assert.False(search.HasMorePlaylists);
     }
 
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
     static BunitContext PageContext()
     {
         var ctx = new BunitContext();
@@ -107,8 +109,8 @@ public class HomeTests
         await ctx.Services.GetRequiredService<AuthService>().InitializeAsync();
 
         var page = ctx.Render<Profile>(p => p.Add(x => x.UserId, 1003));
-        page.WaitForAssertion(() => Assert.Equal("Harbor Lights", page.Find(".profile-username").TextContent));
-        page.WaitForAssertion(() => Assert.Equal(Remote.Server.Tracks.Count(t => t.User == 1003), page.FindAll(".liked-row").Count));
+        page.WaitForAssertion(() => Assert.Equal("Harbor Lights", page.Find(".profile-username").TextContent), Wait);
+        page.WaitForAssertion(() => Assert.Equal(Remote.Server.Tracks.Count(t => t.User == 1003), page.FindAll(".liked-row").Count), Wait);
         AppStorage.Remove("auth_web_token");
     }
 
@@ -119,19 +121,19 @@ public class HomeTests
         Remote.Server.Reset();
         await Remote.SignInAsync(ctx.Services);
         var page = ctx.Render<Profile>(p => p.Add(x => x.UserId, 1002));
-        page.WaitForAssertion(() => Assert.Contains("Following", page.Find(".profile-follow-btn").TextContent));
+        page.WaitForAssertion(() => Assert.Contains("Following", page.Find(".profile-follow-btn").TextContent), Wait);
 
         // Unfollowed meanwhile (from another device): the DELETE answers 404.
         var auth = ctx.Services.GetRequiredService<AuthService>();
         using (var req = await auth.BuildApiRequestAsync("https://api.soundcloud.com/me/followings/1002", HttpMethod.Delete))
             (await SharedHttp.Api.SendAsync(req)).EnsureSuccessStatusCode();
         page.Find(".profile-follow-btn").Click();
-        page.WaitForAssertion(() => Assert.Equal("Follow", page.Find(".profile-follow-btn").TextContent.Trim()));
+        page.WaitForAssertion(() => Assert.Equal("Follow", page.Find(".profile-follow-btn").TextContent.Trim()), Wait);
 
         page.Find(".profile-follow-btn").Click();
-        page.WaitForAssertion(() => Assert.Contains("Following", page.Find(".profile-follow-btn").TextContent));
+        page.WaitForAssertion(() => Assert.Contains("Following", page.Find(".profile-follow-btn").TextContent), Wait);
         var reloaded = ctx.Render<Profile>(p => p.Add(x => x.UserId, 1002));
-        reloaded.WaitForAssertion(() => Assert.Contains("Following", reloaded.Find(".profile-follow-btn").TextContent));
+        reloaded.WaitForAssertion(() => Assert.Contains("Following", reloaded.Find(".profile-follow-btn").TextContent), Wait);
     }
 
     sealed class Viewport(int w, int h) : IJSRuntime

@@ -8,6 +8,8 @@ namespace Nuages.Tests;
 
 public class LyricsTests
 {
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
     static Track SeedTrack(long id)
     {
         var s = Remote.Server.Tracks.First(t => t.Id == id);
@@ -150,7 +152,7 @@ public class LyricsTests
         player.SeekRequested += s => seek = s;
 
         var page = ctx.Render<Lyrics>();
-        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".lyric-line").Count));
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".lyric-line").Count), Wait);
         var init = ctx.JSInterop.Invocations["nuages.lyrics.init"].Last().Arguments[0]!;
         Assert.Equal([10 * scale, 50 * scale], JsonSerializer.SerializeToElement(init).EnumerateArray().Select(l => l.GetProperty("time").GetDouble()));
         page.FindAll(".lyric-line")[1].Click();

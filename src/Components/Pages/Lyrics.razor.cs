@@ -175,7 +175,7 @@ public partial class Lyrics : PageBase
             })
             .ToArray();
 
-        await Js.InvokeVoidAsync("nuages.lyrics.init", lines);
+        await Js.InvokeVoidAsync("nuages.lyrics.init", (object)lines);
         await Js.InvokeVoidAsync("nuages.lyrics.setOffset", _syncOffset, Player.Position);
     }
 
