@@ -49,7 +49,7 @@ public class LibraryService
     }
 
     public IReadOnlyList<long>? GetCachedTrackIds(long playlistId) =>
-        _full.TryGetValue(playlistId, out var p) ? p.Tracks!.Select(t => t.Id).ToList() : null;
+        _full.TryGetValue(playlistId, out var p) ? p.Tracks?.Select(t => t.Id).ToList() : null;
 
     /// <summary>The playlist with all its tracks; the cached copy unless forced, or when the server can't be reached.</summary>
     public async Task<Playlist?> GetPlaylistAsync(long playlistId, bool forceRefresh = false)
