@@ -22,10 +22,10 @@ public partial class Downloaded : PageBase
     private IEnumerable<(CacheService.CachedTrack ct, int i)> Filtered =>
         _items.Where(ct => !_playlistFilter.HasValue
                         || (ct.Playlists?.Any(p => p.Id == _playlistFilter) == true))
-              .Select((ct, i) => (ct, i))
-              .Where(x => string.IsNullOrWhiteSpace(FilterQuery) ||
-                          x.ct.Title .Contains(FilterQuery, StringComparison.OrdinalIgnoreCase) ||
-                          x.ct.Artist.Contains(FilterQuery, StringComparison.OrdinalIgnoreCase));
+              .Where(ct => string.IsNullOrWhiteSpace(FilterQuery) ||
+                          ct.Title .Contains(FilterQuery, StringComparison.OrdinalIgnoreCase) ||
+                          ct.Artist.Contains(FilterQuery, StringComparison.OrdinalIgnoreCase))
+              .Select((ct, i) => (ct, i));
 
     private void SetPlaylistFilter(long? id) { _playlistFilter = id; StateHasChanged(); }
 
