@@ -211,11 +211,12 @@ public class DownloadsTests
 
         var page = ctx.Render<Nuages.Components.Pages.User>();
 
-        var audio = page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks"));
-        Assert.Contains("1 track · 3 MB", audio.TextContent);
-        audio.QuerySelector(".cache-flush-btn")!.Click();
+        string Row() => System.Text.RegularExpressions.Regex.Replace(
+            page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks")).TextContent, @"\s+", " ");
+        Assert.Contains("1 track · 3 MB", Row());
+        page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks")).QuerySelector(".cache-flush-btn")!.Click();
         Assert.Empty(cache.GetAllCached());
-        Assert.Contains("0 tracks", page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks")).TextContent);
+        Assert.Contains("0 tracks", Row());
     }
 
     [Fact]
