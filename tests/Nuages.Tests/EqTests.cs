@@ -1,0 +1,153 @@
+using System.Text.Json;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using Nuages.Components.Pages;
+using Nuages.Services;
+
+namespace Nuages.Tests;
+
+public class EqTests
+{
+    private static BunitContext NewContext()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        Program.AddAppServices(ctx.Services);
+        return ctx;
+    }
+
+    private static EqStateService FreshState()
+    {
+        var state = TestEnv.BuildServices().GetRequiredService<EqStateService>();
+        state.Load();
+        state.Reset();
+        return state;
+    }
+
+    private static JsonElement LastApplied(BunitContext ctx) =>
+        JsonSerializer.SerializeToElement(ctx.JSInterop.Invocations["window.nuages.player.applyEq"][^1].Arguments[0]);
+
+    [Fact]
+    public async Task SettingsMovedBySlidersHoldAfterARestartAndResetRestoresTheDefaults()
+    {
+        var state = FreshState();
+        var defaults = JsonSerializer.Serialize(state.Snapshot());
+        state.Gains[0] = 6; state.Gains[9] = -3.5f;
+        (state.PreGainDb, state.HpfFreq, state.LpfFreq, state.LimiterEnabled, state.LimiterCeilingDb, state.LimiterRelease, state.AutoCompDb) =
+            (-2, 80, 12000, true, -6, 0.1f, -6);
+        state.SaveDebounced();
+        var expected = JsonSerializer.Serialize(state.Snapshot());
+
+        // Nothing is written while the drag goes on; the write lands once it stops.
+        EqStateService Restarted()
+        {
+            var s = TestEnv.BuildServices().GetRequiredService<EqStateService>();
+            s.Load();
+            return s;
+        }
+        Assert.Equal(defaults, JsonSerializer.Serialize(Restarted().Snapshot()));
+        await Task.Delay(1500);
+        var again = Restarted();
+        Assert.Equal(expected, JsonSerializer.Serialize(again.Snapshot()));
+        Assert.Contains("\"limiterCeilingDb\":-6", expected);
+
+        var changed = 0;
+        again.Changed += () => changed++;
+        again.Reset();
+        Assert.Equal(1, changed);
+        Assert.Equal(defaults, JsonSerializer.Serialize(Restarted().Snapshot()));
+    }
+
+    [Fact]
+    public void PresetClickedOnTheEqPageIsAppliedAndSentAsOneSnapshot()
+    {
+        FreshState();
+        using var ctx = NewContext();
+        var page = ctx.Render<EqualizerPage>();
+        Assert.Equal(0, LastApplied(ctx).GetProperty("gains")[0].GetSingle());
+
+        page.FindAll("button.eq-page__preset-btn").Single(b => b.TextContent == "Bass Boost").Click();
+        page.WaitForAssertion(() => Assert.Equal(6, LastApplied(ctx).GetProperty("gains")[0].GetSingle()));
+        var sent = LastApplied(ctx);
+        Assert.Equal(-3, sent.GetProperty("preGainDb").GetSingle());
+        Assert.Equal(20000, sent.GetProperty("lpfFreq").GetSingle());
+        Assert.Contains("--active", page.FindAll("button.eq-page__preset-btn").Single(b => b.TextContent == "Bass Boost").ClassName);
+        Assert.Equal("+6.0", page.FindAll(".eq-page__gain-label")[0].TextContent);
+
+        // A band moved away from the preset sends that band alone and drops the highlight.
+        page.FindAll("input.eq-page__slider")[4].Input("2.5");
+        var band = ctx.JSInterop.Invocations["window.nuages.player.setEqBand"][^1].Arguments;
+        Assert.Equal([4, 2.5f], band);
+        Assert.Empty(page.FindAll(".eq-page__preset-btn--active"));
+    }
+
+    [Fact]
+    public void CustomPresetIsSavedAppliedAndDeletedOnTheEqPageAndKeptAcrossRestarts()
+    {
+        var state = FreshState();
+        state.Gains[3] = 4;
+        using var ctx = NewContext();
+        var page = ctx.Render<EqualizerPage>();
+
+        page.Find("#eq-preset-name").Input("  Late night ");
+        page.Find("button.eq-page__save-btn").Click();
+        Assert.Equal("Late night", page.Find(".eq-page__custom-chip--active").FirstChild!.TextContent);
+
+        var restarted = TestEnv.BuildServices();
+        var presets = restarted.GetRequiredService<EqPresetService>();
+        presets.Load();
+        Assert.Equal([0, 0, 0, 4, 0, 0, 0, 0, 0, 0], Assert.Single(presets.CustomPresets).Gains);
+
+        // Applying it brings its bands back.
+        ctx.Services.GetRequiredService<EqStateService>().Reset();
+        page.Find(".eq-page__custom-chip").Click();
+        page.WaitForAssertion(() => Assert.Equal(4, LastApplied(ctx).GetProperty("gains")[3].GetSingle()));
+
+        page.Find(".eq-page__custom-chip-del").Click();
+        Assert.Empty(page.FindAll(".eq-page__custom-chip"));
+        presets = TestEnv.BuildServices().GetRequiredService<EqPresetService>();
+        presets.Load();
+        Assert.Empty(presets.CustomPresets);
+    }
+
+    [Fact]
+    public void CustomPresetNamesAreTrimmedNotBlankNotBuiltInAndReplaceTheirNamesake()
+    {
+        var sp = TestEnv.BuildServices();
+        var (state, presets) = (sp.GetRequiredService<EqStateService>(), sp.GetRequiredService<EqPresetService>());
+        state.Load();
+        state.Reset();
+        presets.Load();
+        foreach (var p in presets.CustomPresets.ToList()) presets.DeleteCustom(p.Name);
+
+        presets.SaveCustom("   ");
+        presets.SaveCustom("bass boost");
+        Assert.Empty(presets.CustomPresets);
+
+        state.Gains[0] = 1;
+        presets.SaveCustom(" Mine ");
+        state.Gains[0] = 2;
+        presets.SaveCustom("Mine");
+        Assert.Equal(2, Assert.Single(presets.CustomPresets, p => p.Name == "Mine").Gains[0]);
+        Assert.Equal("Mine", presets.ActivePresetName);
+        presets.DeleteCustom("Mine");
+        Assert.Empty(presets.CustomPresets);
+    }
+
+    [Fact]
+    public async Task TempoCacheIsKeptAcrossRestartsAndCleared()
+    {
+        var bpm = TestEnv.BuildServices().GetRequiredService<BpmService>();
+        await bpm.ClearAllAsync();
+        await bpm.SetBpmAsync(11, 120);
+        await bpm.SetBpmAsync(12, 90);
+        await bpm.SetBpmAsync(11, 128);
+
+        var again = TestEnv.BuildServices().GetRequiredService<BpmService>();
+        Assert.Equal((2, 128, 90), (again.Count, again.GetBpm(11), again.GetBpm(12)));
+        Assert.False(again.HasBpm(13));
+
+        await again.ClearAllAsync();
+        Assert.Equal(0, TestEnv.BuildServices().GetRequiredService<BpmService>().Count);
+    }
+}
