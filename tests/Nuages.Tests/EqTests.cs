@@ -84,10 +84,10 @@ public class EqTests
     [Fact]
     public void CustomPresetIsSavedAppliedAndDeletedOnTheEqPageAndKeptAcrossRestarts()
     {
-        var state = FreshState();
-        state.Gains[3] = 4;
+        FreshState();
         using var ctx = NewContext();
         var page = ctx.Render<EqualizerPage>();
+        page.FindAll("input.eq-page__slider")[3].Input("4");
 
         page.Find("#eq-preset-name").Input("  Late night ");
         page.Find("button.eq-page__save-btn").Click();
