@@ -155,12 +155,12 @@
     closeEq(id) { delete loops[id]; },
     // Records the next 8 s after the analyser; a paused track records silence and gives null.
     detectBpm() {
-      const ctx = live?.ctx;
+      const ctx = live?.ctx, a = live?.analyser;
       if (!ctx || ctx.state !== 'running') return null;
       return new Promise(done => {
         const sp = ctx.createScriptProcessor(4096, 1, 1), need = ctx.sampleRate * 8, buf = new Float32Array(need);
         let got = 0;
-        const finish = r => { sp.disconnect(); live.analyser.disconnect(sp); clearTimeout(t); done(r); };
+        const finish = r => { sp.onaudioprocess = null; sp.disconnect(); a.disconnect(sp); clearTimeout(t); done(r); };
         const t = setTimeout(() => finish(null), 12000);
         sp.onaudioprocess = e => {
           const d = e.inputBuffer.getChannelData(0);
@@ -168,7 +168,7 @@
           got = Math.min(need, got + d.length);
           if (got === need) finish(estimateBpm(buf, ctx.sampleRate));
         };
-        live.analyser.connect(sp);
+        a.connect(sp);
         sp.connect(ctx.destination);
       });
     },
