@@ -150,4 +150,45 @@ public class EqTests
         await again.ClearAllAsync();
         Assert.Equal(0, TestEnv.BuildServices().GetRequiredService<BpmService>().Count);
     }
+
+    [Fact]
+    public async Task SettingsAnalysisTakesDownloadsOnlyOrEverythingAndSkipsTracksWithATempo()
+    {
+        using var ctx = NewContext();
+        ctx.JSInterop.Setup<int?>("window.nuages.player.detectBpmOffline", _ => true).SetResult(120);
+        await Remote.SignInAsync(ctx.Services);
+        var (bpm, cache, player) = (ctx.Services.GetRequiredService<BpmService>(),
+            ctx.Services.GetRequiredService<CacheService>(), ctx.Services.GetRequiredService<PlayerService>());
+        await bpm.ClearAllAsync();
+        static Track T(long id, double? tempo = null) =>
+            new(id, $"Track {id}", null, null, 60_000, "track", tempo, null, null, null, null, null, null);
+        var media = new StreamPlaybackInfo(Remote.Server.BaseUrl + "/media/click-120.mp3");
+        await cache.DownloadAsync(T(901), media);
+        await cache.DownloadAsync(T(902), media);
+        await bpm.SetBpmAsync(902, 99);
+        player.AddToQueue(T(903, 127.6));
+        player.AddToQueue(T(904));
+        await bpm.SetBpmAsync(904, 99);
+
+        var page = ctx.Render<User>();
+        void Run(string which)
+        {
+            page.FindAll(".bpm-actions button").Single(b => b.TextContent == which).Click();
+            page.WaitForAssertion(() => Assert.Empty(page.FindAll(".bpm-progress")), TimeSpan.FromSeconds(60));
+        }
+
+        // Downloads only: the one download without a tempo is decoded; the queue waits.
+        Run("Downloaded");
+        Assert.Equal(120, bpm.GetBpm(901));
+        Assert.Single(ctx.JSInterop.Invocations["window.nuages.player.detectBpmOffline"]);
+        Assert.False(bpm.HasBpm(903));
+
+        // Everything: a tempo the service already gives is kept without decoding; known ones stay.
+        Run("Everything");
+        Assert.Equal((128, 99, 99), (bpm.GetBpm(903), bpm.GetBpm(902), bpm.GetBpm(904)));
+        Assert.Contains($"{bpm.Count} tracks analyzed", page.Markup);
+
+        page.FindAll("button").Single(b => b.TextContent == "Clear").Click();
+        page.WaitForAssertion(() => Assert.Equal(0, bpm.Count));
+    }
 }
