@@ -162,7 +162,7 @@ public class EqTests
         await bpm.ClearAllAsync();
         static Track T(long id, double? tempo = null) =>
             new(id, $"Track {id}", null, null, 60_000, "track", tempo, null, null, null, null, null, null);
-        var media = new StreamPlaybackInfo(Remote.Server.BaseUrl + "/media/click-120.mp3");
+        var media = new StreamPlaybackInfo(Remote.Server.BaseUrl + "/media/2002.mp3");
         await cache.DownloadAsync(T(901), media);
         await cache.DownloadAsync(T(902), media);
         await bpm.SetBpmAsync(902, 99);
