@@ -75,7 +75,7 @@ public class EqTests
         Assert.Equal("+6.0", page.FindAll(".eq-page__gain-label")[0].TextContent);
 
         // A band moved away from the preset sends that band alone and drops the highlight.
-        page.FindAll("input.eq-page__slider")[4].Input("2.5");
+        page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[4].Input("2.5"));
         var band = ctx.JSInterop.Invocations["window.nuages.player.setEqBand"][^1].Arguments;
         Assert.Equal([4, 2.5f], band);
         Assert.Empty(page.FindAll(".eq-page__preset-btn--active"));
@@ -87,7 +87,8 @@ public class EqTests
         FreshState();
         using var ctx = NewContext();
         var page = ctx.Render<EqualizerPage>();
-        page.FindAll("input.eq-page__slider")[3].Input("4");
+        page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[3].Input("4"));
+        page.WaitForAssertion(() => Assert.Equal("+4.0", page.FindAll(".eq-page__gain-label")[3].TextContent));
 
         page.Find("#eq-preset-name").Input("  Late night ");
         page.Find("button.eq-page__save-btn").Click();
