@@ -662,6 +662,8 @@ namespace Nuages
             app.Services.GetService(typeof(Services.PreloadService));
             // Resolve the Discord presence service eagerly as well.
             app.Services.GetService(typeof(Services.DiscordRichPresenceService));
+            // Check the update feed once in the background; a newer build is staged for the next start.
+            _ = app.Services.GetRequiredService<Services.AutoUpdateService>().CheckAndStageAsync();
 
             // Listen on 127.0.0.1:47653 so a nuages:// URL can be relayed into the
             // running app.
