@@ -1,0 +1,170 @@
+using System.IO.Compression;
+using System.Text.Json;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using Nuages.Components.Pages;
+using Nuages.Services;
+
+namespace Nuages.Tests;
+
+public class SettingsTests
+{
+    private static BunitContext NewContext()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        Program.AddAppServices(ctx.Services);
+        return ctx;
+    }
+
+    private static byte[] Zip(string version)
+    {
+        var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(zip.CreateEntry("Nuages").Open()))
+            w.Write("build " + version);
+        return ms.ToArray();
+    }
+
+    private static void Stage(string version)
+    {
+        File.WriteAllText(Path.Combine(UpdateBootstrap.BeginStaging(), "Nuages"), version);
+        UpdateBootstrap.MarkReady(version);
+    }
+
+    [Fact]
+    public async Task ThemeAndCustomValuesArePushedToThePageAndReadBackAfterARestart()
+    {
+        using var ctx = NewContext();
+        var js = ctx.JSInterop.JSRuntime;
+        var theme = new ThemeService();
+        var changed = 0;
+        theme.ThemeChanged += () => changed++;
+
+        await theme.SetAsync(js, AppTheme.Ocean);
+        await theme.SetCustomColorsAsync(js, "#112233", null, null, "#445566");
+        await theme.SetCustomColorsAsync(js, null, "#778899", null, null);
+        await theme.SetCustomCssAsync(js, ".x{color:red}");
+        await theme.SetBassReactiveEnabledAsync(js, true);
+        await theme.SetBassIntensityAsync(js, 5);
+        await theme.SetBassHueOffsetAsync(js, -40);
+        await theme.SetBassHueModulationEnabledAsync(js, true);
+        await theme.SetBassCentroidRangeAsync(js, 0.5);
+        await theme.SetBassCentroidSmoothingAsync(js, 0.9);
+        await theme.SetBassFrameRateAsync(js, 5);
+        Assert.Equal(11, changed);
+
+        // What the page got last: the palette's colours and every bass setting.
+        var sent = JsonSerializer.SerializeToElement(ctx.JSInterop.Invocations["nuages.theme.apply"][^1].Arguments[0]);
+        var ocean = ThemeService.Palettes.Single(p => p.Theme == AppTheme.Ocean);
+        Assert.Equal(ocean.SidebarTop, sent.GetProperty("sidebarTop").GetString());
+        Assert.Equal(ocean.BgBottom, sent.GetProperty("bgBottom").GetString());
+        Assert.Equal(".x{color:red}", sent.GetProperty("css").GetString());
+        Assert.True(sent.GetProperty("bass").GetBoolean());
+        Assert.Equal(12, sent.GetProperty("fps").GetInt32());
+
+        var again = new ThemeService();
+        Assert.Equal(AppTheme.Ocean, again.Current);
+        Assert.Equal(("#112233", "#778899", "#445566"), (again.CustomSidebarTop, again.CustomSidebarBottom, again.CustomBgBottom));
+        Assert.Equal(".x{color:red}", again.CustomCss);
+        Assert.True(again.BassReactiveEnabled && again.BassHueModulationEnabled);
+        Assert.Equal((2.0, -40.0, 0.5, 0.9, 12),
+            (again.BassIntensityMultiplier, again.BassHueOffset, again.BassCentroidRange, again.BassCentroidSmoothing, again.BassFrameRate));
+
+        // Custom uses the custom colours; a blank box removes the stylesheet.
+        await again.SetAsync(js, AppTheme.Custom);
+        await again.SetCustomCssAsync(js, "  ");
+        sent = JsonSerializer.SerializeToElement(ctx.JSInterop.Invocations["nuages.theme.apply"][^1].Arguments[0]);
+        Assert.Equal("#112233", sent.GetProperty("sidebarTop").GetString());
+        Assert.Equal(JsonValueKind.Null, sent.GetProperty("css").ValueKind);
+        Assert.Null(new ThemeService().CustomCss);
+    }
+
+    [Fact]
+    public async Task OnlyAStrictlyNewerFeedVersionIsDownloadedStagedAndMarkedReady()
+    {
+        UpdateBootstrap.ClearStaging();
+        using var sp = TestEnv.BuildServices();
+        var updates = sp.GetRequiredService<AutoUpdateService>();
+
+        Assert.Null(await updates.CheckAndStageAsync()); // the feed offers the running 0.0.4
+        Remote.Server.PublishUpdate("0.0.3", Zip("0.0.3"));
+        Assert.Null(await updates.CheckAndStageAsync());
+        Assert.Null(UpdateBootstrap.StagedVersion);
+
+        Remote.Server.PublishUpdate("v0.0.9", Zip("0.0.9"));
+        Assert.Equal("0.0.9", await updates.CheckAndStageAsync());
+        Assert.True(UpdateBootstrap.IsStagedReady("0.0.9"));
+        var payload = Directory.GetFiles(Path.Combine(UpdateBootstrap.StagingRoot, "payload"));
+        Assert.Equal("build 0.0.9", File.ReadAllText(Assert.Single(payload)));
+        UpdateBootstrap.ClearStaging();
+    }
+
+    [Fact]
+    public void ApplyGuardNeverDowngradesNorAppliesOneVersionMoreThanTwice()
+    {
+        // A Debug build never applies and leaves the staged build alone; a Release build drops it.
+        Stage("0.0.4");
+        Assert.False(UpdateBootstrap.TryApplyPendingUpdate());
+        Assert.Equal(BuildConfig.IsDebug ? "0.0.4" : null, UpdateBootstrap.StagedVersion);
+
+        // Two swaps of 0.0.9 already ran without the app reaching it.
+        var attempts = Path.Combine(Path.GetDirectoryName(UpdateBootstrap.StagingRoot)!, "update-attempts.json");
+        File.WriteAllText(attempts, """{"version":"0.0.9","count":2}""");
+        Stage("0.0.9");
+        Assert.False(UpdateBootstrap.TryApplyPendingUpdate());
+        Assert.Equal(BuildConfig.IsDebug ? "0.0.9" : null, UpdateBootstrap.StagedVersion);
+        File.Delete(attempts);
+        UpdateBootstrap.ClearStaging();
+    }
+
+    [Fact]
+    public async Task UserPageChecksStagesAndSwitchesTheme()
+    {
+        UpdateBootstrap.ClearStaging();
+        using var ctx = NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        var page = ctx.Render<User>();
+
+        page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click();
+        page.WaitForAssertion(() => Assert.Contains("Up to date (v0.0.4).", page.Markup));
+
+        page.Find("button.theme-swatch[title=Forest]").Click();
+        Assert.Equal(AppTheme.Forest, ctx.Services.GetRequiredService<ThemeService>().Current);
+        Assert.Contains("theme-swatch--active", page.Find("button.theme-swatch[title=Forest]").ClassName);
+
+        Remote.Server.PublishUpdate("0.1.0", Zip("0.1.0"));
+        page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click();
+        page.WaitForAssertion(() => Assert.Contains("Update v0.1.0 ready", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.Contains(page.FindAll("button"), b => b.TextContent.Contains("Restart now to update"));
+        UpdateBootstrap.ClearStaging();
+    }
+
+    [Fact]
+    public void DebugConsoleShowsEntriesAsLoggedAndItsTogglesFilterThem()
+    {
+        using var ctx = NewContext();
+        var log = ctx.Services.GetRequiredService<DebugLogService>();
+        log.Clear();
+        var page = ctx.Render<Debug>();
+        string[] Shown() => page.FindAll(".debug-msg").Select(e => e.TextContent).ToArray();
+
+        log.Log("app verbose", LogLevel.Verbose);
+        log.Log("app error", LogLevel.Error);
+        log.LogFromJs("web warn", "warning", false);
+        log.LogFromJs("page error", "error", true);
+        page.WaitForAssertion(() => Assert.Equal(["app verbose", "app error", "web warn"], Shown()));
+        Assert.Equal("[Web]", page.FindAll(".debug-source")[2].TextContent);
+
+        page.FindAll("button").Single(b => b.TextContent == "Browser").Click();
+        Assert.Contains("page error", Shown());
+        page.FindAll("button").Single(b => b.TextContent == "App").Click();
+        Assert.Equal(["web warn", "page error"], Shown());
+        page.FindAll("button").Single(b => b.TextContent == "Error").Click();
+        Assert.Equal(["web warn"], Shown());
+        Assert.NotEmpty(ctx.JSInterop.Invocations["debugConsole.scrollToBottom"]);
+
+        page.FindAll("button").Single(b => b.TextContent == "Clear").Click();
+        Assert.Contains("No entries.", page.Markup);
+    }
+}
