@@ -84,6 +84,7 @@ public class SettingsTests
     public async Task OnlyAStrictlyNewerFeedVersionIsDownloadedStagedAndMarkedReady()
     {
         UpdateBootstrap.ClearStaging();
+        Remote.Server.Reset();
         using var sp = TestEnv.BuildServices();
         var updates = sp.GetRequiredService<AutoUpdateService>();
 
@@ -122,6 +123,7 @@ public class SettingsTests
     public async Task UserPageChecksStagesAndSwitchesTheme()
     {
         UpdateBootstrap.ClearStaging();
+        Remote.Server.Reset();
         using var ctx = NewContext();
         await Remote.SignInAsync(ctx.Services);
         var page = ctx.Render<User>();

@@ -17,7 +17,8 @@ public static class TestEnv
     [ModuleInitializer]
     public static void Init()
     {
-        Directory.CreateDirectory(Home);
+        Directory.CreateDirectory(Path.Combine(Home, ".config"));
+        Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
