@@ -147,8 +147,8 @@ public class SettingsTests
     {
         using var ctx = NewContext();
         var log = ctx.Services.GetRequiredService<DebugLogService>();
-        log.Clear();
         var page = ctx.Render<Debug>();
+        log.Clear(); // drops what the services logged while starting
         string[] Shown() => page.FindAll(".debug-msg").Select(e => e.TextContent).ToArray();
 
         log.Log("app verbose", LogLevel.Verbose);
