@@ -388,10 +388,10 @@ namespace Microsoft.Maui.Storage
     public static class FileSystem
     {
         public static string AppDataDirectory { get; } = EnsureDir(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Nuages"));
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Nuages"));
 
         public static string CacheDirectory { get; } = EnsureDir(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Nuages", "cache"));
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Nuages", "cache"));
 
         private static string EnsureDir(string p)
         {
@@ -662,6 +662,8 @@ namespace Nuages
             app.Services.GetService(typeof(Services.PreloadService));
             // Resolve the Discord presence service eagerly as well.
             app.Services.GetService(typeof(Services.DiscordRichPresenceService));
+            // Check the update feed once in the background; a newer build is staged for the next start.
+            _ = app.Services.GetRequiredService<Services.AutoUpdateService>().CheckAndStageAsync();
 
             // Listen on 127.0.0.1:47653 so a nuages:// URL can be relayed into the
             // running app.
