@@ -232,7 +232,7 @@ public sealed partial class StandInServer
         v1.MapGet("/me/playlists", (HttpContext c) => UserPlaylists(c, MeId));
 
         v1.MapGet("/me/followings/tracks", (HttpContext c) =>
-            Page(c, Access(c, Newest(Tracks.Where(t => _follows[MeId].Contains(t.User)))), t => TrackJson(c, t)));
+            Page(c, Access(c, Newest(Tracks.Where(t => _follows[MeId].Contains(t.User)))), t => TrackJson(c, t), maxPage: 8));
         v1.MapPut("/me/followings/{id:long}", (HttpContext c, long id) =>
         {
             if (!U.ContainsKey(id)) return NotFound();
@@ -343,11 +343,12 @@ public sealed partial class StandInServer
         return a == "" ? ts : ts.Where(t => a.Split(',').Contains(AccessOf(t)));
     }
 
-    /// <summary>Offset paging: `linked_partitioning` (always on v2) gives {collection, next_href}, else a bare array.</summary>
-    static IResult Page<TI>(HttpContext c, IEnumerable<TI> items, Func<TI, object> map)
+    /// <summary>Offset paging: `linked_partitioning` (always on v2) gives {collection, next_href}, else a bare array.
+    /// Like the real server, a route may give fewer than asked for (maxPage).</summary>
+    static IResult Page<TI>(HttpContext c, IEnumerable<TI> items, Func<TI, object> map, int maxPage = 200)
     {
         var q = c.Request.Query;
-        int limit = Math.Clamp(Int(q["limit"], 50), 1, 200), offset = Math.Max(0, Int(q["offset"], 0));
+        int limit = Math.Clamp(Int(q["limit"], 50), 1, maxPage), offset = Math.Max(0, Int(q["offset"], 0));
         var all = items.ToList();
         var page = all.Skip(offset).Take(limit).Select(map).ToList();
         if (!c.Request.Path.StartsWithSegments("/" + V2) && q["linked_partitioning"].ToString() is not ("true" or "1")) return Json(page);

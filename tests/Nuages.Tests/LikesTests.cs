@@ -166,6 +166,7 @@ public class LikesTests
 
         Row("Morning Clicks").Single().Click();
         picker.WaitForAssertion(() => Assert.DoesNotContain("picker-row--added", Row("Morning Clicks").Single().ClassName), Wait);
+        picker.WaitForAssertion(() => Assert.DoesNotContain(2002L, lib.GetCachedTrackIds(3001)!), Wait);
         Assert.DoesNotContain(2002L, (await lib.GetPlaylistAsync(3001, true))!.Tracks!.Select(t => t.Id));
 
         // Harbor Nights is only liked, not the account's own: the server refuses the edit.
