@@ -17,13 +17,7 @@ public class DownloadsTests
 {
     private static string CacheDir => Path.Combine(FileSystem.AppDataDirectory, "audio_cache");
 
-    public DownloadsTests()
-    {
-        // The data folder must exist before FileSystem first resolves it; each test starts with no downloads.
-        foreach (var v in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME" })
-            Directory.CreateDirectory(Environment.GetEnvironmentVariable(v)!);
-        if (Directory.Exists(CacheDir)) Directory.Delete(CacheDir, true);
-    }
+    public DownloadsTests() => TestEnv.ClearDownloads();
 
     /// <summary>Services as Program joins them, signed in, with the cache index (given or on disk) loaded.</summary>
     private static async Task<CacheService> StartAsync(IServiceProvider sp, params CachedTrack[] index)
@@ -192,12 +186,12 @@ public class DownloadsTests
 
         Assert.Equal(["All songs", "Road", "Zen"], page.FindAll(".dl-filter-chip").Select(c => c.TextContent.Trim()));
         Assert.StartsWith("2 tracks · ", page.Find(".downloaded-summary").TextContent);
-        page.FindAll(".dl-filter-chip")[2].Click();
+        await page.InvokeAsync(() => page.FindAll(".dl-filter-chip")[2].Click());
         Assert.Single(page.FindAll(".liked-row"));
-        page.Find(".downloaded-remove-btn").Click();
+        await page.InvokeAsync(() => page.Find(".downloaded-remove-btn").Click());
         Assert.False(cache.IsCached(track.Id));
         page.WaitForAssertion(() => Assert.Empty(page.FindAll(".dl-filter-chip")));
-        page.Find(".liked-toggle-btn").Click();
+        await page.InvokeAsync(() => page.Find(".liked-toggle-btn").Click());
         page.WaitForAssertion(() => Assert.Contains("No downloaded tracks yet.", page.Markup));
     }
 
@@ -214,7 +208,7 @@ public class DownloadsTests
         string Row() => System.Text.RegularExpressions.Regex.Replace(
             page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks")).TextContent, @"\s+", " ");
         Assert.Contains("1 track · 3 MB", Row());
-        page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks")).QuerySelector(".cache-flush-btn")!.Click();
+        await page.InvokeAsync(() => page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks")).QuerySelector(".cache-flush-btn")!.Click());
         Assert.Empty(cache.GetAllCached());
         Assert.Contains("0 tracks", Row());
     }

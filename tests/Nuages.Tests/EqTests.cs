@@ -59,14 +59,14 @@ public class EqTests
     }
 
     [Fact]
-    public void PresetClickedOnTheEqPageIsAppliedAndSentAsOneSnapshot()
+    public async Task PresetClickedOnTheEqPageIsAppliedAndSentAsOneSnapshot()
     {
         FreshState();
         using var ctx = NewContext();
         var page = ctx.Render<EqualizerPage>();
         Assert.Equal(0, LastApplied(ctx).GetProperty("gains")[0].GetSingle());
 
-        page.FindAll("button.eq-page__preset-btn").Single(b => b.TextContent == "Bass Boost").Click();
+        await page.InvokeAsync(() => page.FindAll("button.eq-page__preset-btn").Single(b => b.TextContent == "Bass Boost").Click());
         page.WaitForAssertion(() => Assert.Equal(6, LastApplied(ctx).GetProperty("gains")[0].GetSingle()));
         var sent = LastApplied(ctx);
         Assert.Equal(-3, sent.GetProperty("preGainDb").GetSingle());
@@ -75,23 +75,23 @@ public class EqTests
         Assert.Equal("+6.0", page.FindAll(".eq-page__gain-label")[0].TextContent);
 
         // A band moved away from the preset sends that band alone and drops the highlight.
-        page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[4].Input("2.5"));
+        await page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[4].Input("2.5"));
         var band = ctx.JSInterop.Invocations["window.nuages.player.setEqBand"][^1].Arguments;
         Assert.Equal([4, 2.5f], band);
         Assert.Empty(page.FindAll(".eq-page__preset-btn--active"));
     }
 
     [Fact]
-    public void CustomPresetIsSavedAppliedAndDeletedOnTheEqPageAndKeptAcrossRestarts()
+    public async Task CustomPresetIsSavedAppliedAndDeletedOnTheEqPageAndKeptAcrossRestarts()
     {
         FreshState();
         using var ctx = NewContext();
         var page = ctx.Render<EqualizerPage>();
-        page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[3].Input("4"));
+        await page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[3].Input("4"));
         page.WaitForAssertion(() => Assert.Equal("+4.0", page.FindAll(".eq-page__gain-label")[3].TextContent));
 
-        page.Find("#eq-preset-name").Input("  Late night ");
-        page.Find("button.eq-page__save-btn").Click();
+        await page.InvokeAsync(() => page.Find("#eq-preset-name").Input("  Late night "));
+        await page.InvokeAsync(() => page.Find("button.eq-page__save-btn").Click());
         Assert.Equal("Late night", page.Find(".eq-page__custom-chip--active").FirstChild!.TextContent);
 
         var restarted = TestEnv.BuildServices();
@@ -101,10 +101,10 @@ public class EqTests
 
         // Applying it brings its bands back.
         ctx.Services.GetRequiredService<EqStateService>().Reset();
-        page.Find(".eq-page__custom-chip").Click();
+        await page.InvokeAsync(() => page.Find(".eq-page__custom-chip").Click());
         page.WaitForAssertion(() => Assert.Equal(4, LastApplied(ctx).GetProperty("gains")[3].GetSingle()));
 
-        page.Find(".eq-page__custom-chip-del").Click();
+        await page.InvokeAsync(() => page.Find(".eq-page__custom-chip-del").Click());
         Assert.Empty(page.FindAll(".eq-page__custom-chip"));
         presets = TestEnv.BuildServices().GetRequiredService<EqPresetService>();
         presets.Load();
@@ -155,6 +155,7 @@ public class EqTests
     [Fact]
     public async Task SettingsAnalysisTakesDownloadsOnlyOrEverythingAndSkipsTracksWithATempo()
     {
+        TestEnv.ClearDownloads(); // they would be analyzed too
         using var ctx = NewContext();
         ctx.JSInterop.Setup<int?>("window.nuages.player.detectBpmOffline", _ => true).SetResult(120);
         await Remote.SignInAsync(ctx.Services);
@@ -172,24 +173,24 @@ public class EqTests
         await bpm.SetBpmAsync(904, 99);
 
         var page = ctx.Render<User>();
-        void Run(string which)
+        async Task Run(string which)
         {
-            page.FindAll(".bpm-actions button").Single(b => b.TextContent == which).Click();
+            await page.InvokeAsync(() => page.FindAll(".bpm-actions button").Single(b => b.TextContent == which).Click());
             page.WaitForAssertion(() => Assert.Empty(page.FindAll(".bpm-progress")), TimeSpan.FromSeconds(60));
         }
 
         // Downloads only: the one download without a tempo is decoded; the queue waits.
-        Run("Downloaded");
+        await Run("Downloaded");
         Assert.Equal(120, bpm.GetBpm(901));
         Assert.Single(ctx.JSInterop.Invocations["window.nuages.player.detectBpmOffline"]);
         Assert.False(bpm.HasBpm(903));
 
         // Everything: a tempo the service already gives is kept without decoding; known ones stay.
-        Run("Everything");
+        await Run("Everything");
         Assert.Equal((128, 99, 99), (bpm.GetBpm(903), bpm.GetBpm(902), bpm.GetBpm(904)));
         Assert.Contains($"{bpm.Count} tracks analyzed", page.Markup);
 
-        page.FindAll("button").Single(b => b.TextContent == "Clear").Click();
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent == "Clear").Click());
         page.WaitForAssertion(() => Assert.Equal(0, bpm.Count));
     }
 }

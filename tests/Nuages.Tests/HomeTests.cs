@@ -22,16 +22,20 @@ public class HomeTests
         Remote.Server.Tracks.Where(t => t.User is 1002 or 1003).OrderByDescending(t => t.Created).Select(t => t.Id).ToList();
 
     [Fact]
-    public async Task Feed_rows_load_and_GoPlus_tracks_get_their_own_row()
+    public async Task Feed_rows_load_and_page_and_GoPlus_tracks_get_their_own_row()
     {
         var stream = (await SignedInAsync()).GetRequiredService<StreamService>();
         await stream.LoadAsync();
         await stream.LoadRecentlyPlayedAsync();
         await stream.LoadRecommendedAsync();
 
-        // Northern Ferry (SNIP) leaves the main feed for the GO+ row; every other track stays, once.
+        // The feed serves 8 a page. Northern Ferry (SNIP) leaves the main feed for the GO+ row; every other track stays, once.
         Assert.Equal([2014], stream.GoTracks.Select(t => t.Id));
+        Assert.Equal(FeedIds().Take(8).Where(id => id != 2014), stream.Tracks.Select(t => t.Id));
+        Assert.True(stream.HasMore);
+        await stream.LoadMoreAsync();
         Assert.Equal(FeedIds().Where(id => id != 2014), stream.Tracks.Select(t => t.Id));
+        Assert.Equal([2014], stream.GoTracks.Select(t => t.Id));
         Assert.False(stream.HasMore);
         Assert.Equal([2003, 2008, 2001, 2020, 2002, 2014], stream.RecentlyPlayed.Select(t => t.Id));
         Assert.NotEmpty(stream.Recommended);
@@ -127,10 +131,10 @@ public class HomeTests
         var auth = ctx.Services.GetRequiredService<AuthService>();
         using (var req = await auth.BuildApiRequestAsync("https://api.soundcloud.com/me/followings/1002", HttpMethod.Delete))
             (await SharedHttp.Api.SendAsync(req)).EnsureSuccessStatusCode();
-        page.Find(".profile-follow-btn").Click();
+        await page.InvokeAsync(() => page.Find(".profile-follow-btn").Click());
         page.WaitForAssertion(() => Assert.Equal("Follow", page.Find(".profile-follow-btn").TextContent.Trim()), Wait);
 
-        page.Find(".profile-follow-btn").Click();
+        await page.InvokeAsync(() => page.Find(".profile-follow-btn").Click());
         page.WaitForAssertion(() => Assert.Contains("Following", page.Find(".profile-follow-btn").TextContent), Wait);
         var reloaded = ctx.Render<Profile>(p => p.Add(x => x.UserId, 1002));
         reloaded.WaitForAssertion(() => Assert.Contains("Following", reloaded.Find(".profile-follow-btn").TextContent), Wait);

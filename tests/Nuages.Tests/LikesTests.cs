@@ -159,12 +159,12 @@ public class LikesTests
             picker.FindAll(".picker-row").Where(r => r.TextContent.Contains(title));
 
         picker.WaitForAssertion(() => Assert.Single(Row("Morning Clicks")), Wait);
-        Row("Morning Clicks").Single().Click();
+        await picker.InvokeAsync(() => Row("Morning Clicks").Single().Click());
         picker.WaitForAssertion(() => Assert.Contains("picker-row--added", Row("Morning Clicks").Single().ClassName), Wait);
         Assert.Contains(2002L, lib.GetCachedTrackIds(3001)!);
         Assert.Equal(5, lib.Playlists.First(p => p.Id == 3001).TrackCount);
 
-        Row("Morning Clicks").Single().Click();
+        await picker.InvokeAsync(() => Row("Morning Clicks").Single().Click());
         picker.WaitForAssertion(() => Assert.DoesNotContain("picker-row--added", Row("Morning Clicks").Single().ClassName), Wait);
         picker.WaitForAssertion(() => Assert.DoesNotContain(2002L, lib.GetCachedTrackIds(3001)!), Wait);
         Assert.DoesNotContain(2002L, (await lib.GetPlaylistAsync(3001, true))!.Tracks!.Select(t => t.Id));

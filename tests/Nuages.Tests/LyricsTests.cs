@@ -155,7 +155,7 @@ public class LyricsTests
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".lyric-line").Count), Wait);
         var init = ctx.JSInterop.Invocations["nuages.lyrics.init"].Last().Arguments[0]!;
         Assert.Equal([10 * scale, 50 * scale], JsonSerializer.SerializeToElement(init).EnumerateArray().Select(l => l.GetProperty("time").GetDouble()));
-        page.FindAll(".lyric-line")[1].Click();
+        await page.InvokeAsync(() => page.FindAll(".lyric-line")[1].Click());
         Assert.Equal(50 * scale, seek);
     }
 }

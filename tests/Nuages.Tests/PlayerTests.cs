@@ -237,6 +237,7 @@ public class PlayerTests
     [Fact]
     public async Task FullDrmTrackFailsAndMovesOnAndOfflineUncachedTrackIsRefused()
     {
+        TestEnv.ClearDownloads(); // an earlier test's download of 2001 would play offline
         var (ctx, player, bar) = await BarAsync();
         await using var _ = ctx;
         var toasts = ctx.Services.GetRequiredService<ToastService>();

@@ -27,9 +27,6 @@ public static class Remote
     /// With <paramref name="webToken"/> it also saves a web-session token (needed by v2-only pages).</summary>
     public static async Task SignInAsync(IServiceProvider sp, bool webToken = false, TimeSpan? lifetime = null)
     {
-        // The app's data folder is resolved from these; .NET resolves a folder that doesn't exist yet to "".
-        foreach (var v in new[] { "XDG_CONFIG_HOME", "XDG_DATA_HOME" })
-            if (Environment.GetEnvironmentVariable(v) is { Length: > 0 } dir) Directory.CreateDirectory(dir);
         var life = lifetime ?? TimeSpan.FromHours(1);
         var (access, refresh) = Server.IssueTokens(life);
         await AppStorage.SetAsync("auth_access_token", access);

@@ -128,28 +128,31 @@ public class SettingsTests
         await Remote.SignInAsync(ctx.Services);
         var page = ctx.Render<User>();
 
-        page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click();
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click());
         page.WaitForAssertion(() => Assert.Contains("Up to date (v0.0.4).", page.Markup));
 
-        page.Find("button.theme-swatch[title=Forest]").Click();
+        await page.InvokeAsync(() => page.Find("button.theme-swatch[title=Forest]").Click());
         Assert.Equal(AppTheme.Forest, ctx.Services.GetRequiredService<ThemeService>().Current);
         Assert.Contains("theme-swatch--active", page.Find("button.theme-swatch[title=Forest]").ClassName);
 
         Remote.Server.PublishUpdate("0.1.0", Zip("0.1.0"));
-        page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click();
-        page.WaitForAssertion(() => Assert.Contains("Update v0.1.0 ready", page.Markup), TimeSpan.FromSeconds(10));
+        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click());
+        page.WaitForAssertion(() => Assert.Contains("Update v0.1.0 ready", page.Markup));
         Assert.Contains(page.FindAll("button"), b => b.TextContent.Contains("Restart now to update"));
         UpdateBootstrap.ClearStaging();
     }
 
     [Fact]
-    public void DebugConsoleShowsEntriesAsLoggedAndItsTogglesFilterThem()
+    public async Task DebugConsoleShowsEntriesAsLoggedAndItsTogglesFilterThem()
     {
         using var ctx = NewContext();
         var log = ctx.Services.GetRequiredService<DebugLogService>();
         var page = ctx.Render<Debug>();
-        log.Clear(); // drops what the services logged while starting
+        // Drops what the services logged while starting; the cache logs once it has read its index in the background.
+        page.WaitForAssertion(() => Assert.Contains(log.Entries, e => e.Message.StartsWith("Cache:")));
+        log.Clear();
         string[] Shown() => page.FindAll(".debug-msg").Select(e => e.TextContent).ToArray();
+        Task Click(string text) => page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent == text).Click());
 
         log.Log("app verbose", LogLevel.Verbose);
         log.Log("app error", LogLevel.Error);
@@ -158,15 +161,15 @@ public class SettingsTests
         page.WaitForAssertion(() => Assert.Equal(["app verbose", "app error", "web warn"], Shown()));
         Assert.Equal("[Web]", page.FindAll(".debug-source")[2].TextContent);
 
-        page.FindAll("button").Single(b => b.TextContent == "Browser").Click();
+        await Click("Browser");
         Assert.Contains("page error", Shown());
-        page.FindAll("button").Single(b => b.TextContent == "App").Click();
+        await Click("App");
         Assert.Equal(["web warn", "page error"], Shown());
-        page.FindAll("button").Single(b => b.TextContent == "Error").Click();
+        await Click("Error");
         Assert.Equal(["web warn"], Shown());
         Assert.NotEmpty(ctx.JSInterop.Invocations["debugConsole.scrollToBottom"]);
 
-        page.FindAll("button").Single(b => b.TextContent == "Clear").Click();
+        await Click("Clear");
         Assert.Contains("No entries.", page.Markup);
     }
 }

@@ -139,7 +139,7 @@ public class ShellTests
         await auth.SetWebAuthTokenAsync(Remote.Server.IssueWebToken());
         var page = ctx.Render<User>();
 
-        page.FindAll("button").First(b => b.TextContent.Contains("Disconnect")).Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Disconnect")).Click());
 
         page.WaitForAssertion(() => Assert.False(auth.IsConnected), Wait);
         Assert.EndsWith("/", Uri(ctx));
@@ -157,7 +157,7 @@ public class ShellTests
         var auth = ctx.Services.GetRequiredService<AuthService>();
         await auth.SetWebAuthTokenAsync(null);
         var page = ctx.Render<User>();
-        page.FindAll("button").First(b => b.TextContent.Contains("Session token")).Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Session token")).Click());
         page.WaitForAssertion(() => Assert.Contains("Waiting for browser snippet", page.Markup), Wait);
 
         AuthService.HandleIncomingUrl("nuages://webtoken/" + System.Uri.EscapeDataString(Remote.Server.IssueWebToken()));
@@ -175,14 +175,14 @@ public class ShellTests
         var auth = ctx.Services.GetRequiredService<AuthService>();
         await auth.SetWebAuthTokenAsync(null);
         var page = ctx.Render<User>();
-        page.FindAll("button").First(b => b.TextContent.Contains("Session token")).Click();
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Session token")).Click());
 
-        page.Find("#web-token").Input(Remote.Server.IssueWebToken());
-        page.FindAll("button").First(b => b.TextContent == "Save").Click();
+        await page.InvokeAsync(() => page.Find("#web-token").Input(Remote.Server.IssueWebToken()));
+        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent == "Save").Click());
 
         page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent), Wait);
         Assert.NotNull(await AppStorage.GetAsync("auth_web_token"));
-        page.Find(".token-clear-btn").Click();
+        await page.InvokeAsync(() => page.Find(".token-clear-btn").Click());
         page.WaitForAssertion(() => Assert.False(auth.HasWebAuthToken), Wait);
         Assert.Null(await AppStorage.GetAsync("auth_web_token"));
     }
