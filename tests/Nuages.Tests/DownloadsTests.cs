@@ -13,11 +13,14 @@ using static Nuages.Services.CacheService;
 
 namespace Nuages.Tests;
 
-public class DownloadsTests
+public class DownloadsTests : IDisposable
 {
     private static string CacheDir => Path.Combine(FileSystem.AppDataDirectory, "audio_cache");
 
     public DownloadsTests() => TestEnv.ClearDownloads();
+
+    // Other areas' tests would find these downloads.
+    public void Dispose() => TestEnv.ClearDownloads();
 
     /// <summary>Services as Program joins them, signed in, with the cache index (given or on disk) loaded.</summary>
     private static async Task<CacheService> StartAsync(IServiceProvider sp, params CachedTrack[] index)
@@ -33,6 +36,7 @@ public class DownloadsTests
         var cache = sp.GetRequiredService<CacheService>();
         var log = sp.GetRequiredService<DebugLogService>();
         await Until(() => log.Entries.Any(e => e.Message.StartsWith("Cache: loaded")));
+        await TestEnv.LoadedLikesAsync(sp);
         return cache;
     }
 
@@ -249,6 +253,7 @@ public class DownloadsTests
         await cache.DownloadAsync(track, info);
         ctx.Render<PlayerBar>();
         var player = ctx.Services.GetRequiredService<PlayerService>();
+        var toasts = TestEnv.ShownToasts(ctx.Services);
 
         await player.LoadTrackAsync(track, [track, other], 0);
 
@@ -256,8 +261,7 @@ public class DownloadsTests
         var url = (string)ctx.JSInterop.Invocations["window.nuages.player.loadAndPlay"].Single().Arguments[0]!;
         Assert.Equal(cache.GetCachedUrl(track.Id), url);
         await player.LoadNextAsync();
-        await Until(() => ctx.Services.GetRequiredService<ToastService>().Toasts
-            .Any(t => t.Message == "Track not downloaded — unavailable offline"));
+        await Until(() => toasts.Contains("Track not downloaded — unavailable offline"));
         Assert.Single(ctx.JSInterop.Invocations["window.nuages.player.loadAndPlay"]);
     }
 }

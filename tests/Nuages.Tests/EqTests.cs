@@ -192,5 +192,6 @@ public class EqTests
 
         await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent == "Clear").Click());
         page.WaitForAssertion(() => Assert.Equal(0, bpm.Count));
+        TestEnv.ClearDownloads();
     }
 }

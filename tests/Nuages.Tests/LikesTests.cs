@@ -18,22 +18,11 @@ public class LikesTests
         return sp;
     }
 
-    /// <summary>Asks for a heart, which starts the load of the liked set, and waits for it to land.</summary>
-    private static async Task<TrackLikeService> LoadedLikesAsync(IServiceProvider sp)
-    {
-        var likes = sp.GetRequiredService<TrackLikeService>();
-        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        likes.StateChanged += () => done.TrySetResult();
-        likes.IsLiked(0);
-        await done.Task.WaitAsync(Wait);
-        return likes;
-    }
-
     [Fact]
     public async Task ToggleReturnsTheConfirmedStateAndTheHeartHoldsAfterARestart()
     {
         using var sp = await SignedInAsync();
-        var likes = await LoadedLikesAsync(sp);
+        var likes = await TestEnv.LoadedLikesAsync(sp);
         Assert.True(likes.IsLiked(2008));
         Assert.False(likes.IsLiked(2001));
 
@@ -48,7 +37,7 @@ public class LikesTests
         using var restarted = await SignedInAsync(reset: false);
         var again = restarted.GetRequiredService<TrackLikeService>();
         Assert.True(again.IsLiked(2001)); // from disk, before the server answers
-        await LoadedLikesAsync(restarted);
+        await TestEnv.LoadedLikesAsync(restarted);
         Assert.True(again.IsLiked(2001));
         Assert.False(again.IsLiked(2008));
         Assert.False(again.IsLiked(2002));
@@ -80,7 +69,7 @@ public class LikesTests
         Assert.True(await likes.ToggleAsync(2003, false));
         Assert.Equal(0, likes.PendingOpsCount);
         using var check = await SignedInAsync(reset: false);
-        var server = await LoadedLikesAsync(check);
+        var server = await TestEnv.LoadedLikesAsync(check);
         Assert.True(server.IsLiked(2001));
         Assert.False(server.IsLiked(2008));
         Assert.True(server.IsLiked(2003));
@@ -99,7 +88,7 @@ public class LikesTests
         }
         cache.SetLikedState(2001, true); // a wrong guess, as a failed resolve leaves it
 
-        await LoadedLikesAsync(sp);
+        await TestEnv.LoadedLikesAsync(sp);
 
         Assert.True(cache.GetLikedState(2008));
         Assert.False(cache.GetLikedState(2001));

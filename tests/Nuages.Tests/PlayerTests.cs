@@ -240,17 +240,17 @@ public class PlayerTests
         TestEnv.ClearDownloads(); // an earlier test's download of 2001 would play offline
         var (ctx, player, bar) = await BarAsync();
         await using var _ = ctx;
-        var toasts = ctx.Services.GetRequiredService<ToastService>();
+        var toasts = TestEnv.ShownToasts(ctx.Services);
         var list = new List<Track> { T(2015, "ctr-encrypted-hls"), T(2003) };
         await bar.InvokeAsync(() => player.LoadTrackAsync(list[0], list, 0));
         bar.WaitForAssertion(() => Assert.Equal(2003, player.CurrentTrack!.Id));
-        Assert.Contains(toasts.Toasts, t => t.Message == "This track couldn't be played");
+        Assert.Contains("This track couldn't be played", toasts);
 
         var (ctx2, player2, bar2) = await BarAsync(online: false);
         await using var __ = ctx2;
+        var toasts2 = TestEnv.ShownToasts(ctx2.Services);
         await bar2.InvokeAsync(() => player2.LoadTrackAsync(T(2001), [T(2001)]));
-        bar2.WaitForAssertion(() => Assert.Contains(ctx2.Services.GetRequiredService<ToastService>().Toasts,
-            t => t.Message == "Track not downloaded — unavailable offline"));
+        bar2.WaitForAssertion(() => Assert.Contains("Track not downloaded — unavailable offline", toasts2));
         Assert.Empty(Js(ctx2, "loadAndPlay"));
     }
 }

@@ -1,6 +1,8 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
+using Nuages.Services;
 
 // The tests share one stand-in server and the app's process-wide preferences.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,7 +33,31 @@ public static class TestEnv
     public static void ClearDownloads()
     {
         var dir = Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "audio_cache");
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        // An index write an earlier test's cache started may land meanwhile: the folder is then not empty.
+        for (var i = 0; Directory.Exists(dir); i++)
+            try { Directory.Delete(dir, true); }
+            catch (IOException) when (i < 50) { Thread.Sleep(20); }
+    }
+
+    /// <summary>Asks for a heart, which starts the load of the liked set in the background, and waits for it to land
+    /// (it rewrites the download index, so it must not land in a later test).</summary>
+    public static async Task<TrackLikeService> LoadedLikesAsync(IServiceProvider sp)
+    {
+        var likes = sp.GetRequiredService<TrackLikeService>();
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        likes.StateChanged += () => done.TrySetResult();
+        likes.IsLiked(0);
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        return likes;
+    }
+
+    /// <summary>Every toast shown from now on. A toast goes away after 3 s, which a slow run may pass before it looks.</summary>
+    public static ConcurrentQueue<string> ShownToasts(IServiceProvider sp)
+    {
+        var toasts = sp.GetRequiredService<ToastService>();
+        var shown = new ConcurrentQueue<string>();
+        toasts.Changed += () => { foreach (var t in toasts.Toasts) shown.Enqueue(t.Message); };
+        return shown;
     }
 
     /// <summary>The services as Program registers them.</summary>
