@@ -152,6 +152,9 @@
         loadAndPlay(url) {
             clearTimeout(stallTimer);
             lagged = false;
+            // The graph starts here, near the click: an HLS load reaches start() only after its
+            // fetches, too late for the context to start running.
+            graph();
             load(url, ++loadId);
         },
         // No license server is reachable from here, so an EME stream can't be decrypted: stop and
