@@ -278,7 +278,7 @@ public sealed partial class StandInServer
             return Json(PlaylistJson(c, id, true));
         });
 
-        v1.MapGet("/me/likes/tracks", (HttpContext c) => Page(c, Access(c, _trackLikes[MeId].Select(l => T[l.Id])), t => TrackJson(c, t)));
+        v1.MapGet("/me/likes/tracks", (HttpContext c) => Page(c, Access(c, _trackLikes[MeId].Select(l => T[l.Id])), t => TrackJson(c, t), maxPage: 5));
         v1.MapGet("/me/likes/playlists", (HttpContext c) =>
             Page(c, _playlistLikes[MeId].Select(l => l.Id).Where(_playlists.ContainsKey), p => PlaylistJson(c, p, ShowTracks(c))));
         v1.MapPost("/likes/tracks/{id:long}", (HttpContext c, long id) => T.TryGetValue(id, out var t)
@@ -295,9 +295,9 @@ public sealed partial class StandInServer
                 .Concat(_playlistLikes[id].Where(l => _playlists.ContainsKey(l.Id))
                     .Select(l => (l.At, Item: (object)new { created_at = l.At, kind = "like", playlist = PlaylistJson(c, l.Id, false) })))
                 .OrderByDescending(x => x.At, StringComparer.Ordinal);
-            return Page(c, items, x => x.Item);
+            return Page(c, items, x => x.Item, maxPage: 5);
         });
-        v2.MapGet("/me/play-history/tracks", (HttpContext c) => Page(c, _history, h => new { played_at = h.At, track = TrackJson(c, T[h.Track]) }));
+        v2.MapGet("/me/play-history/tracks", (HttpContext c) => Page(c, _history, h => new { played_at = h.At, track = TrackJson(c, T[h.Track]) }, maxPage: 5));
         // Stream resolution: the transcoding URL answers with the media URL, and the play goes into the history.
         v2.MapGet("/media/{urn}/{preset}/{kind}/{proto}", (HttpContext c, string urn, string preset, string kind, string proto) =>
         {

@@ -37,7 +37,8 @@ public class HomeTests
         Assert.Equal(FeedIds().Where(id => id != 2014), stream.Tracks.Select(t => t.Id));
         Assert.Equal([2014], stream.GoTracks.Select(t => t.Id));
         Assert.False(stream.HasMore);
-        Assert.Equal([2003, 2008, 2001, 2020, 2002, 2014], stream.RecentlyPlayed.Select(t => t.Id));
+        // History pages by 5: the row holds the first page.
+        Assert.Equal([2003, 2008, 2001, 2020, 2002], stream.RecentlyPlayed.Select(t => t.Id));
         Assert.NotEmpty(stream.Recommended);
         Assert.DoesNotContain(stream.Recommended, t => t.Id == 2003);
     }
