@@ -86,6 +86,16 @@ public class ShellTests
     }
 
     [Fact]
+    public async Task AnUnknownAddressShowsTheNotFoundPage()
+    {
+        using var ctx = NewContext();
+        await SignedOutAsync(ctx.Services);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/no-such-page");
+        var app = ctx.Render<Nuages.Components.Routes>();
+        app.WaitForAssertion(() => Assert.Contains("Page not found", app.Markup), Wait);
+    }
+
+    [Fact]
     public async Task AnExpiredAccessTokenIsRefreshedBeforeUse()
     {
         var (access, refresh) = Remote.Server.IssueTokens(TimeSpan.Zero);
