@@ -1,5 +1,5 @@
-// window.nuages.theme (colours, custom CSS, bass-reactive animation), window.nuages.debugLog
-// (console capture for /debug) and window.debugConsole.
+// window.nuages.theme (colours, custom CSS, bass-reactive animation) and window.nuages.debugLog
+// (console capture for /debug).
 (() => {
     const N = window.nuages = window.nuages || {};
     const root = document.documentElement;
@@ -29,13 +29,6 @@
         init(r) {
             ref = r;
             for (const p of pending.splice(0)) send(...p);
-        }
-    };
-
-    window.debugConsole = {
-        scrollToBottom() {
-            const el = document.getElementById('debug-console');
-            if (el) el.scrollTop = el.scrollHeight;
         }
     };
 
