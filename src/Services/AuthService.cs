@@ -64,8 +64,10 @@ public class AuthService
     public string? AvatarUrl => _profile?.AvatarUrl;
     public bool HasWebAuthToken => _webToken != null;
 
-    /// <summary>The subscription the web token's profile shows: "Go+", "Go", or null (free).</summary>
-    /// <summary>The debug override only changes what is shown, never what the server serves.</summary>
+    /// <summary>
+    /// The subscription the web token's profile shows: "Go+", "Go", or null (free). The debug
+    /// override only changes what is shown, never what the server serves.
+    /// </summary>
     public string? PlanBadge => _plan ?? (GoOverride ? "Go+" : null);
     public bool IsGoPlus => PlanBadge != null;
     public bool GoOverride { get; private set; } = Preferences.Default.Get(GoOverrideKey, false);
@@ -96,10 +98,7 @@ public class AuthService
     public async Task RefreshProfileAsync()
     {
         if (!IsConnected) return;
-        using var req = await BuildApiRequestAsync($"{ApiBase}/me");
-        using var resp = await _http.SendAsync(req);
-        resp.EnsureSuccessStatusCode();
-        _profile = await resp.Content.ReadFromJsonAsync<SoundCloudUser>();
+        _profile = JsonSerializer.Deserialize<SoundCloudUser>(await GetStringAsync($"{ApiBase}/me"));
 
         _plan = null;
         if (await TryBuildV2RequestAsync($"{ApiV2Base}/me") is not { } v2) return;
@@ -126,6 +125,15 @@ public class AuthService
         if (_accessToken != null)
             req.Headers.Authorization = new AuthenticationHeaderValue("OAuth", _accessToken);
         return req;
+    }
+
+    /// <summary>A GET with the access token; a failing status throws.</summary>
+    internal async Task<string> GetStringAsync(string url)
+    {
+        using var req = await BuildApiRequestAsync(url);
+        using var resp = await SharedHttp.Api.SendAsync(req);
+        resp.EnsureSuccessStatusCode();
+        return await resp.Content.ReadAsStringAsync();
     }
 
     /// <summary>A null request means there is no web token.</summary>
@@ -270,10 +278,7 @@ public class AuthService
         if (url.StartsWith("nuages://", StringComparison.OrdinalIgnoreCase)) url = "https://" + url[9..];
         try
         {
-            using var req = await BuildApiRequestAsync($"{ApiBase}/resolve?url={Uri.EscapeDataString(url)}");
-            using var resp = await _http.SendAsync(req);
-            resp.EnsureSuccessStatusCode();
-            var playlist = await resp.Content.ReadFromJsonAsync<Playlist>();
+            var playlist = JsonSerializer.Deserialize<Playlist>(await GetStringAsync($"{ApiBase}/resolve?url={Uri.EscapeDataString(url)}"));
             if (playlist is { Id: > 0 }) OpenPathRequested?.Invoke($"/library?playlist={playlist.Id}");
         }
         catch (Exception ex)

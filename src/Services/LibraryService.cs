@@ -57,10 +57,7 @@ public class LibraryService
         if (!forceRefresh && _full.TryGetValue(playlistId, out var cached)) return cached;
         try
         {
-            using var req = await _auth.BuildApiRequestAsync($"{Api}/playlists/{playlistId}");
-            using var resp = await SharedHttp.Api.SendAsync(req);
-            resp.EnsureSuccessStatusCode();
-            var p = await resp.Content.ReadFromJsonAsync<Playlist>();
+            var p = JsonSerializer.Deserialize<Playlist>(await _auth.GetStringAsync($"{Api}/playlists/{playlistId}"));
             if (p is not null) Store(p);
             return p;
         }
@@ -80,7 +77,7 @@ public class LibraryService
             if (!resp.IsSuccessStatusCode && !(wasLiked && resp.StatusCode == System.Net.HttpStatusCode.NotFound))
                 throw new HttpRequestException($"HTTP {(int)resp.StatusCode}");
             _likes.SetPlaylistLiked(playlistId, !wasLiked);
-            _toast.Show(wasLiked ? "Playlist removed from likes" : "Playlist liked", wasLiked ? "💔" : "❤️", 3000);
+            _toast.Show(wasLiked ? "Playlist removed from likes" : "Playlist liked", wasLiked ? "💔" : "❤️");
             // Liked playlists are part of the library.
             _refresh = RefreshAsync();
         }
@@ -120,7 +117,7 @@ public class LibraryService
             resp.EnsureSuccessStatusCode();
             if (await resp.Content.ReadFromJsonAsync<Playlist>() is { } p) Store(p);
             StateChanged?.Invoke();
-            _toast.Show($"{verb} {name}", icon, 3000);
+            _toast.Show($"{verb} {name}", icon);
             return true;
         }
         catch (Exception ex)
@@ -175,10 +172,7 @@ public class LibraryService
         var all = new List<Playlist>();
         while (!string.IsNullOrEmpty(url))
         {
-            using var req = await _auth.BuildApiRequestAsync(url);
-            using var resp = await SharedHttp.Api.SendAsync(req);
-            resp.EnsureSuccessStatusCode();
-            var page = await resp.Content.ReadFromJsonAsync<PlaylistCollection>();
+            var page = JsonSerializer.Deserialize<PlaylistCollection>(await _auth.GetStringAsync(url));
             all.AddRange(page?.Collection ?? []);
             url = page?.NextHref;
         }

@@ -12,7 +12,6 @@ public class SearchService
     private const string PlaylistsUrl = "https://api.soundcloud.com/playlists";
     private const int PageSize = 10;
 
-    private readonly HttpClient _http = SharedHttp.Api;
     private readonly AuthService _auth;
     private readonly List<Playlist> _playlists = [];
     private string? _nextHref;
@@ -58,7 +57,7 @@ public class SearchService
     /// <summary>Appends one page to <paramref name="target"/>, skipping tracks it already holds.</summary>
     private async Task FetchTracksAsync(string url, List<Track> target)
     {
-        var (tracks, next) = SoundCloudJson.ParseTrackPage(await GetAsync(url));
+        var (tracks, next) = SoundCloudJson.ParseTrackPage(await _auth.GetStringAsync(url));
         // A newer search replaced the list meanwhile: this page belongs to the old one.
         if (target != Results) return;
         var seen = target.Select(t => t.Id).ToHashSet();
@@ -68,17 +67,9 @@ public class SearchService
 
     private async Task FetchPlaylistsAsync(string url)
     {
-        var page = JsonSerializer.Deserialize<PlaylistCollection>(await GetAsync(url));
+        var page = JsonSerializer.Deserialize<PlaylistCollection>(await _auth.GetStringAsync(url));
         var seen = _playlists.Select(p => p.Id).ToHashSet();
         _playlists.AddRange(page?.Collection.Where(p => seen.Add(p.Id)) ?? []);
         _nextPlaylistsHref = string.IsNullOrEmpty(page?.NextHref) ? null : page.NextHref;
-    }
-
-    private async Task<string> GetAsync(string url)
-    {
-        using var req = await _auth.BuildApiRequestAsync(url);
-        using var resp = await _http.SendAsync(req);
-        resp.EnsureSuccessStatusCode();
-        return await resp.Content.ReadAsStringAsync();
     }
 }

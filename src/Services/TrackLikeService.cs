@@ -85,7 +85,7 @@ public class TrackLikeService
             return Queue(trackId, like, name);
         }
         Apply(trackId, like);
-        _toast.Show(like ? $"Liked: {name}" : $"Removed from likes: {name}", like ? "❤️" : "💔", 3000);
+        _toast.Show(like ? $"Liked: {name}" : $"Removed from likes: {name}", like ? "❤️" : "💔");
         return like;
     }
 
@@ -203,10 +203,7 @@ public class TrackLikeService
         var ids = new HashSet<long>();
         while (!string.IsNullOrEmpty(url))
         {
-            using var req = await _auth.BuildApiRequestAsync(url);
-            using var resp = await SharedHttp.Api.SendAsync(req);
-            resp.EnsureSuccessStatusCode();
-            using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+            using var doc = JsonDocument.Parse(await _auth.GetStringAsync(url));
             var root = doc.RootElement;
             var items = root.ValueKind == JsonValueKind.Array ? root : root.GetProperty("collection");
             foreach (var item in items.EnumerateArray())
