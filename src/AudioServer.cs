@@ -13,7 +13,6 @@ public sealed class AudioServer(DeviceKeyService keys) : IAudioServer
 {
     private readonly ConcurrentDictionary<long, (string Path, byte[] Iv, string Mime)> _files = new();
     private readonly ConcurrentDictionary<long, string> _streams = new();
-    private readonly HttpClient _http = new();
     private readonly Lock _startLock = new();
     private HttpListener? _listener;
     private string _base = "";
@@ -129,7 +128,7 @@ public sealed class AudioServer(DeviceKeyService keys) : IAudioServer
     {
         using var req = new HttpRequestMessage(new HttpMethod(ctx.Request.HttpMethod), url);
         if (ctx.Request.Headers["Range"] is { } range) req.Headers.TryAddWithoutValidation("Range", range);
-        using var up = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
+        using var up = await SharedHttp.Default.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
         var res = ctx.Response;
         res.StatusCode = (int)up.StatusCode;
         if (up.Content.Headers.ContentType is { } type) res.ContentType = type.ToString();
@@ -143,6 +142,5 @@ public sealed class AudioServer(DeviceKeyService keys) : IAudioServer
     public void Dispose()
     {
         lock (_startLock) { _listener?.Close(); _listener = null; }
-        _http.Dispose();
     }
 }
