@@ -71,11 +71,7 @@ public class LibraryService
     {
         try
         {
-            using var req = await _auth.BuildApiRequestAsync($"{Api}/likes/playlists/{playlistId}", wasLiked ? HttpMethod.Delete : HttpMethod.Post);
-            using var resp = await SharedHttp.Api.SendAsync(req);
-            // A 404 on unlike means it was not liked any more.
-            if (!resp.IsSuccessStatusCode && !(wasLiked && resp.StatusCode == System.Net.HttpStatusCode.NotFound))
-                throw new HttpRequestException($"HTTP {(int)resp.StatusCode}");
+            if (!await _likes.SendAsync($"playlists/{playlistId}", !wasLiked)) throw new HttpRequestException("refused");
             _likes.SetPlaylistLiked(playlistId, !wasLiked);
             _toast.Show(wasLiked ? "Playlist removed from likes" : "Playlist liked", wasLiked ? "💔" : "❤️");
             // Liked playlists are part of the library.

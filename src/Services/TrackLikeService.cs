@@ -73,7 +73,7 @@ public class TrackLikeService
         {
             // Older queued changes go first so the server sees them in order.
             await SendPendingAsync();
-            var ok = await SendAsync(trackId, like);
+            var ok = await SendAsync($"tracks/{trackId}", like);
             if (!ok)
             {
                 _toast.Show($"Couldn't {(like ? "like" : "unlike")}: {name}", "⚠️", 4000);
@@ -129,13 +129,16 @@ public class TrackLikeService
         StateChanged?.Invoke();
     }
 
-    /// <summary>True when the server holds the asked state; a 404 on unlike means already unliked.</summary>
-    private async Task<bool> SendAsync(long trackId, bool like)
+    /// <summary>
+    /// Likes or unlikes "tracks/{id}" or "playlists/{id}" (LibraryService sends the latter). True when the
+    /// server holds the asked state; a 404 on unlike means already unliked.
+    /// </summary>
+    internal async Task<bool> SendAsync(string item, bool like)
     {
-        using var req = await _auth.BuildApiRequestAsync($"{Api}/likes/tracks/{trackId}", like ? HttpMethod.Post : HttpMethod.Delete);
+        using var req = await _auth.BuildApiRequestAsync($"{Api}/likes/{item}", like ? HttpMethod.Post : HttpMethod.Delete);
         using var resp = await SharedHttp.Api.SendAsync(req);
         if (resp.IsSuccessStatusCode || (!like && resp.StatusCode == HttpStatusCode.NotFound)) return true;
-        _log.Log($"Likes: {req.Method} {trackId} refused — HTTP {(int)resp.StatusCode}", LogLevel.Warning, LogSource.App);
+        _log.Log($"Likes: {req.Method} {item} refused — HTTP {(int)resp.StatusCode}", LogLevel.Warning, LogSource.App);
         return false;
     }
 
@@ -151,7 +154,7 @@ public class TrackLikeService
                 lock (_gate) op = _pending.FirstOrDefault();
                 if (op is null) return;
                 // A refused change is dropped: retrying it would never succeed.
-                await SendAsync(op.Id, op.Like);
+                await SendAsync($"tracks/{op.Id}", op.Like);
                 lock (_gate) _pending.Remove(op);
                 Save();
                 StateChanged?.Invoke();
