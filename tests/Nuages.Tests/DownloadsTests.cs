@@ -177,9 +177,7 @@ public class DownloadsTests : IDisposable
     [Fact]
     public async Task DownloadedPageFiltersByPlaylistTagsAndRemoves()
     {
-        using var ctx = new BunitContext();
-        Program.AddAppServices(ctx.Services);
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        using var ctx = TestEnv.NewContext();
         var cache = await StartAsync(ctx.Services, Fake(900020, 64, 1));
         var (track, info) = await ResolveAsync(ctx.Services, "progressive");
         await cache.DownloadAsync(track, info, new PlaylistRef(7, "Road"));
@@ -202,9 +200,7 @@ public class DownloadsTests : IDisposable
     [Fact]
     public async Task SettingsCacheRowsShowSizesAndFlush()
     {
-        using var ctx = new BunitContext();
-        Program.AddAppServices(ctx.Services);
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        using var ctx = TestEnv.NewContext();
         var cache = await StartAsync(ctx.Services, Fake(900030, 3 * 1024 * 1024, 1));
 
         var page = ctx.Render<Nuages.Components.Pages.User>();
@@ -243,9 +239,7 @@ public class DownloadsTests : IDisposable
     [Fact]
     public async Task OfflinePlayerPlaysTheCachedUrlAndRefusesOtherTracks()
     {
-        using var ctx = new BunitContext();
-        Program.AddAppServices(ctx.Services);
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        using var ctx = TestEnv.NewContext();
         ctx.JSInterop.Setup<bool>("nuages.onlineStatus.isOnline").SetResult(false);
         var cache = await StartAsync(ctx.Services);
         var (track, info) = await ResolveAsync(ctx.Services, "progressive");

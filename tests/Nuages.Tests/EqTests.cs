@@ -8,14 +8,6 @@ namespace Nuages.Tests;
 
 public class EqTests
 {
-    private static BunitContext NewContext()
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        Program.AddAppServices(ctx.Services);
-        return ctx;
-    }
-
     private static EqStateService FreshState()
     {
         var state = TestEnv.BuildServices().GetRequiredService<EqStateService>();
@@ -62,7 +54,7 @@ public class EqTests
     public async Task PresetClickedOnTheEqPageIsAppliedAndSentAsOneSnapshot()
     {
         FreshState();
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         var page = ctx.Render<EqualizerPage>();
         Assert.Equal(0, LastApplied(ctx).GetProperty("gains")[0].GetSingle());
 
@@ -85,7 +77,7 @@ public class EqTests
     public async Task CustomPresetIsSavedAppliedAndDeletedOnTheEqPageAndKeptAcrossRestarts()
     {
         FreshState();
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         var page = ctx.Render<EqualizerPage>();
         await page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[3].Input("4"));
         page.WaitForAssertion(() => Assert.Equal("+4.0", page.FindAll(".eq-page__gain-label")[3].TextContent));
@@ -156,7 +148,7 @@ public class EqTests
     public async Task SettingsAnalysisTakesDownloadsOnlyOrEverythingAndSkipsTracksWithATempo()
     {
         TestEnv.ClearDownloads(); // they would be analyzed too
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         ctx.JSInterop.Setup<int?>("window.nuages.player.detectBpmOffline", _ => true).SetResult(120);
         await Remote.SignInAsync(ctx.Services);
         var (bpm, cache, player) = (ctx.Services.GetRequiredService<BpmService>(),

@@ -96,18 +96,10 @@ public class HomeTests
 
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
-    static BunitContext PageContext()
-    {
-        var ctx = new BunitContext();
-        Program.AddAppServices(ctx.Services);
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        return ctx;
-    }
-
     [Fact]
     public async Task Profile_falls_back_to_v1_when_v2_refuses()
     {
-        using var ctx = PageContext();
+        using var ctx = TestEnv.NewContext();
         await Remote.SignInAsync(TestEnv.BuildServices());
         // A web token the server no longer accepts: every v2 call answers 401.
         await AppStorage.SetAsync("auth_web_token", "2-expired");
@@ -122,7 +114,7 @@ public class HomeTests
     [Fact]
     public async Task Unfollow_answered_404_still_shows_not_following_and_follow_holds()
     {
-        using var ctx = PageContext();
+        using var ctx = TestEnv.NewContext();
         Remote.Server.Reset();
         await Remote.SignInAsync(ctx.Services);
         var page = ctx.Render<Profile>(p => p.Add(x => x.UserId, 1002));

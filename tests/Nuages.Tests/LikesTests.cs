@@ -137,9 +137,7 @@ public class LikesTests
     public async Task PickerAddsAndRemovesATrackAndKeepsTheRowWhenTheServerRefuses()
     {
         Remote.Server.Reset();
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        Program.AddAppServices(ctx.Services);
+        using var ctx = TestEnv.NewContext();
         await Remote.SignInAsync(ctx.Services);
         var lib = ctx.Services.GetRequiredService<LibraryService>();
         var track = new Track(2002, "Straight Twelve", null, null, 0, null, null, null, null, null, null, null, null);
@@ -167,9 +165,7 @@ public class LikesTests
     public async Task HistoryWithoutAWebTokenSaysSo()
     {
         Remote.Server.Reset();
-        using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        Program.AddAppServices(ctx.Services);
+        using var ctx = TestEnv.NewContext();
         await Remote.SignInAsync(ctx.Services, webToken: false);
 
         var page = ctx.Render<History>();

@@ -139,9 +139,7 @@ public class LyricsTests
     [InlineData(101, 1.0)] // within 2 s: times are left alone
     public async Task The_page_scales_line_times_to_the_stream_length(double streamSeconds, double scale)
     {
-        using var ctx = new BunitContext();
-        Program.AddAppServices(ctx.Services);
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        using var ctx = TestEnv.NewContext();
         await Remote.SignInAsync(ctx.Services);
         var track = MakeTrack(99020, "Timed", "someone", 100);
         ctx.Services.GetRequiredService<LyricsService>().ApplyMatch(track, Match(2, "[00:10.00] one\n[00:50.00] two", duration: 100));

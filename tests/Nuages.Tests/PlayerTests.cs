@@ -143,9 +143,7 @@ public class PlayerTests
     // The bar as the layout hosts it, signed in to the stand-in, with the web player's calls recorded.
     private static async Task<(BunitContext Ctx, PlayerService Player, IRenderedComponent<PlayerBar> Bar)> BarAsync(bool online = true)
     {
-        var ctx = new BunitContext();
-        Program.AddAppServices(ctx.Services);
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var ctx = TestEnv.NewContext();
         ctx.JSInterop.Setup<bool>("nuages.onlineStatus.isOnline").SetResult(online);
         await Remote.SignInAsync(ctx.Services);
         return (ctx, ctx.Services.GetRequiredService<PlayerService>(), ctx.Render<PlayerBar>());

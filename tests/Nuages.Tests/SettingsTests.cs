@@ -9,14 +9,6 @@ namespace Nuages.Tests;
 
 public class SettingsTests
 {
-    private static BunitContext NewContext()
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        Program.AddAppServices(ctx.Services);
-        return ctx;
-    }
-
     private static byte[] Zip(string version)
     {
         var ms = new MemoryStream();
@@ -35,7 +27,7 @@ public class SettingsTests
     [Fact]
     public async Task ThemeAndCustomValuesArePushedToThePageAndReadBackAfterARestart()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         var js = ctx.JSInterop.JSRuntime;
         var theme = new ThemeService();
         var changed = 0;
@@ -124,7 +116,7 @@ public class SettingsTests
     {
         UpdateBootstrap.ClearStaging();
         Remote.Server.Reset();
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         await Remote.SignInAsync(ctx.Services);
         var page = ctx.Render<User>();
 
@@ -145,7 +137,7 @@ public class SettingsTests
     [Fact]
     public async Task DebugConsoleShowsEntriesAsLoggedAndItsTogglesFilterThem()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         var log = ctx.Services.GetRequiredService<DebugLogService>();
         var page = ctx.Render<Debug>();
         // Drops what the services logged while starting; the cache logs once it has read its index in the background.

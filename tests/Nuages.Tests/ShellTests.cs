@@ -32,9 +32,7 @@ public class ShellTests
     private static BunitContext NewContext(IOAuthProvider? browser = null)
     {
         _ = Remote.Server;
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        Program.AddAppServices(ctx.Services);
+        var ctx = TestEnv.NewContext();
         ctx.Services.AddSingleton(browser ?? new Browser());
         return ctx;
     }

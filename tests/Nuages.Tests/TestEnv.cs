@@ -60,6 +60,15 @@ public static class TestEnv
         return shown;
     }
 
+    /// <summary>A bUnit context with the services as Program registers them; unset script calls answer loosely.</summary>
+    public static BunitContext NewContext()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        Program.AddAppServices(ctx.Services);
+        return ctx;
+    }
+
     /// <summary>The services as Program registers them.</summary>
     public static ServiceProvider BuildServices()
     {
