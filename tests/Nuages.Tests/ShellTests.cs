@@ -157,15 +157,22 @@ public class ShellTests
             Assert.Null(await AppStorage.GetAsync(key));
     }
 
-    [Fact]
-    public async Task AWebTokenRelayedFromTheBrowserIsSavedAndThePlanShowsFree()
+    /// <summary>Signed in without a web token, on /user with the token panel open.</summary>
+    private static async Task<(AuthService, IRenderedComponent<User>)> OpenTokenPanelAsync(BunitContext ctx)
     {
-        using var ctx = NewContext();
         await Remote.SignInAsync(ctx.Services);
         var auth = ctx.Services.GetRequiredService<AuthService>();
         await auth.SetWebAuthTokenAsync(null);
         var page = ctx.Render<User>();
         await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Session token")).Click());
+        return (auth, page);
+    }
+
+    [Fact]
+    public async Task AWebTokenRelayedFromTheBrowserIsSavedAndThePlanShowsFree()
+    {
+        using var ctx = NewContext();
+        var (auth, page) = await OpenTokenPanelAsync(ctx);
         page.WaitForAssertion(() => Assert.Contains("Waiting for browser snippet", page.Markup), Wait);
 
         AuthService.HandleIncomingUrl("nuages://webtoken/" + System.Uri.EscapeDataString(Remote.Server.IssueWebToken()));
@@ -179,11 +186,7 @@ public class ShellTests
     public async Task AWebTokenPastedInTheUserPanelIsSavedAndClearRemovesIt()
     {
         using var ctx = NewContext();
-        await Remote.SignInAsync(ctx.Services);
-        var auth = ctx.Services.GetRequiredService<AuthService>();
-        await auth.SetWebAuthTokenAsync(null);
-        var page = ctx.Render<User>();
-        await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Session token")).Click());
+        var (auth, page) = await OpenTokenPanelAsync(ctx);
 
         await page.InvokeAsync(() => page.Find("#web-token").Input(Remote.Server.IssueWebToken()));
         await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent == "Save").Click());
