@@ -9,13 +9,19 @@ namespace Nuages;
 /// Loopback HTTP server: serves downloaded tracks by decrypting their AES-CTR blobs on the fly,
 /// and relays remote streams, with Range and the CORS header the web audio graph needs.
 /// </summary>
-public sealed class AudioServer(DeviceKeyService keys) : IAudioServer
+public sealed class AudioServer : IAudioServer
 {
     private readonly ConcurrentDictionary<long, (string Path, byte[] Iv, string Mime)> _files = new();
     private readonly ConcurrentDictionary<long, string> _streams = new();
     private readonly Lock _startLock = new();
     private HttpListener? _listener;
     private string _base = "";
+    private readonly DeviceKeyService _keys;
+
+    public AudioServer(DeviceKeyService keys)
+    {
+        _keys = keys;
+    }
 
     public void Register(long trackId, string filePath, byte[] iv, string mime) => _files[trackId] = (filePath, iv, mime);
 
@@ -86,7 +92,7 @@ public sealed class AudioServer(DeviceKeyService keys) : IAudioServer
 
     private async Task ServeFileAsync(HttpListenerContext ctx, string path, byte[] iv, string mime)
     {
-        var key = await keys.GetKeyAsync();
+        var key = await _keys.GetKeyAsync();
         await using var fs = File.OpenRead(path);
         await using var dec = new AesCtrStream(fs, key, iv);
         var res = ctx.Response;

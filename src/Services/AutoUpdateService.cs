@@ -8,7 +8,7 @@ namespace Nuages.Services;
 /// Reads the update feed and stages a newer build for UpdateBootstrap, which applies it at the
 /// next start.
 /// </summary>
-public class AutoUpdateService(AppVersionService version, DebugLogService log)
+public class AutoUpdateService
 {
     private const string FeedUrl = "https://updates.invalid/latest.json";
 
@@ -21,6 +21,14 @@ public class AutoUpdateService(AppVersionService version, DebugLogService log)
 
     private readonly Lock _lock = new();
     private Task<string?>? _check;
+    private readonly AppVersionService _version;
+    private readonly DebugLogService _log;
+
+    public AutoUpdateService(AppVersionService version, DebugLogService log)
+    {
+        _version = version;
+        _log = log;
+    }
 
     /// <summary>
     /// The staged version, or null when nothing newer is offered or the download failed. A check
@@ -38,13 +46,13 @@ public class AutoUpdateService(AppVersionService version, DebugLogService log)
         {
             var feed = await SharedHttp.Default.GetFromJsonAsync<Feed>(FeedUrl);
             var offered = feed?.Version?.TrimStart('v', 'V');
-            if (!System.Version.TryParse(offered, out var next) || !System.Version.TryParse(version.Current, out var running)
+            if (!System.Version.TryParse(offered, out var next) || !System.Version.TryParse(_version.Current, out var running)
                 || next <= running)
                 return null;
             if (UpdateBootstrap.IsStagedReady(offered!)) return offered;
             if (feed!.Assets?.GetValueOrDefault(Platform) is not { } url)
             {
-                log.Log($"Update {offered}: no payload for {Platform}", LogLevel.Warning, LogSource.App);
+                _log.Log($"Update {offered}: no payload for {Platform}", LogLevel.Warning, LogSource.App);
                 return null;
             }
 
@@ -52,12 +60,12 @@ public class AutoUpdateService(AppVersionService version, DebugLogService log)
             await using (var zip = await SharedHttp.Default.GetStreamAsync(url))
                 await ZipFile.ExtractToDirectoryAsync(zip, dir, overwriteFiles: true);
             UpdateBootstrap.MarkReady(offered!);
-            log.Log($"Update {offered} staged", LogLevel.Verbose, LogSource.App);
+            _log.Log($"Update {offered} staged", LogLevel.Verbose, LogSource.App);
             return UpdateBootstrap.IsStagedReady(offered!) ? offered : null;
         }
         catch (Exception ex)
         {
-            log.Log($"Update check failed — {ex.Message}", LogLevel.Warning, LogSource.App);
+            _log.Log($"Update check failed — {ex.Message}", LogLevel.Warning, LogSource.App);
             return null;
         }
     }

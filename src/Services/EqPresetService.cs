@@ -5,11 +5,17 @@ namespace Nuages.Services;
 /// <summary>A preset carries the ten band gains and the pre-gain; filters and limiter stay as set.</summary>
 public record EqPreset(string Name, float[] Gains, float PreGainDb = 0);
 
-public class EqPresetService(EqStateService state)
+public class EqPresetService
 {
     private const string Key = "eq_custom_presets", ActiveKey = "eq_active_preset";
     private List<EqPreset> _custom = [];
     private bool _loaded;
+    private readonly EqStateService _state;
+
+    public EqPresetService(EqStateService state)
+    {
+        _state = state;
+    }
 
     public static IEnumerable<EqPreset> BuiltIn { get; } =
     [
@@ -28,7 +34,7 @@ public class EqPresetService(EqStateService state)
 
     /// <summary>The last applied or saved preset, while the bands still match it.</summary>
     public string? ActivePresetName => BuiltIn.Concat(_custom).FirstOrDefault(p => p.Name == _active) is { } p
-        && p.Gains.SequenceEqual(state.Gains) && p.PreGainDb == state.PreGainDb ? _active : null;
+        && p.Gains.SequenceEqual(_state.Gains) && p.PreGainDb == _state.PreGainDb ? _active : null;
 
     /// <summary>Reads once, like EqStateService.Load: several views call it.</summary>
     public void Load()
@@ -41,11 +47,11 @@ public class EqPresetService(EqStateService state)
 
     public void Apply(EqPreset preset)
     {
-        Array.Copy(preset.Gains, state.Gains, Math.Min(10, preset.Gains.Length));
-        state.PreGainDb = preset.PreGainDb;
-        state.SaveAll();
+        Array.Copy(preset.Gains, _state.Gains, Math.Min(10, preset.Gains.Length));
+        _state.PreGainDb = preset.PreGainDb;
+        _state.SaveAll();
         SetActive(preset.Name);
-        state.RaiseChanged();
+        _state.RaiseChanged();
     }
 
     /// <summary>Stores the current bands under a trimmed name; the same name replaces its preset.</summary>
@@ -54,7 +60,7 @@ public class EqPresetService(EqStateService state)
         name = name.Trim();
         if (name.Length == 0 || BuiltIn.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))) return;
         _custom.RemoveAll(p => p.Name == name);
-        _custom.Add(new(name, (float[])state.Gains.Clone(), state.PreGainDb));
+        _custom.Add(new(name, (float[])_state.Gains.Clone(), _state.PreGainDb));
         Preferences.Default.Set(Key, _custom);
         SetActive(name);
     }
