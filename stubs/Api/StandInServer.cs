@@ -91,6 +91,9 @@ public sealed partial class StandInServer
 
     public void GrantGoPlus(bool on = true) => Locked(() => _goPlus = on);
 
+    /// <summary>While set, the sign-in page waits for the user: it shows and redirects nowhere.</summary>
+    public bool SignInPending { get; set; }
+
     public void PublishUpdate(string version, byte[] zipPayload) => Locked(() => _update = (version, zipPayload));
 
     void Locked(Action a) => Locked(() => { a(); return 0; });
@@ -159,6 +162,7 @@ public sealed partial class StandInServer
             var q = c.Request.Query;
             string redirect = q["redirect_uri"].ToString(), state = q["state"].ToString(), challenge = q["code_challenge"].ToString();
             if (redirect == "") return Results.BadRequest("redirect_uri missing");
+            if (SignInPending) return Results.Text("Sign in to allow Nuages access.");
             var sep = redirect.Contains('?') ? "&" : "?";
             if (q["response_type"] != "code" || q["code_challenge_method"] != "S256" || challenge == "")
                 return Results.Redirect($"{redirect}{sep}error=invalid_request&state={Uri.EscapeDataString(state)}");

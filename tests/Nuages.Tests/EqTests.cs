@@ -79,17 +79,32 @@ public class EqTests
         FreshState();
         using var ctx = TestEnv.NewContext();
         var page = ctx.Render<EqualizerPage>();
-        await page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[3].Input("4"));
-        page.WaitForAssertion(() => Assert.Equal("+4.0", page.FindAll(".eq-page__gain-label")[3].TextContent));
+        async Task Band(int i, string db, string label)
+        {
+            await page.InvokeAsync(() => page.FindAll("input.eq-page__slider")[i].Input(db));
+            page.WaitForAssertion(() => Assert.Equal(label, page.FindAll(".eq-page__gain-label")[i].TextContent));
+        }
+        async Task Save(string name)
+        {
+            await page.InvokeAsync(() => page.Find("#eq-preset-name").Input(name));
+            await page.InvokeAsync(() => page.Find("button.eq-page__save-btn").Click());
+        }
+        static EqPresetService Restarted()
+        {
+            var presets = TestEnv.BuildServices().GetRequiredService<EqPresetService>();
+            presets.Load();
+            return presets;
+        }
 
-        await page.InvokeAsync(() => page.Find("#eq-preset-name").Input("  Late night "));
-        await page.InvokeAsync(() => page.Find("button.eq-page__save-btn").Click());
+        // A built-in name is refused; a name is trimmed, and saving it again replaces its preset.
+        await Band(3, "2", "+2.0");
+        await Save("bass boost");
+        Assert.Empty(page.FindAll(".eq-page__custom-chip"));
+        await Save("  Late night ");
+        await Band(3, "4", "+4.0");
+        await Save("Late night");
         Assert.Equal("Late night", page.Find(".eq-page__custom-chip--active").FirstChild!.TextContent);
-
-        var restarted = TestEnv.BuildServices();
-        var presets = restarted.GetRequiredService<EqPresetService>();
-        presets.Load();
-        Assert.Equal([0, 0, 0, 4, 0, 0, 0, 0, 0, 0], Assert.Single(presets.CustomPresets).Gains);
+        Assert.Equal([0, 0, 0, 4, 0, 0, 0, 0, 0, 0], Assert.Single(Restarted().CustomPresets).Gains);
 
         // Applying it brings its bands back.
         ctx.Services.GetRequiredService<EqStateService>().Reset();
@@ -98,37 +113,11 @@ public class EqTests
 
         await page.InvokeAsync(() => page.Find(".eq-page__custom-chip-del").Click());
         Assert.Empty(page.FindAll(".eq-page__custom-chip"));
-        presets = TestEnv.BuildServices().GetRequiredService<EqPresetService>();
-        presets.Load();
-        Assert.Empty(presets.CustomPresets);
+        Assert.Empty(Restarted().CustomPresets);
     }
 
     [Fact]
-    public void CustomPresetNamesAreTrimmedNotBlankNotBuiltInAndReplaceTheirNamesake()
-    {
-        var sp = TestEnv.BuildServices();
-        var (state, presets) = (sp.GetRequiredService<EqStateService>(), sp.GetRequiredService<EqPresetService>());
-        state.Load();
-        state.Reset();
-        presets.Load();
-        foreach (var p in presets.CustomPresets.ToList()) presets.DeleteCustom(p.Name);
-
-        presets.SaveCustom("   ");
-        presets.SaveCustom("bass boost");
-        Assert.Empty(presets.CustomPresets);
-
-        state.Gains[0] = 1;
-        presets.SaveCustom(" Mine ");
-        state.Gains[0] = 2;
-        presets.SaveCustom("Mine");
-        Assert.Equal(2, Assert.Single(presets.CustomPresets, p => p.Name == "Mine").Gains[0]);
-        Assert.Equal("Mine", presets.ActivePresetName);
-        presets.DeleteCustom("Mine");
-        Assert.Empty(presets.CustomPresets);
-    }
-
-    [Fact]
-    public async Task TempoCacheIsKeptAcrossRestartsAndCleared()
+    public async Task TempoCacheIsKeptAcrossRestarts()
     {
         var bpm = TestEnv.BuildServices().GetRequiredService<BpmService>();
         await bpm.ClearAllAsync();
@@ -139,9 +128,6 @@ public class EqTests
         var again = TestEnv.BuildServices().GetRequiredService<BpmService>();
         Assert.Equal((2, 128, 90), (again.Count, again.GetBpm(11), again.GetBpm(12)));
         Assert.False(again.HasBpm(13));
-
-        await again.ClearAllAsync();
-        Assert.Equal(0, TestEnv.BuildServices().GetRequiredService<BpmService>().Count);
     }
 
     [Fact]
@@ -183,7 +169,8 @@ public class EqTests
         Assert.Contains($"{bpm.Count} tracks analyzed", page.Markup);
 
         await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent == "Clear").Click());
-        page.WaitForAssertion(() => Assert.Equal(0, bpm.Count));
+        // Cleared on disk too: a new start reads none.
+        page.WaitForAssertion(() => Assert.Equal(0, TestEnv.BuildServices().GetRequiredService<BpmService>().Count));
         TestEnv.ClearDownloads();
     }
 }

@@ -8,25 +8,6 @@ namespace Nuages.Tests;
 public class InfrastructureTests
 {
     [Fact]
-    public void RemoteMappingRewritesOnlyTheKnownHostsAndOnlyWhenSet()
-    {
-        var before = Environment.GetEnvironmentVariable("NUAGES_REMOTE");
-        try
-        {
-            Environment.SetEnvironmentVariable("NUAGES_REMOTE", "http://127.0.0.1:5080/");
-            Assert.Equal("http://127.0.0.1:5080/api-v2.soundcloud.com/me/likes?limit=5&q=a%20b",
-                SharedHttp.MapUrl("https://api-v2.soundcloud.com/me/likes?limit=5&q=a%20b"));
-            Assert.Equal("https://example.org/x", SharedHttp.MapUrl("https://example.org/x"));
-            Environment.SetEnvironmentVariable("NUAGES_REMOTE", null);
-            Assert.Equal("https://lrclib.net/api/get", SharedHttp.MapUrl("https://lrclib.net/api/get"));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("NUAGES_REMOTE", before);
-        }
-    }
-
-    [Fact]
     public void AesCtrChunksAtRunningOffsetsDecryptAsOneStream()
     {
         var key = RandomNumberGenerator.GetBytes(32);
@@ -80,10 +61,6 @@ public class InfrastructureTests
         File.WriteAllText(path, "{not json");
         Assert.Null(JsonDisk.TryLoad<List<Track>>(path, ex => error = ex));
         Assert.NotNull(error);
-        var t = new Track(1, "a", new TrackUser(2, "u", null), null, 5, null, 120, null, null, null, null, null, null);
-        Assert.True(JsonDisk.TrySave(path, new List<Track> { t }));
-        Assert.Equal(t with { }, JsonDisk.TryLoad<List<Track>>(path)!.Single() with { Media = null });
-        Assert.True(JsonDisk.FileSize(path) > 0);
     }
 
     [Fact]

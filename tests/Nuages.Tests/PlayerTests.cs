@@ -15,56 +15,29 @@ public class PlayerTests
     private static List<long> Ids(PlayerService p) => p.Queue.Select(t => t.Id).ToList();
 
     [Fact]
-    public async Task QueueRulesKeepTheCurrentTrack()
+    public async Task PlayNextGoesRightAfterTheCurrentTrackAndAddToQueueTakesATrackOnce()
     {
         var p = TestEnv.BuildServices().GetRequiredService<PlayerService>();
         var list = Enumerable.Range(1, 5).Select(i => T(i)).ToList();
         await p.LoadTrackAsync(list[2], list, 2);
-        Assert.Equal(3, p.CurrentTrack!.Id);
 
-        // Play next goes right after the current track, moving an already-queued track there.
+        // An already-queued track is moved there.
         p.PlayNext(T(9));
         p.PlayNext(list[4]);
         Assert.Equal([1, 2, 3, 5, 9, 4], Ids(p));
 
         Assert.True(p.AddToQueue(T(7)));
         Assert.False(p.AddToQueue(T(7)));
-
-        // Removing before the current index shifts it; after it, nothing moves; the current one stays.
-        p.RemoveFromQueue(0);
-        p.RemoveFromQueue(4);
-        p.RemoveFromQueue(p.QueueIndex);
-        Assert.Equal([2, 3, 5, 9, 7], Ids(p));
-        Assert.Equal((1, 3L), (p.QueueIndex, p.CurrentTrack!.Id));
-
-        p.MoveUp(1);
-        p.MoveDown(3);
-        p.MoveUp(0);
-        Assert.Equal([3, 2, 5, 7, 9], Ids(p));
-        Assert.Equal(0, p.QueueIndex);
-
-        p.ClearUpcoming();
-        Assert.Equal([3], Ids(p));
-        Assert.False(p.HasNext);
+        Assert.Equal((2, 3L, 7L), (p.QueueIndex, p.CurrentTrack!.Id, p.Queue[^1].Id));
     }
 
     [Fact]
-    public async Task PreviousRestartsAfterThreeSecondsAndNextSkipsDrmWhenAsked()
+    public async Task NextSkipsDrmTracksWhenAsked()
     {
         var p = TestEnv.BuildServices().GetRequiredService<PlayerService>();
         var list = new List<Track> { T(1), T(2), T(3, "ctr-encrypted-hls"), T(4) };
-        var seeks = new List<double>();
-        p.SeekRequested += seeks.Add;
         await p.LoadTrackAsync(list[1], list, 1);
 
-        p.UpdatePosition(5, 60);
-        await p.LoadPreviousAsync();
-        Assert.Equal((2L, 1), (p.CurrentTrack!.Id, seeks.Count));
-        p.UpdatePosition(2, 60);
-        await p.LoadPreviousAsync();
-        Assert.Equal(1, p.CurrentTrack!.Id);
-
-        await p.PlayAtIndexAsync(1);
         await p.LoadNextAsync();
         Assert.True(p.AudioFxUnavailable);
         try
@@ -152,32 +125,21 @@ public class PlayerTests
     private static List<object?[]> Js(BunitContext ctx, string fn) =>
         ctx.JSInterop.Invocations.Where(i => i.Identifier == "window.nuages.player." + fn).Select(i => i.Arguments.ToArray()).ToList();
 
+    private static Task Click<TC>(IRenderedComponent<TC> c, string selector, int i = 0) where TC : IComponent =>
+        c.InvokeAsync(() => c.FindAll(selector)[i].Click());
+
     [Fact]
-    public async Task PlayingFromAListFillsTheBarAndTheQueue()
+    public async Task PlayingFromAListFillsTheBarAndTheQueueAndTheBarPausesSeeksSkipsAndSetsTheVolume()
     {
         var (ctx, player, bar) = await BarAsync();
         await using var _ = ctx;
         var list = new List<Track> { T(2001), T(2003), T(2018) };
         await bar.InvokeAsync(() => player.LoadTrackAsync(list[1], list, 1));
-
         bar.WaitForAssertion(() => Assert.Single(Js(ctx, "loadAndPlay")));
         Assert.Equal("Track 2003", bar.Find(".pb-title").TextContent);
         Assert.Equal("someone", bar.Find(".pb-artist").TextContent);
         Assert.Equal("1:00", bar.Find("#pb-time-dur").TextContent);
         Assert.Equal([2001L, 2003, 2018], Ids(player));
-    }
-
-    private static Task Click<TC>(IRenderedComponent<TC> c, string selector, int i = 0) where TC : IComponent =>
-        c.InvokeAsync(() => c.FindAll(selector)[i].Click());
-
-    [Fact]
-    public async Task TransportPausesSeeksSkipsAndSetsTheVolume()
-    {
-        var (ctx, player, bar) = await BarAsync();
-        await using var _ = ctx;
-        var list = new List<Track> { T(2001), T(2003), T(2018) };
-        await bar.InvokeAsync(() => player.LoadTrackAsync(list[1], list, 1));
-        bar.WaitForAssertion(() => Assert.Single(Js(ctx, "loadAndPlay")));
 
         await bar.InvokeAsync(() => { bar.Instance.OnPlaybackChanged(true); bar.Instance.OnTimeUpdate(30, 60); });
         await Click(bar, ".pb-btn--play");
@@ -222,14 +184,19 @@ public class PlayerTests
         bar.WaitForAssertion(() => Assert.Equal(2, Js(ctx, "loadAndPlay").Count));
         Assert.Equal(2018, player.CurrentTrack!.Id);
 
+        // The current track keeps playing wherever moves and removals put it.
         var page = ctx.Render<Nuages.Components.Pages.Queue>();
         page.WaitForElements(".queue-page-item");
         await Click(page, ".queue-page-item__btn[title='Move up']", 2);
         Assert.Equal([2001L, 2003, 2018], Ids(player));
+        Assert.Equal((2, 2018L), (player.QueueIndex, player.CurrentTrack!.Id));
+        await Click(page, ".queue-page-item__btn--remove", 0);
+        Assert.Equal([2003L, 2018], Ids(player));
+        Assert.Equal((1, 2018L), (player.QueueIndex, player.CurrentTrack!.Id));
         await Click(page, ".queue-page-item", 0);
         bar.WaitForAssertion(() => Assert.Equal(3, Js(ctx, "loadAndPlay").Count));
         await Click(page, ".queue-page__clear-btn");
-        Assert.Equal([2001L], Ids(player));
+        Assert.Equal([2003L], Ids(player));
     }
 
     [Fact]

@@ -73,40 +73,19 @@ public class SettingsTests
     }
 
     [Fact]
-    public async Task OnlyAStrictlyNewerFeedVersionIsDownloadedStagedAndMarkedReady()
-    {
-        UpdateBootstrap.ClearStaging();
-        Remote.Server.Reset();
-        using var sp = TestEnv.BuildServices();
-        var updates = sp.GetRequiredService<AutoUpdateService>();
-
-        Assert.Null(await updates.CheckAndStageAsync()); // the feed offers the running 0.0.4
-        Remote.Server.PublishUpdate("0.0.3", Zip("0.0.3"));
-        Assert.Null(await updates.CheckAndStageAsync());
-        Assert.Null(UpdateBootstrap.StagedVersion);
-
-        Remote.Server.PublishUpdate("v0.0.9", Zip("0.0.9"));
-        Assert.Equal("0.0.9", await updates.CheckAndStageAsync());
-        Assert.True(UpdateBootstrap.IsStagedReady("0.0.9"));
-        var payload = Directory.GetFiles(Path.Combine(UpdateBootstrap.StagingRoot, "payload"));
-        Assert.Equal("build 0.0.9", File.ReadAllText(Assert.Single(payload)));
-        UpdateBootstrap.ClearStaging();
-    }
-
-    [Fact]
     public void ApplyGuardNeverDowngradesNorAppliesOneVersionMoreThanTwice()
     {
-        // A Debug build never applies and leaves the staged build alone; a Release build drops it.
+        // A staged build no newer than the running 0.0.4 is dropped, not applied.
         Stage("0.0.4");
         Assert.False(UpdateBootstrap.TryApplyPendingUpdate());
-        Assert.Equal(BuildConfig.IsDebug ? "0.0.4" : null, UpdateBootstrap.StagedVersion);
+        Assert.Null(UpdateBootstrap.StagedVersion);
 
         // Two swaps of 0.0.9 already ran without the app reaching it.
         var attempts = Path.Combine(Path.GetDirectoryName(UpdateBootstrap.StagingRoot)!, "update-attempts.json");
         File.WriteAllText(attempts, """{"version":"0.0.9","count":2}""");
         Stage("0.0.9");
         Assert.False(UpdateBootstrap.TryApplyPendingUpdate());
-        Assert.Equal(BuildConfig.IsDebug ? "0.0.9" : null, UpdateBootstrap.StagedVersion);
+        Assert.Null(UpdateBootstrap.StagedVersion);
         File.Delete(attempts);
         UpdateBootstrap.ClearStaging();
     }
@@ -120,17 +99,26 @@ public class SettingsTests
         await Remote.SignInAsync(ctx.Services);
         var page = ctx.Render<User>();
 
-        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click());
+        Task CheckAsync() => page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click());
+
+        // The feed offers the running 0.0.4, then an older one: nothing is staged.
+        await CheckAsync();
         page.WaitForAssertion(() => Assert.Contains("Up to date (v0.0.4).", page.Markup));
+        Remote.Server.PublishUpdate("0.0.3", Zip("0.0.3"));
+        await CheckAsync();
+        page.WaitForAssertion(() => Assert.Contains("Up to date (v0.0.4).", page.Markup));
+        Assert.Null(UpdateBootstrap.StagedVersion);
 
         await page.InvokeAsync(() => page.Find("button.theme-swatch[title=Forest]").Click());
         Assert.Equal(AppTheme.Forest, ctx.Services.GetRequiredService<ThemeService>().Current);
         Assert.Contains("theme-swatch--active", page.Find("button.theme-swatch[title=Forest]").ClassName);
 
-        Remote.Server.PublishUpdate("0.1.0", Zip("0.1.0"));
-        await page.InvokeAsync(() => page.FindAll("button").Single(b => b.TextContent.Contains("Check for updates")).Click());
+        Remote.Server.PublishUpdate("v0.1.0", Zip("0.1.0"));
+        await CheckAsync();
         page.WaitForAssertion(() => Assert.Contains("Update v0.1.0 ready", page.Markup));
         Assert.Contains(page.FindAll("button"), b => b.TextContent.Contains("Restart now to update"));
+        var payload = Directory.GetFiles(Path.Combine(UpdateBootstrap.StagingRoot, "payload"));
+        Assert.Equal("build 0.1.0", File.ReadAllText(Assert.Single(payload)));
         UpdateBootstrap.ClearStaging();
     }
 

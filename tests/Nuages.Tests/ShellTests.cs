@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Bunit;
 using Microsoft.AspNetCore.Components;
@@ -14,27 +15,23 @@ public class ShellTests
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
     /// <summary>
-    /// The browser's part: open the authorize page and hand back where it redirects (the relay's callback).
-    /// Headless, the real provider's browser can't run.
+    /// As on the desktop: the loopback relay that Program starts, and the browser (stubs/bin/xdg-open) that the app's
+    /// sign-in provider opens, first on PATH.
     /// </summary>
-    private sealed class Browser(Func<Uri, Uri>? tamper = null, bool hang = false) : IOAuthProvider
+    static ShellTests()
     {
-        public async Task<(Uri CallbackUri, string CodeVerifier, string Nonce)> AuthenticateAsync(Uri authUrl, CancellationToken ct = default)
-        {
-            if (hang) await Task.Delay(Timeout.Infinite, ct);
-            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            using var resp = await http.GetAsync(authUrl, ct);
-            var callback = resp.Headers.Location!;
-            return (tamper?.Invoke(callback) ?? callback, null!, null!);
-        }
+        typeof(Program).Assembly.GetType("Nuages.LinuxUrlRelay")!.GetMethod("Start")!.Invoke(null, null);
+        var dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs", "bin"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'))!;
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
-    private static BunitContext NewContext(IOAuthProvider? browser = null)
+    /// <summary>The browser opens a link; a nuages:// one it hands to the app's relay.</summary>
+    private static async Task OpenAsync(string url)
     {
-        _ = Remote.Server;
-        var ctx = TestEnv.NewContext();
-        ctx.Services.AddSingleton(browser ?? new Browser());
-        return ctx;
+        using var browser = Process.Start("xdg-open", url);
+        await browser.WaitForExitAsync();
+        Assert.Equal(0, browser.ExitCode);
     }
 
     private static async Task<AuthService> SignedOutAsync(IServiceProvider sp)
@@ -50,7 +47,7 @@ public class ShellTests
     [Fact]
     public async Task SignInFromConnectLandsOnHomeAndKeepsTheTokens()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         var auth = await SignedOutAsync(ctx.Services);
         var page = ctx.Render<Connect>();
 
@@ -70,7 +67,7 @@ public class ShellTests
     [Fact]
     public async Task AProtectedPageSendsToConnectAndSignInReturnsThere()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         await SignedOutAsync(ctx.Services);
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
         nav.NavigateTo("/user");
@@ -86,7 +83,7 @@ public class ShellTests
     [Fact]
     public async Task AnUnknownAddressShowsTheNotFoundPage()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         await SignedOutAsync(ctx.Services);
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/no-such-page");
         var app = ctx.Render<Nuages.Components.Routes>();
@@ -109,39 +106,55 @@ public class ShellTests
         Assert.NotEqual(access, await AppStorage.GetAsync("auth_access_token"));
     }
 
+    /// <summary>Clicks Connect while the sign-in page waits for the user; the app then waits for the browser's callback.</summary>
+    private static async Task<IRenderedComponent<Connect>> WaitingForTheBrowserAsync(BunitContext ctx)
+    {
+        await SignedOutAsync(ctx.Services);
+        Remote.Server.SignInPending = true;
+        var page = ctx.Render<Connect>();
+        page.Find("button.btn-img").Click();
+        page.WaitForElement("button.btn-subtle", Wait);
+        return page;
+    }
+
     [Fact]
     public async Task ACallbackWithAnotherStateIsRefused()
     {
-        using var ctx = NewContext(new Browser(cb => new System.Uri(Regex.Replace(cb.ToString(), "state=[^&]*", "state=forged"))));
-        var auth = await SignedOutAsync(ctx.Services);
-        var page = ctx.Render<Connect>();
+        using var ctx = TestEnv.NewContext();
+        try
+        {
+            var page = await WaitingForTheBrowserAsync(ctx);
 
-        page.Find("button.btn-img").Click();
+            await OpenAsync("nuages://callback?code=stale&state=forged");
 
-        page.WaitForAssertion(() => Assert.StartsWith("Connection failed: ", page.Find(".text-error").TextContent), Wait);
-        Assert.False(auth.IsConnected);
-        Assert.Null(await AppStorage.GetAsync("auth_access_token"));
+            page.WaitForAssertion(() => Assert.StartsWith("Connection failed: ", page.Find(".text-error").TextContent), Wait);
+            Assert.False(ctx.Services.GetRequiredService<AuthService>().IsConnected);
+            Assert.Null(await AppStorage.GetAsync("auth_access_token"));
+        }
+        finally { Remote.Server.SignInPending = false; }
     }
 
     [Fact]
     public async Task CancelEndsTheWaitWithoutAnError()
     {
-        using var ctx = NewContext(new Browser(hang: true));
-        var auth = await SignedOutAsync(ctx.Services);
-        var page = ctx.Render<Connect>();
+        using var ctx = TestEnv.NewContext();
+        try
+        {
+            var page = await WaitingForTheBrowserAsync(ctx);
 
-        page.Find("button.btn-img").Click();
-        page.WaitForElement("button.btn-subtle", Wait).Click();
+            page.Find("button.btn-subtle").Click();
 
-        page.WaitForElement("button.btn-img", Wait);
-        Assert.Empty(page.FindAll(".text-error"));
-        Assert.False(auth.IsConnected);
+            page.WaitForElement("button.btn-img", Wait);
+            Assert.Empty(page.FindAll(".text-error"));
+            Assert.False(ctx.Services.GetRequiredService<AuthService>().IsConnected);
+        }
+        finally { Remote.Server.SignInPending = false; }
     }
 
     [Fact]
     public async Task SignOutFromUserClearsTheAccount()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         await Remote.SignInAsync(ctx.Services);
         var auth = ctx.Services.GetRequiredService<AuthService>();
         await auth.SetWebAuthTokenAsync(Remote.Server.IssueWebToken());
@@ -171,11 +184,11 @@ public class ShellTests
     [Fact]
     public async Task AWebTokenRelayedFromTheBrowserIsSavedAndThePlanShowsFree()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         var (auth, page) = await OpenTokenPanelAsync(ctx);
         page.WaitForAssertion(() => Assert.Contains("Waiting for browser snippet", page.Markup), Wait);
 
-        AuthService.HandleIncomingUrl("nuages://webtoken/" + System.Uri.EscapeDataString(Remote.Server.IssueWebToken()));
+        await OpenAsync("nuages://webtoken/" + System.Uri.EscapeDataString(Remote.Server.IssueWebToken()));
 
         page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent), Wait);
         Assert.True(auth.HasWebAuthToken);
@@ -185,7 +198,7 @@ public class ShellTests
     [Fact]
     public async Task AWebTokenPastedInTheUserPanelIsSavedAndClearRemovesIt()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         var (auth, page) = await OpenTokenPanelAsync(ctx);
 
         await page.InvokeAsync(() => page.Find("#web-token").Input(Remote.Server.IssueWebToken()));
@@ -243,13 +256,13 @@ public class ShellTests
     [Fact]
     public async Task ARelayedPlaylistLinkOpensThePlaylistInTheLibrary()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         await Remote.SignInAsync(ctx.Services);
         var playlist = Remote.Server.Playlists[^1];
         var slug = Regex.Replace(playlist.Title.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
         var menu = ctx.Render<NavMenu>();
 
-        AuthService.HandleIncomingUrl($"nuages://soundcloud.com/someone/sets/{slug}?si=abc");
+        await OpenAsync($"nuages://soundcloud.com/someone/sets/{slug}?si=abc");
 
         menu.WaitForAssertion(() => Assert.EndsWith($"/library?playlist={playlist.Id}", Uri(ctx)), Wait);
     }
@@ -257,7 +270,7 @@ public class ShellTests
     [Fact]
     public void TopBarFiltersASubscribedPageAndElsewhereOpensSearch()
     {
-        using var ctx = NewContext();
+        using var ctx = TestEnv.NewContext();
         var filter = ctx.Services.GetRequiredService<PageFilterState>();
         var activity = ctx.Services.GetRequiredService<SearchActivityState>();
         var bar = ctx.Render<TopSearchBar>();
