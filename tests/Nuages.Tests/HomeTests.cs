@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Nuages.Components.Pages;
@@ -21,26 +22,32 @@ public class HomeTests
     static List<long> FeedIds() =>
         Remote.Server.Tracks.Where(t => t.User is 1002 or 1003).OrderByDescending(t => t.Created).Select(t => t.Id).ToList();
 
-    [Fact]
-    public async Task Feed_rows_load_and_page_and_GoPlus_tracks_get_their_own_row()
-    {
-        var stream = (await SignedInAsync()).GetRequiredService<StreamService>();
-        await stream.LoadAsync();
-        await stream.LoadRecentlyPlayedAsync();
-        await stream.LoadRecommendedAsync();
+    static string Title(long id) => Remote.Server.Tracks.Single(t => t.Id == id).Title;
 
+    /// <summary>The card titles in the page's section whose heading holds <paramref name="heading"/>.</summary>
+    static List<string> Cards<TC>(IRenderedComponent<TC> page, string heading) where TC : IComponent =>
+        page.FindAll(".feed-section").Single(s => s.QuerySelector(".feed-section__title")!.TextContent.Contains(heading))
+            .QuerySelectorAll(".track-card__title").Select(e => e.TextContent).ToList();
+
+    [Fact]
+    public async Task Home_shows_the_rows_from_the_feed_and_Load_more_pages_it()
+    {
+        Remote.Server.Reset();
+        using var ctx = TestEnv.NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        var page = ctx.Render<Home>();
+
+        // History pages by 5: the row holds the first page. Recommendations are related to its first track.
+        page.WaitForAssertion(() => Assert.Equal(new long[] { 2003, 2008, 2001, 2020, 2002 }.Select(Title), Cards(page, "Recently Played")));
+        Assert.NotEmpty(Cards(page, "Recommended"));
+        Assert.DoesNotContain(Title(2003), Cards(page, "Recommended"));
         // The feed serves 8 a page. Northern Ferry (SNIP) leaves the main feed for the GO+ row; every other track stays, once.
-        Assert.Equal([2014], stream.GoTracks.Select(t => t.Id));
-        Assert.Equal(FeedIds().Take(8).Where(id => id != 2014), stream.Tracks.Select(t => t.Id));
-        Assert.True(stream.HasMore);
-        await stream.LoadMoreAsync();
-        Assert.Equal(FeedIds().Where(id => id != 2014), stream.Tracks.Select(t => t.Id));
-        Assert.Equal([2014], stream.GoTracks.Select(t => t.Id));
-        Assert.False(stream.HasMore);
-        // History pages by 5: the row holds the first page.
-        Assert.Equal([2003, 2008, 2001, 2020, 2002], stream.RecentlyPlayed.Select(t => t.Id));
-        Assert.NotEmpty(stream.Recommended);
-        Assert.DoesNotContain(stream.Recommended, t => t.Id == 2003);
+        Assert.Equal([Title(2014)], Cards(page, "Exclusive"));
+        Assert.Equal(FeedIds().Take(8).Where(id => id != 2014).Select(Title), Cards(page, "Following"));
+        await page.InvokeAsync(() => page.Find(".feed-loadmore button").Click());
+        page.WaitForAssertion(() => Assert.Equal(FeedIds().Where(id => id != 2014).Select(Title), Cards(page, "Following")));
+        Assert.Equal([Title(2014)], Cards(page, "Exclusive"));
+        Assert.Empty(page.FindAll(".feed-loadmore"));
     }
 
     [Fact]
@@ -68,30 +75,31 @@ public class HomeTests
     }
 
     [Fact]
-    public async Task Search_lists_matching_feed_tracks_first_then_pages_without_repeats()
+    public async Task Search_lists_the_feed_matches_first_then_pages_and_the_Playlists_chip_lists_playlists()
     {
-        var sp = await SignedInAsync();
-        var search = sp.GetRequiredService<SearchService>();
-        // Feed tracks as the page hands them over: the same track may sit in two rows.
-        var corpus = new[] { 2018L, 2009, 2018, 2021 }.Select(id => new Track(id, Remote.Server.Tracks.Single(t => t.Id == id).Title,
-            null, null, 0, "track", null, null, null, null, null, null, null)).ToList();
+        Remote.Server.Reset();
+        using var ctx = TestEnv.NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        // The feeds Home has loaded: the page searches them first.
+        var stream = ctx.Services.GetRequiredService<StreamService>();
+        await stream.LoadAsync();
+        await stream.LoadRecentlyPlayedAsync();
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo("/search?q=on");
+        var page = ctx.Render<Search>();
 
-        await search.SearchAsync("ti", corpus);
-        // "Tidal Clock" and "Low Tide" match; "Night Swim" does not.
-        Assert.Equal([2018, 2009], search.Results.Take(2).Select(t => t.Id));
-        Assert.True(search.HasMore);
-        while (search.HasMore) await search.LoadMoreAsync();
-        var expected = Remote.Server.Tracks.Where(t => t.Policy != "BLOCK" && (t.Title.Contains("ti", StringComparison.OrdinalIgnoreCase)
-            || Remote.Server.Users.Any(u => u.Id == t.User && (u.Username + " " + u.FullName).Contains("ti", StringComparison.OrdinalIgnoreCase))));
-        Assert.Equal(expected.Select(t => t.Id).Order(), search.Results.Select(t => t.Id).Order());
+        // Four on the Floor and Ninety on the Nose were played lately; the server's matches follow, 10 a page, none twice.
+        page.WaitForAssertion(() => Assert.Equal([Title(2003), Title(2001)], Cards(page, "Results").Take(2)));
+        await page.InvokeAsync(() => page.Find(".feed-loadmore button").Click());
+        var expected = Remote.Server.Tracks.Where(t => t.Policy != "BLOCK" && Remote.Server.Users.Any(u => u.Id == t.User
+            && $"{t.Title} {u.Username} {u.FullName}".Contains("on", StringComparison.OrdinalIgnoreCase))).Select(t => t.Title);
+        page.WaitForAssertion(() => Assert.Equal(expected.Order(), Cards(page, "Results").Order()));
+        Assert.Empty(page.FindAll(".feed-loadmore"));
 
-        await search.SearchAsync("zzz-nothing", []);
-        Assert.Empty(search.Results);
-        Assert.False(search.HasMore);
-
-        await search.SearchPlaylistsAsync("harbor");
-        Assert.Equal([3003], search.PlaylistResults.Select(p => p.Id));
-        Assert.False(search.HasMorePlaylists);
+        await page.InvokeAsync(() => page.FindAll(".filter-chip").Single(c => c.TextContent == "Playlists").Click());
+        page.WaitForAssertion(() => Assert.Equal(["Lab Sessions", "Harbor Nights"], page.FindAll(".library-title").Select(e => e.TextContent)));
+        nav.NavigateTo("/search?q=zzz-nothing");
+        page.WaitForAssertion(() => Assert.Contains("No results for \"zzz-nothing\"", page.Markup));
     }
 
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);

@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Nuages.Components.Pages;
 using Nuages.Components.Shared;
@@ -16,6 +17,27 @@ public class LikesTests
         var sp = TestEnv.BuildServices();
         await Remote.SignInAsync(sp);
         return sp;
+    }
+
+    private static string[] Titles(params long[] ids) => ids.Select(id => Remote.Server.Tracks.Single(t => t.Id == id).Title).ToArray();
+
+    /// <summary>The titles the page lists, as cards (grid) or rows (list).</summary>
+    private static List<string> Shown<TC>(IRenderedComponent<TC> page) where TC : IComponent =>
+        page.FindAll(".track-card__title, .liked-row__title").Select(e => e.TextContent).ToList();
+
+    [Fact]
+    public async Task LikedListsTheLikedTracksAndLoadMoreAppendsTheNextPage()
+    {
+        Remote.Server.Reset();
+        using var ctx = TestEnv.NewContext();
+        await Remote.SignInAsync(ctx.Services, webToken: true);
+        var page = ctx.Render<Liked>();
+
+        // Likes come 5 a page, newest first; the liked playlist among them makes no row.
+        page.WaitForAssertion(() => Assert.Equal(Titles(2008, 2014, 2002, 2011), Shown(page)));
+        await page.InvokeAsync(() => page.Find(".feed-loadmore button").Click());
+        page.WaitForAssertion(() => Assert.Equal(Titles(2008, 2014, 2002, 2011, 2020, 2015), Shown(page)));
+        Assert.Empty(page.FindAll(".feed-loadmore"));
     }
 
     [Fact]
@@ -97,6 +119,25 @@ public class LikesTests
     }
 
     [Fact]
+    public async Task LibraryListsThePlaylistsOpensOneAndPlayAllFillsTheQueue()
+    {
+        Remote.Server.Reset();
+        using var ctx = TestEnv.NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        ctx.Services.GetRequiredService<LibraryService>().FlushDataCache(); // no disk copy: the page waits for the server
+        var page = ctx.Render<Library>();
+
+        // The account's own playlists, then the liked ones.
+        page.WaitForAssertion(() => Assert.Equal(["Morning Clicks", "Harbor Nights"], Shown(page)));
+        await page.InvokeAsync(() => page.Find("[aria-label='Open playlist Morning Clicks']").Click());
+        page.WaitForAssertion(() => Assert.Equal(Titles(2001, 2006, 2003, 2012), Shown(page)));
+
+        await page.InvokeAsync(() => page.Find(".playlist-explorer__play-btn").Click());
+        Assert.Equal([2001L, 2006, 2003, 2012], ctx.Services.GetRequiredService<PlayerService>().Queue.Select(t => t.Id));
+        page.WaitForAssertion(() => Assert.Contains(Titles(2001)[0], page.Find(".liked-row--playing").TextContent));
+    }
+
+    [Fact]
     public async Task LibraryIsServedFromDiskAndTheRefreshRaisesStateChangedOnlyOnChange()
     {
         using (var sp = await SignedInAsync())
@@ -104,7 +145,6 @@ public class LikesTests
             var lib = sp.GetRequiredService<LibraryService>();
             lib.FlushDataCache();
             await lib.LoadAsync();
-            Assert.Equal(new long[] { 3001, 3003 }, lib.Playlists.Select(p => p.Id)); // own, then liked
             Assert.True(await lib.AddTrackToPlaylistAsync(3001, 2002, "Morning Clicks"));
         }
         Remote.Server.Reset(); // the server no longer has the edit the disk copy holds
@@ -162,14 +202,20 @@ public class LikesTests
     }
 
     [Fact]
-    public async Task HistoryWithoutAWebTokenSaysSo()
+    public async Task HistoryListsThePlayedTracksAndWithoutAWebTokenSaysSo()
     {
         Remote.Server.Reset();
         using var ctx = TestEnv.NewContext();
-        await Remote.SignInAsync(ctx.Services, webToken: false);
-
+        await Remote.SignInAsync(ctx.Services, webToken: true);
         var page = ctx.Render<History>();
 
-        page.WaitForAssertion(() => Assert.Contains("Play history requires a SoundCloud session token", page.Markup), Wait);
+        // Last played first, 5 a page.
+        page.WaitForAssertion(() => Assert.Equal(Titles(2003, 2008, 2001, 2020, 2002), Shown(page)));
+        await page.InvokeAsync(() => page.Find(".feed-loadmore button").Click());
+        page.WaitForAssertion(() => Assert.Equal(Titles(2003, 2008, 2001, 2020, 2002, 2014), Shown(page)));
+
+        await ctx.Services.GetRequiredService<AuthService>().SetWebAuthTokenAsync(null);
+        var without = ctx.Render<History>();
+        without.WaitForAssertion(() => Assert.Contains("Play history requires a SoundCloud session token", without.Markup));
     }
 }
