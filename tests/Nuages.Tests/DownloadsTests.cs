@@ -1,15 +1,14 @@
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
+using System.Text;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Storage;
 using Bunit;
 using Nuages.Components.Layout;
 using Nuages.Components.Pages;
 using Nuages.Services;
-using static Nuages.Services.CacheService;
 
 namespace Nuages.Tests;
 
@@ -22,17 +21,10 @@ public class DownloadsTests : IDisposable
     // Other areas' tests would find these downloads.
     public void Dispose() => TestEnv.ClearDownloads();
 
-    /// <summary>Services as Program joins them, signed in, with the cache index (given or on disk) loaded.</summary>
-    private static async Task<CacheService> StartAsync(IServiceProvider sp, params CachedTrack[] index)
+    /// <summary>Signed in, with the cache index on disk loaded and the liked set (which rewrites it) landed.</summary>
+    private static async Task<CacheService> ReadyAsync(IServiceProvider sp)
     {
         await Remote.SignInAsync(sp);
-        if (index.Length > 0)
-        {
-            var key = await sp.GetRequiredService<DeviceKeyService>().GetKeyAsync();
-            Directory.CreateDirectory(CacheDir);
-            File.WriteAllBytes(Path.Combine(CacheDir, "cache_index_v2.enc"),
-                SecureBlob.Encrypt(JsonSerializer.SerializeToUtf8Bytes(index.ToDictionary(t => t.Id)), key));
-        }
         var cache = sp.GetRequiredService<CacheService>();
         var log = sp.GetRequiredService<DebugLogService>();
         await Until(() => log.Entries.Any(e => e.Message.StartsWith("Cache: loaded")));
@@ -49,150 +41,169 @@ public class DownloadsTests : IDisposable
         }
     }
 
-    /// <summary>The stand-in's tracks with their media, as the API gives them.</summary>
-    private static async Task<List<Track>> TracksAsync(IServiceProvider sp)
+    /// <summary>A stand-in playlist opened in the library, as a link to it opens it, all its tracks shown.</summary>
+    private static IRenderedComponent<Library> Open(BunitContext ctx, long playlist)
     {
-        var auth = sp.GetRequiredService<AuthService>();
-        var list = new List<Track>();
-        foreach (var id in Remote.Server.Tracks.Select(t => t.Id))
-        {
-            using var req = await auth.BuildApiRequestAsync($"https://api-v2.soundcloud.com/tracks/{id}");
-            using var resp = await SharedHttp.Api.SendAsync(req);
-            if (resp.IsSuccessStatusCode) list.Add((await resp.Content.ReadFromJsonAsync<Track>())!);
-        }
-        return list;
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo($"/library?playlist={playlist}");
+        var page = ctx.Render<Library>();
+        page.WaitForAssertion(() => Assert.Equal(Remote.Server.Playlists.Single(p => p.Id == playlist).Tracks.Length, page.FindAll(".liked-row").Count));
+        return page;
     }
 
-    private static Transcoding? Pick(Track t, string protocol) =>
-        t.Media?.Transcodings?.FirstOrDefault(c => c.Format?.Protocol == protocol && (c.Preset == "mp3_128" || protocol != "hls") && !c.Snipped);
-
-    /// <summary>The stream of the first track with a full transcoding of that protocol.</summary>
-    private static async Task<(Track Track, StreamPlaybackInfo Info)> ResolveAsync(IServiceProvider sp, string protocol, int skip = 0)
+    /// <summary>Download picked in the track's menu on the first playlist holding it, as a user does; waits until it's done.</summary>
+    private static async Task<IRenderedComponent<Library>> DownloadAsync(BunitContext ctx, long track, bool wait = true)
     {
-        var track = (await TracksAsync(sp)).Where(t => Pick(t, protocol) != null).Skip(skip).First();
-        var auth = sp.GetRequiredService<AuthService>();
-        using var req = await auth.BuildApiRequestAsync($"{Pick(track, protocol)!.Url}?track_authorization={track.TrackAuthorization}");
-        using var resp = await SharedHttp.Api.SendAsync(req);
-        var url = (await resp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("url").GetString()!;
-        return (track, new StreamPlaybackInfo(url, protocol));
-    }
-
-    private static CachedTrack Fake(long id, long size, int daysAgo)
-    {
-        var path = Path.Combine(CacheDir, $"{id}.enc");
-        Directory.CreateDirectory(CacheDir);
-        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(64));
-        var at = DateTime.UtcNow.AddDays(-daysAgo);
-        return new CachedTrack(id, path, $"T{id}", "A", "", at, Convert.ToBase64String(AesCtr.NewIv()), SizeBytes: size, LastAccess: at);
+        var playlist = Remote.Server.Playlists.First(p => p.Tracks.Contains(track));
+        var page = Open(ctx, playlist.Id);
+        await page.InvokeAsync(() => page.FindAll(".liked-row")[Array.IndexOf(playlist.Tracks, track)].ContextMenu());
+        await page.InvokeAsync(() => page.FindAll(".ctx-item").Single(i => i.TextContent.Trim() == "Download").Click());
+        var cache = ctx.Services.GetRequiredService<CacheService>();
+        if (wait) await Until(() => cache.IsCached(track) && !cache.IsDownloading(track));
+        return page;
     }
 
     [Fact]
     public async Task DownloadedTrackIsEncryptedOnDiskAndServedDecryptedWithRanges()
     {
-        var sp = TestEnv.BuildServices();
-        var cache = await StartAsync(sp);
-        var (track, info) = await ResolveAsync(sp, "progressive");
-        var plain = await new HttpClient().GetByteArrayAsync(info.Url);
+        var plain = await new HttpClient().GetByteArrayAsync($"{Remote.Server.BaseUrl}/media/2003.mp3");
+        using (var ctx = TestEnv.NewContext())
+        {
+            var cache = await ReadyAsync(ctx.Services);
+            var toasts = TestEnv.ShownToasts(ctx.Services);
 
-        await cache.DownloadAsync(track, info);
+            await DownloadAsync(ctx, 2003);
 
-        Assert.True(cache.IsCached(track.Id));
-        Assert.Contains(sp.GetRequiredService<ToastService>().Toasts, t => t.Message.StartsWith("Downloaded: "));
-        var onDisk = File.ReadAllBytes(cache.GetCachedFilePath(track.Id)!);
-        Assert.Equal(plain.Length, onDisk.Length);
-        Assert.NotEqual(plain, onDisk);
+            Assert.Contains("Downloaded: Four on the Floor", toasts);
+            var onDisk = File.ReadAllBytes(cache.GetCachedFilePath(2003)!);
+            Assert.Equal(plain.Length, onDisk.Length);
+            Assert.NotEqual(plain, onDisk);
 
-        using var http = new HttpClient();
-        using var req = new HttpRequestMessage(HttpMethod.Get, cache.GetCachedUrl(track.Id));
-        req.Headers.Range = new RangeHeaderValue(1000, 1999);
-        using var resp = await http.SendAsync(req);
-        Assert.Equal(HttpStatusCode.PartialContent, resp.StatusCode);
-        Assert.Equal("*", resp.Headers.GetValues("Access-Control-Allow-Origin").Single());
-        Assert.Equal(plain[1000..2000], await resp.Content.ReadAsByteArrayAsync());
-        Assert.Equal(plain, await http.GetByteArrayAsync(cache.GetCachedUrl(track.Id)));
+            using var http = new HttpClient();
+            using var req = new HttpRequestMessage(HttpMethod.Get, cache.GetCachedUrl(2003));
+            req.Headers.Range = new RangeHeaderValue(1000, 1999);
+            using var resp = await http.SendAsync(req);
+            Assert.Equal(HttpStatusCode.PartialContent, resp.StatusCode);
+            Assert.Equal("*", resp.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal(plain[1000..2000], await resp.Content.ReadAsByteArrayAsync());
+            Assert.Equal(plain, await http.GetByteArrayAsync(cache.GetCachedUrl(2003)));
+            await Task.Delay(300); // the index write lands
+        }
 
         // The index survives a restart.
-        await Task.Delay(300);
-        sp.Dispose();
-        var again = await StartAsync(TestEnv.BuildServices());
-        Assert.True(again.IsCached(track.Id));
-        Assert.Equal(plain, await again.ReadDecryptedAsync(track.Id));
+        using var sp = TestEnv.BuildServices();
+        var again = await ReadyAsync(sp);
+        Assert.True(again.IsCached(2003));
+        Assert.Equal(plain, await again.ReadDecryptedAsync(2003));
     }
 
     [Fact]
-    public async Task HlsStreamIsAssembledAndDrmStreamSkipped()
+    public async Task HlsStreamIsJoinedInOrderAndDrmIsNotDownloaded()
     {
-        var sp = TestEnv.BuildServices();
-        var cache = await StartAsync(sp);
-        var (track, info) = await ResolveAsync(sp, "hls");
-        // The stand-in's MP3 segments are slices of the progressive file.
-        var plain = await new HttpClient().GetByteArrayAsync($"{Remote.Server.BaseUrl}/media/{track.Id}.mp3");
+        using var ctx = TestEnv.NewContext();
+        var cache = await ReadyAsync(ctx.Services);
+        var toasts = TestEnv.ShownToasts(ctx.Services);
 
-        await cache.DownloadAsync(track, info);
+        // At the default quality 2018's best rendition is AAC over HLS: an init section, then five segments.
+        await DownloadAsync(ctx, 2018);
 
-        Assert.Equal(plain, await cache.ReadDecryptedAsync(track.Id));
-        Assert.Equal("audio/mpeg", cache.GetAllCached().Single().Mime);
+        using var http = new HttpClient();
+        var parts = Enumerable.Range(0, 5).Select(i => $"seg{i}.m4s").Prepend("init.mp4");
+        var joined = new List<byte>();
+        foreach (var part in parts) joined.AddRange(await http.GetByteArrayAsync($"{Remote.Server.BaseUrl}/media/2018/aac_160/{part}"));
+        Assert.Equal(joined, await cache.ReadDecryptedAsync(2018));
+        Assert.Equal("audio/mp4", cache.GetAllCached().Single().Mime);
 
-        var (drm, drmInfo) = await ResolveAsync(sp, "ctr-encrypted-hls");
-        await cache.DownloadAsync(drm, drmInfo);
+        // A full-DRM track gets no download stream; its encrypted stream, if handed over, is reported and skipped.
+        await DownloadAsync(ctx, 2015, wait: false);
+        await Until(() => toasts.Contains("This track couldn't be downloaded"));
+        var drm = (await ctx.Services.GetRequiredService<LibraryService>().GetPlaylistAsync(3002))!.Tracks!.Single(t => t.IsFullDrm);
+        await cache.DownloadAsync(drm, (await ctx.Services.GetRequiredService<PlayerService>().GetStreamUrlAsync(drm.Id))!);
         Assert.False(cache.IsCached(drm.Id));
-        Assert.DoesNotContain(sp.GetRequiredService<ToastService>().Toasts, t => t.Message.StartsWith("Download failed"));
+        Assert.DoesNotContain(toasts, t => t.StartsWith("Download failed"));
     }
 
     [Fact]
     public async Task OverBudgetEvictsLeastRecentlyUsedButKeepsThePinnedTrack()
     {
         const long GiB = 1L << 30;
-        var sp = TestEnv.BuildServices();
-        var cache = await StartAsync(sp, Fake(900001, GiB, 30), Fake(900002, GiB / 2, 20), Fake(900003, GiB / 2, 10));
-        cache.PinnedTrackId = 900001;
-        var (track, info) = await ResolveAsync(sp, "progressive");
+        var sizes = new Dictionary<long, long> { [2001] = GiB, [2006] = GiB / 2, [2003] = GiB / 2 };
+        var index = Path.Combine(CacheDir, "cache_index_v2.enc");
+        byte[] key = [];
+        string Read() // "" while a write is half done
+        {
+            try { return Encoding.UTF8.GetString(SecureBlob.Decrypt(File.ReadAllBytes(index), key) ?? []); }
+            catch (IOException) { return ""; }
+        }
+        using (var ctx = TestEnv.NewContext())
+        {
+            await ReadyAsync(ctx.Services);
+            foreach (var id in sizes.Keys) await DownloadAsync(ctx, id); // oldest first
+            key = await ctx.Services.GetRequiredService<DeviceKeyService>().GetKeyAsync();
+            await Until(() => sizes.Keys.All(id => Read().Contains($"\"{id}\"")));
+        }
+        // The 2 GiB budget is past what the stand-in serves: the sizes the index records are raised.
+        var json = JsonNode.Parse(Read())!;
+        foreach (var (id, size) in sizes) json[id.ToString()]!["size"] = size;
+        File.WriteAllBytes(index, SecureBlob.Encrypt(Encoding.UTF8.GetBytes(json.ToJsonString()), key));
 
-        await cache.DownloadAsync(track, info);
+        using var ctx2 = TestEnv.NewContext();
+        var cache = await ReadyAsync(ctx2.Services);
+        cache.PinnedTrackId = 2001;
+        await DownloadAsync(ctx2, 2012);
 
         // 2 GiB + the new track: the pinned oldest stays, the next oldest goes, then it fits.
-        Assert.True(cache.IsCached(900001));
-        Assert.False(cache.IsCached(900002));
-        Assert.False(File.Exists(Path.Combine(CacheDir, "900002.enc")));
-        Assert.True(cache.IsCached(900003));
-        Assert.True(cache.IsCached(track.Id));
+        Assert.True(cache.IsCached(2001));
+        Assert.False(cache.IsCached(2006));
+        Assert.False(File.Exists(Path.Combine(CacheDir, "2006.enc")));
+        Assert.True(cache.IsCached(2003));
+        Assert.True(cache.IsCached(2012));
     }
 
     [Fact]
     public async Task VanishedBlobIsHealedOutOfTheIndex()
     {
-        var gone = Fake(900010, 64, 1);
-        var sp = TestEnv.BuildServices();
-        var cache = await StartAsync(sp, gone, Fake(900011, 64, 1));
-        Assert.NotNull(cache.GetCachedUrl(900010));
+        using var ctx = TestEnv.NewContext();
+        var cache = await ReadyAsync(ctx.Services);
+        await DownloadAsync(ctx, 2001);
+        await DownloadAsync(ctx, 2006);
+        Assert.NotNull(cache.GetCachedUrl(2001));
 
-        File.Delete(gone.FilePath);
+        File.Delete(cache.GetCachedFilePath(2001)!);
 
-        Assert.Null(cache.GetCachedUrl(900010));
-        Assert.False(cache.IsCached(900010));
-        Assert.Null(sp.GetRequiredService<IAudioServer>().GetUrl(900010));
-        Assert.Equal([900011L], cache.GetAllCached().Select(t => t.Id));
+        Assert.Null(cache.GetCachedUrl(2001));
+        Assert.False(cache.IsCached(2001));
+        Assert.Null(ctx.Services.GetRequiredService<IAudioServer>().GetUrl(2001));
+        Assert.Equal([2006L], cache.GetAllCached().Select(t => t.Id));
     }
 
     [Fact]
     public async Task DownloadedPageFiltersByPlaylistTagsAndRemoves()
     {
         using var ctx = TestEnv.NewContext();
-        var cache = await StartAsync(ctx.Services, Fake(900020, 64, 1));
-        var (track, info) = await ResolveAsync(ctx.Services, "progressive");
-        await cache.DownloadAsync(track, info, new PlaylistRef(7, "Road"));
-        // Download all of a second playlist tags the cached track instead of fetching it again.
-        await cache.DownloadAsync(track, info, new PlaylistRef(8, "Zen"));
+        var cache = await ReadyAsync(ctx.Services);
+        // Download all of the second playlist tags the track it shares with the first (2001) instead of fetching it again.
+        foreach (var playlist in Remote.Server.Playlists.Take(2))
+        {
+            var lib = Open(ctx, playlist.Id);
+            await lib.InvokeAsync(() => lib.Find(".playlist-explorer__download-btn").Click());
+            await Until(() => playlist.Tracks.Where(t => t != 2015).All(t => cache.IsCached(t) && !cache.IsDownloading(t)), 30_000);
+        }
 
         var page = ctx.Render<Downloaded>();
 
-        Assert.Equal(["All songs", "Road", "Zen"], page.FindAll(".dl-filter-chip").Select(c => c.TextContent.Trim()));
-        Assert.StartsWith("2 tracks · ", page.Find(".downloaded-summary").TextContent);
+        string[] Chips() => page.FindAll(".dl-filter-chip").Select(c => c.TextContent.Trim()).ToArray();
+        Assert.Equal(["All songs", "Lab Sessions", "Morning Clicks"], Chips());
+        Assert.StartsWith("8 tracks · ", page.Find(".downloaded-summary").TextContent);
         await page.InvokeAsync(() => page.FindAll(".dl-filter-chip")[2].Click());
-        Assert.Single(page.FindAll(".liked-row"));
-        await page.InvokeAsync(() => page.Find(".downloaded-remove-btn").Click());
-        Assert.False(cache.IsCached(track.Id));
-        page.WaitForAssertion(() => Assert.Empty(page.FindAll(".dl-filter-chip")));
+        Assert.Equal(4, page.FindAll(".liked-row").Count);
+        // Removing the filtered playlist's last track drops its chip and the filter.
+        for (var left = 3; left >= 0; left--)
+        {
+            await page.InvokeAsync(() => page.Find(".downloaded-remove-btn").Click());
+            page.WaitForAssertion(() => Assert.Equal(left == 0 ? 4 : left, page.FindAll(".liked-row").Count));
+        }
+        Assert.False(cache.IsCached(2001));
+        Assert.Equal(["All songs", "Lab Sessions"], Chips());
         await page.InvokeAsync(() => page.Find(".liked-toggle-btn").Click());
         page.WaitForAssertion(() => Assert.Contains("No downloaded tracks yet.", page.Markup));
     }
@@ -201,13 +212,14 @@ public class DownloadsTests : IDisposable
     public async Task SettingsCacheRowsShowSizesAndFlush()
     {
         using var ctx = TestEnv.NewContext();
-        var cache = await StartAsync(ctx.Services, Fake(900030, 3 * 1024 * 1024, 1));
+        var cache = await ReadyAsync(ctx.Services);
+        await DownloadAsync(ctx, 2003);
 
         var page = ctx.Render<Nuages.Components.Pages.User>();
 
         string Row() => System.Text.RegularExpressions.Regex.Replace(
             page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks")).TextContent, @"\s+", " ");
-        Assert.Contains("1 track · 3 MB", Row());
+        Assert.Contains("1 track · 235 KB", Row());
         await page.InvokeAsync(() => page.FindAll(".cache-row").First(r => r.TextContent.Contains("Downloaded tracks")).QuerySelector(".cache-flush-btn")!.Click());
         Assert.Empty(cache.GetAllCached());
         Assert.Contains("0 tracks", Row());
@@ -216,22 +228,21 @@ public class DownloadsTests : IDisposable
     [Fact]
     public async Task PreloadDownloadsTheNextTwoTracksWhileEnabled()
     {
-        var sp = TestEnv.BuildServices();
-        var cache = await StartAsync(sp);
-        var preload = sp.GetRequiredService<PreloadService>();
-        var queue = (await TracksAsync(sp)).Where(t => Pick(t, "progressive") != null && !t.IsGoExclusive).Take(5).ToList();
-        var player = sp.GetRequiredService<PlayerService>();
+        using var ctx = TestEnv.NewContext();
+        var cache = await ReadyAsync(ctx.Services);
+        var preload = ctx.Services.GetRequiredService<PreloadService>();
+        var lib = Open(ctx, 3001); // 2001, 2006, 2003, 2012
         preload.Enabled = true;
         try
         {
-            await player.LoadTrackAsync(queue[0], queue, 0);
-            await Until(() => cache.IsCached(queue[1].Id) && cache.IsCached(queue[2].Id), 30_000);
-            Assert.False(cache.IsCached(queue[0].Id) || cache.IsCached(queue[3].Id));
+            await lib.InvokeAsync(() => lib.Find(".playlist-explorer__play-btn").Click());
+            await Until(() => cache.IsCached(2006) && cache.IsCached(2003), 30_000);
+            Assert.False(cache.IsCached(2001) || cache.IsCached(2012));
 
             preload.Enabled = false;
-            await player.PlayAtIndexAsync(2);
+            await lib.InvokeAsync(() => lib.FindAll(".liked-row")[2].Click());
             await Task.Delay(1500);
-            Assert.False(cache.IsCached(queue[3].Id) || cache.IsDownloading(queue[3].Id));
+            Assert.False(cache.IsCached(2012) || cache.IsDownloading(2012));
         }
         finally { preload.Enabled = false; }
     }
@@ -241,21 +252,18 @@ public class DownloadsTests : IDisposable
     {
         using var ctx = TestEnv.NewContext();
         ctx.JSInterop.Setup<bool>("nuages.onlineStatus.isOnline").SetResult(false);
-        var cache = await StartAsync(ctx.Services);
-        var (track, info) = await ResolveAsync(ctx.Services, "progressive");
-        var (other, _) = await ResolveAsync(ctx.Services, "progressive", skip: 1);
-        await cache.DownloadAsync(track, info);
-        ctx.Render<PlayerBar>();
-        var player = ctx.Services.GetRequiredService<PlayerService>();
+        var cache = await ReadyAsync(ctx.Services);
+        var lib = await DownloadAsync(ctx, 2001);
+        var bar = ctx.Render<PlayerBar>();
         var toasts = TestEnv.ShownToasts(ctx.Services);
+        var plays = () => ctx.JSInterop.Invocations["window.nuages.player.loadAndPlay"];
 
-        await player.LoadTrackAsync(track, [track, other], 0);
+        await lib.InvokeAsync(() => lib.FindAll(".liked-row")[0].Click());
 
-        await Until(() => ctx.JSInterop.Invocations["window.nuages.player.loadAndPlay"].Count > 0);
-        var url = (string)ctx.JSInterop.Invocations["window.nuages.player.loadAndPlay"].Single().Arguments[0]!;
-        Assert.Equal(cache.GetCachedUrl(track.Id), url);
-        await player.LoadNextAsync();
+        await Until(() => plays().Count > 0);
+        Assert.Equal(cache.GetCachedUrl(2001), plays().Single().Arguments[0]);
+        await bar.InvokeAsync(() => bar.Find("[aria-label='Next track']").Click());
         await Until(() => toasts.Contains("Track not downloaded — unavailable offline"));
-        Assert.Single(ctx.JSInterop.Invocations["window.nuages.player.loadAndPlay"]);
+        Assert.Single(plays());
     }
 }

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Nuages.Services;
@@ -84,44 +83,5 @@ public class InfrastructureTests
         Assert.True(JsonDisk.TrySave(path, new List<Track> { t }));
         Assert.Equal(t with { }, JsonDisk.TryLoad<List<Track>>(path)!.Single() with { Media = null });
         Assert.True(JsonDisk.FileSize(path) > 0);
-    }
-
-    [Fact]
-    public async Task HlsSegmentsJoinInOrderAndDrmKeysAreReported()
-    {
-        using var listener = new HttpListener();
-        var port = Random.Shared.Next(20000, 40000);
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var files = new Dictionary<string, string>
-        {
-            ["/a.m3u8"] = "#EXTM3U\n#EXT-X-TARGETDURATION:10\n#EXTINF:10,\nseg/0.mp3\n#EXTINF:10,\nseg/1.mp3\n#EXT-X-ENDLIST\n",
-            ["/drm.m3u8"] = "#EXTM3U\n#EXT-X-KEY:METHOD=SAMPLE-AES-CTR,URI=\"skd://x\"\n#EXTINF:10,\nseg/0.mp3\n",
-            ["/seg/0.mp3"] = "first-",
-            ["/seg/1.mp3"] = "second",
-        };
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                var ctx = await listener.GetContextAsync();
-                var body = Encoding.UTF8.GetBytes(files[ctx.Request.Url!.AbsolutePath]);
-                await ctx.Response.OutputStream.WriteAsync(body);
-                ctx.Response.Close();
-            }
-        });
-        using var http = new HttpClient();
-        var steps = new List<double>();
-        var result = await HlsMediaAssembler.AssembleAsync(http, $"http://127.0.0.1:{port}/a.m3u8", new SyncProgress(steps.Add));
-        Assert.Equal("first-second", Encoding.UTF8.GetString(result!.Data));
-        Assert.Equal("audio/mpeg", result.MimeType);
-        Assert.Equal([0.5, 1.0], steps);
-        Assert.True((await HlsMediaAssembler.AssembleAsync(http, $"http://127.0.0.1:{port}/drm.m3u8"))!.IsDrm);
-        listener.Stop();
-    }
-
-    private sealed class SyncProgress(Action<double> report) : IProgress<double>
-    {
-        public void Report(double value) => report(value);
     }
 }

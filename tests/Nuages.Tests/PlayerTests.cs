@@ -233,9 +233,8 @@ public class PlayerTests
     }
 
     [Fact]
-    public async Task FullDrmTrackFailsAndMovesOnAndOfflineUncachedTrackIsRefused()
+    public async Task FullDrmTrackFailsAndMovesOn()
     {
-        TestEnv.ClearDownloads(); // an earlier test's download of 2001 would play offline
         var (ctx, player, bar) = await BarAsync();
         await using var _ = ctx;
         var toasts = TestEnv.ShownToasts(ctx.Services);
@@ -243,12 +242,5 @@ public class PlayerTests
         await bar.InvokeAsync(() => player.LoadTrackAsync(list[0], list, 0));
         bar.WaitForAssertion(() => Assert.Equal(2003, player.CurrentTrack!.Id));
         Assert.Contains("This track couldn't be played", toasts);
-
-        var (ctx2, player2, bar2) = await BarAsync(online: false);
-        await using var __ = ctx2;
-        var toasts2 = TestEnv.ShownToasts(ctx2.Services);
-        await bar2.InvokeAsync(() => player2.LoadTrackAsync(T(2001), [T(2001)]));
-        bar2.WaitForAssertion(() => Assert.Contains("Track not downloaded — unavailable offline", toasts2));
-        Assert.Empty(Js(ctx2, "loadAndPlay"));
     }
 }
