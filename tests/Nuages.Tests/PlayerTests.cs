@@ -114,10 +114,10 @@ public class PlayerTests
     }
 
     // The bar as the layout hosts it, signed in to the stand-in, with the web player's calls recorded.
-    private static async Task<(BunitContext Ctx, PlayerService Player, IRenderedComponent<PlayerBar> Bar)> BarAsync(bool online = true)
+    private static async Task<(BunitContext Ctx, PlayerService Player, IRenderedComponent<PlayerBar> Bar)> BarAsync()
     {
         var ctx = TestEnv.NewContext();
-        ctx.JSInterop.Setup<bool>("nuages.onlineStatus.isOnline").SetResult(online);
+        ctx.JSInterop.Setup<bool>("nuages.onlineStatus.isOnline").SetResult(true);
         await Remote.SignInAsync(ctx.Services);
         return (ctx, ctx.Services.GetRequiredService<PlayerService>(), ctx.Render<PlayerBar>());
     }
