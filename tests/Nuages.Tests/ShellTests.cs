@@ -12,8 +12,6 @@ namespace Nuages.Tests;
 /// <summary>The account jobs (sign in and out, web token, relayed links) and the top bar, against the stand-in.</summary>
 public class ShellTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
-
     /// <summary>
     /// As on the desktop: the loopback relay that Program starts, and the browser (stubs/bin/xdg-open) that the app's
     /// sign-in provider opens, first on PATH.
@@ -53,7 +51,7 @@ public class ShellTests
 
         page.Find("button.btn-img").Click();
 
-        page.WaitForAssertion(() => Assert.EndsWith("/home", Uri(ctx)), Wait);
+        page.WaitForAssertion(() => Assert.EndsWith("/home", Uri(ctx)));
         Assert.True(auth.IsConnected);
         Assert.False(string.IsNullOrEmpty(auth.Username));
         Assert.NotNull(await AppStorage.GetAsync("auth_access_token"));
@@ -77,7 +75,7 @@ public class ShellTests
         var page = ctx.Render<Connect>();
         page.Find("button.btn-img").Click();
 
-        page.WaitForAssertion(() => Assert.EndsWith("/user", nav.Uri), Wait);
+        page.WaitForAssertion(() => Assert.EndsWith("/user", nav.Uri));
     }
 
     [Fact]
@@ -87,7 +85,7 @@ public class ShellTests
         await SignedOutAsync(ctx.Services);
         ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/no-such-page");
         var app = ctx.Render<Nuages.Components.Routes>();
-        app.WaitForAssertion(() => Assert.Contains("Page not found", app.Markup), Wait);
+        app.WaitForAssertion(() => Assert.Contains("Page not found", app.Markup));
     }
 
     [Fact]
@@ -113,7 +111,7 @@ public class ShellTests
         Remote.Server.SignInPending = true;
         var page = ctx.Render<Connect>();
         page.Find("button.btn-img").Click();
-        page.WaitForElement("button.btn-subtle", Wait);
+        page.WaitForElement("button.btn-subtle");
         return page;
     }
 
@@ -127,7 +125,7 @@ public class ShellTests
 
             await OpenAsync("nuages://callback?code=stale&state=forged");
 
-            page.WaitForAssertion(() => Assert.StartsWith("Connection failed: ", page.Find(".text-error").TextContent), Wait);
+            page.WaitForAssertion(() => Assert.StartsWith("Connection failed: ", page.Find(".text-error").TextContent));
             Assert.False(ctx.Services.GetRequiredService<AuthService>().IsConnected);
             Assert.Null(await AppStorage.GetAsync("auth_access_token"));
         }
@@ -144,7 +142,7 @@ public class ShellTests
 
             page.Find("button.btn-subtle").Click();
 
-            page.WaitForElement("button.btn-img", Wait);
+            page.WaitForElement("button.btn-img");
             Assert.Empty(page.FindAll(".text-error"));
             Assert.False(ctx.Services.GetRequiredService<AuthService>().IsConnected);
         }
@@ -162,7 +160,7 @@ public class ShellTests
 
         await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent.Contains("Disconnect")).Click());
 
-        page.WaitForAssertion(() => Assert.False(auth.IsConnected), Wait);
+        page.WaitForAssertion(() => Assert.False(auth.IsConnected));
         Assert.EndsWith("/", Uri(ctx));
         Assert.Null(auth.Username);
         Assert.False(auth.HasWebAuthToken);
@@ -186,11 +184,11 @@ public class ShellTests
     {
         using var ctx = TestEnv.NewContext();
         var (auth, page) = await OpenTokenPanelAsync(ctx);
-        page.WaitForAssertion(() => Assert.Contains("Waiting for browser snippet", page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Contains("Waiting for browser snippet", page.Markup));
 
         await OpenAsync("nuages://webtoken/" + System.Uri.EscapeDataString(Remote.Server.IssueWebToken()));
 
-        page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent), Wait);
+        page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent));
         Assert.True(auth.HasWebAuthToken);
         Assert.Equal("Free", page.Find(".plan-badge").TextContent);
     }
@@ -204,10 +202,10 @@ public class ShellTests
         await page.InvokeAsync(() => page.Find("#web-token").Input(Remote.Server.IssueWebToken()));
         await page.InvokeAsync(() => page.FindAll("button").First(b => b.TextContent == "Save").Click());
 
-        page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent), Wait);
+        page.WaitForAssertion(() => Assert.Contains("no Go detected", page.Find(".token-feedback").TextContent));
         Assert.NotNull(await AppStorage.GetAsync("auth_web_token"));
         await page.InvokeAsync(() => page.Find(".token-clear-btn").Click());
-        page.WaitForAssertion(() => Assert.False(auth.HasWebAuthToken), Wait);
+        page.WaitForAssertion(() => Assert.False(auth.HasWebAuthToken));
         Assert.Null(await AppStorage.GetAsync("auth_web_token"));
     }
 
@@ -264,7 +262,7 @@ public class ShellTests
 
         await OpenAsync($"nuages://soundcloud.com/someone/sets/{slug}?si=abc");
 
-        menu.WaitForAssertion(() => Assert.EndsWith($"/library?playlist={playlist.Id}", Uri(ctx)), Wait);
+        menu.WaitForAssertion(() => Assert.EndsWith($"/library?playlist={playlist.Id}", Uri(ctx)));
     }
 
     [Fact]
