@@ -68,6 +68,7 @@ public class CacheService : IDisposable
     private readonly HttpClient _http = new();
     private readonly Dictionary<long, CachedTrack> _index = new();
     private readonly Dictionary<long, double> _progress = new();
+    private readonly SemaphoreSlim _indexWriteGate = new(1, 1);
     private readonly IAudioServer _server;
     private readonly ToastService _toast;
     private readonly DebugLogService _log;
@@ -270,8 +271,10 @@ public class CacheService : IDisposable
             if (source != null) AddPlaylistTag(track.Id, source);
             return;
         }
-        // Skips a second download of a track whose progress entry already exists.
+        // Skips a second download of a track whose progress entry already exists. The entry is made
+        // here, before the waits below, so a request arriving meanwhile stops at this check.
         if (IsDownloading(track.Id)) return;
+        _progress[track.Id] = 0;
 
         await DownloadThrottle.WaitAsync();
         try
@@ -287,7 +290,7 @@ public class CacheService : IDisposable
             else
                 await DownloadProgressiveAsync(track, info.Url, source);
         }
-        finally { DownloadThrottle.Release(); }
+        finally { _progress.Remove(track.Id); DownloadThrottle.Release(); }
     }
 
     public void AddPlaylistTag(long trackId, PlaylistRef tag)
@@ -537,12 +540,14 @@ public class CacheService : IDisposable
             return;
         }
         // Serializing synchronously captures the index as it is now. The encrypted write runs
-        // later and is not awaited, and failures are only logged.
+        // later, after the writes queued before it, and is not awaited; failures are only logged.
         _ = WriteIndexAsync(json);
     }
 
     private async Task WriteIndexAsync(byte[] json)
     {
+        // One write at a time, in the order SaveIndex took the snapshots, so the newest lands last.
+        await _indexWriteGate.WaitAsync().ConfigureAwait(false);
         try
         {
             var key = await _keys.GetKeyAsync().ConfigureAwait(false);
@@ -554,6 +559,7 @@ public class CacheService : IDisposable
         {
             _log.Log("Cache: save index failed — " + ex.Message, LogLevel.Warning, LogSource.App);
         }
+        finally { _indexWriteGate.Release(); }
     }
 
     public void Dispose() { _http.Dispose(); _server.Dispose(); }

@@ -47,7 +47,8 @@ public sealed class DiscordRichPresenceService : IDisposable
     private CancellationTokenSource? _searchExpiryCts;
     private bool _disposed;
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly Dictionary<string, string> _assetCache = new();
+    // Concurrent: the debounce and search-expiry tasks build activities on pool threads at once.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _assetCache = new();
 
     public DiscordRichPresenceService(PlayerService player, ImagesQualityService images,
         DebugLogService log, SearchActivityState search)
@@ -330,7 +331,8 @@ public sealed class DiscordRichPresenceService : IDisposable
                     var pipe = new NamedPipeClientStream(".", $"discord-ipc-{i}", PipeDirection.InOut, PipeOptions.Asynchronous);
                     // Each index waits up to 1500 ms, so with no Discord running a Windows connect
                     // attempt can take about 15 s. It holds the gate for that time.
-                    await pipe.ConnectAsync(1500).ConfigureAwait(false);
+                    try { await pipe.ConnectAsync(1500).ConfigureAwait(false); }
+                    catch { pipe.Dispose(); throw; }
                     return pipe;
                 }
                 var dir = (Environment.GetEnvironmentVariable("TMPDIR")
@@ -339,7 +341,8 @@ public sealed class DiscordRichPresenceService : IDisposable
                 // Missing socket files are skipped without a connection attempt.
                 if (!File.Exists(sock)) continue;
                 var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
-                await socket.ConnectAsync(new UnixDomainSocketEndPoint(sock)).ConfigureAwait(false);
+                try { await socket.ConnectAsync(new UnixDomainSocketEndPoint(sock)).ConfigureAwait(false); }
+                catch { socket.Dispose(); throw; }
                 return new NetworkStream(socket, ownsSocket: true);
             }
             catch { /* not this index */ }
@@ -409,5 +412,6 @@ public sealed class DiscordRichPresenceService : IDisposable
         _search.Changed -= OnStateChanged;
         _debounce?.Cancel(); _clearCts?.Cancel(); _searchExpiryCts?.Cancel();
         Reset();
+        _http.Dispose();
     }
 }

@@ -121,6 +121,8 @@ public class StreamService
 
     public void FlushDataCache()
     {
+        // A save still waiting would write the file again.
+        _saveCts?.Cancel();
         JsonDisk.TryDeleteFile(CachePath);
         // Deletes the file before clearing memory. Reset alone keeps the file for offline
         // restores.
@@ -204,11 +206,12 @@ public class StreamService
         if (snap is null) return;
 
         Tracks.AddRange(snap.Tracks);
-        GoTracks.AddRange(snap.GoTracks);
+        // A section its own load already restored keeps its items, as in RestoreSection.
+        if (GoTracks.Count == 0) GoTracks.AddRange(snap.GoTracks);
         _nextHref = snap.NextHref;
         HasMore = snap.HasMore;
-        RecentlyPlayed.AddRange(snap.RecentlyPlayed);
-        Recommended.AddRange(snap.Recommended);
+        if (RecentlyPlayed.Count == 0) RecentlyPlayed.AddRange(snap.RecentlyPlayed);
+        if (Recommended.Count == 0) Recommended.AddRange(snap.Recommended);
     }
 
     private void RestoreSection(Func<FeedSnapshot, List<Track>> selector, List<Track> target)

@@ -129,7 +129,11 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
         // The queue and EQ panels are never open together.
         _queueOpen = !_queueOpen;
         if (_queueOpen && _eqOpen)
+        {
             _eqOpen = false;
+            // As ToggleEqAsync does on close, so the EQ canvas and analyser stop too.
+            _ = Js.InvokeVoidAsync("window.nuages.player.closeEq", "eq-canvas");
+        }
         StateHasChanged();
     }
 
@@ -213,15 +217,27 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
         EqState.Changed += OnEqStateChanged;
 
         // Native player events are run through InvokeAsync so state and rendering happen on the
-        // component's dispatcher.
-        FairPlay.TimeChanged += (p, d) => InvokeAsync(() => ApplyTimeUpdate(p, d));
-        FairPlay.PlayingChanged += (playing) => InvokeAsync(() =>
+        // component's dispatcher. DisposeAsync removes these handlers, as the native player outlives the bar.
+        FairPlay.TimeChanged += OnNativeTimeChanged;
+        FairPlay.PlayingChanged += OnNativePlayingChanged;
+        FairPlay.Ended += OnNativeEnded;
+        FairPlay.Failed += OnNativeFailed;
+
+        // The native player asks for JS calls through this component's JS runtime.
+        FairPlay.JsInvokeRequested += OnNativeJsInvokeRequested;
+    }
+
+    private void OnNativeTimeChanged(double p, double d) => InvokeAsync(() => ApplyTimeUpdate(p, d));
+
+    private void OnNativePlayingChanged(bool playing) => InvokeAsync(() =>
         {
             Player.SetPlaybackState(playing);
             StateHasChanged();
         });
-        FairPlay.Ended += () => InvokeAsync(async () => await Player.LoadNextAsync());
-        FairPlay.Failed += (reason) => InvokeAsync(async () =>
+
+    private void OnNativeEnded() => InvokeAsync(async () => await Player.LoadNextAsync());
+
+    private void OnNativeFailed(string reason) => InvokeAsync(async () =>
         {
             Log.Log($"FairPlay: playback failed — {reason}", LogLevel.Error, LogSource.App);
             Toast.Show("This track couldn't be played", "⚠️");
@@ -233,9 +249,7 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
             }
         });
 
-        // The native player asks for JS calls through this component's JS runtime.
-        FairPlay.JsInvokeRequested += (identifier, args) => InvokeAsync(() => Js.InvokeVoidAsync(identifier, args));
-    }
+    private void OnNativeJsInvokeRequested(string identifier, object?[] args) => InvokeAsync(() => Js.InvokeVoidAsync(identifier, args));
 
     private async Task PlayerPlayAsync()
     {
@@ -647,7 +661,7 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
         // Clamped at 0, so rewinding at 4 seconds seeks to 0.
         var nextPos = Math.Max(0, _position - 10);
         _position = nextPos;
-        await Js.InvokeVoidAsync("window.nuages.player.seek", nextPos);
+        await PlayerSeekAsync(nextPos);
     }
 
     private async Task ForwardAsync()
@@ -655,7 +669,7 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
         // Clamped to the duration, so while the duration is still 0 this seeks to 0.
         var nextPos = Math.Min(_duration, _position + 10);
         _position = nextPos;
-        await Js.InvokeVoidAsync("window.nuages.player.seek", nextPos);
+        await PlayerSeekAsync(nextPos);
     }
 
     private Task ToggleLikeAsync() => Player.ToggleLikeAsync();
@@ -1011,6 +1025,11 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
         Player.RemoteCommandReceived -= OnRemoteCommand;
         Player.SeekRequested -= OnSeekRequested;
         EqState.Changed -= OnEqStateChanged;
+        FairPlay.TimeChanged -= OnNativeTimeChanged;
+        FairPlay.PlayingChanged -= OnNativePlayingChanged;
+        FairPlay.Ended -= OnNativeEnded;
+        FairPlay.Failed -= OnNativeFailed;
+        FairPlay.JsInvokeRequested -= OnNativeJsInvokeRequested;
 
         // _ref is set only after the first render, so a component that never rendered skips the JS
         // dispose.

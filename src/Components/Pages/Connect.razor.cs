@@ -35,9 +35,9 @@ public class Connect : PageBase
 
     private string ResolveReturn()
     {
-        // Only paths beginning with '/' are followed. Anything else, including null or blank, goes
-        // to /home.
-        if (!string.IsNullOrWhiteSpace(ReturnUrl) && ReturnUrl.StartsWith('/'))
+        // Only paths beginning with a single '/' are followed ("//host" and "/\host" name another
+        // site). Anything else, including null or blank, goes to /home.
+        if (!string.IsNullOrWhiteSpace(ReturnUrl) && ReturnUrl.StartsWith('/') && !ReturnUrl.StartsWith("//") && !ReturnUrl.StartsWith("/\\"))
             return ReturnUrl;
         return "/home";
     }

@@ -125,7 +125,7 @@ public class History : PageBase
         // Disposes the request when the method exits.
         using var _ = req;
         Logger.Log($"History: GET {url}", Nuages.Services.LogLevel.Verbose);
-        var resp = await Nuages.Services.SharedHttp.Default.SendAsync(req);
+        using var resp = await Nuages.Services.SharedHttp.Default.SendAsync(req);
         var body = await resp.Content.ReadAsStringAsync();
         Logger.Log($"History: HTTP {(int)resp.StatusCode} — {body.Length} chars", Nuages.Services.LogLevel.Verbose);
 

@@ -69,8 +69,8 @@ public partial class Library : PageBase
                     {
                         var result = await LibrarySvc.GetPlaylistAsync(selected.Id, true);
                         // A null or empty result never replaces the list already shown, so a bad
-                        // refresh cannot blank the explorer.
-                        if (result?.Tracks is { Count: > 0 })
+                        // refresh cannot blank the explorer; nor does one for a playlist no longer open.
+                        if (result?.Tracks is { Count: > 0 } && _selectedPlaylist?.Id == selected.Id)
                         {
                             _selectedPlaylist = result;
                             _explorerTracks = result.Tracks;
@@ -204,6 +204,8 @@ public partial class Library : PageBase
             try
             {
                 var full = await LibrarySvc.GetPlaylistAsync(playlist.Id, false);
+                // The explorer was closed or moved to another playlist meanwhile: that one stays as it is.
+                if (_selectedPlaylist?.Id != playlist.Id) return;
                 if (full?.Tracks is { Count: > 0 })
                 {
                     _selectedPlaylist = full;

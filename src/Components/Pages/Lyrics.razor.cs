@@ -234,7 +234,10 @@ public partial class Lyrics : PageBase
             ? Player.Duration
             : track.Duration / 1000.0;
 
-        _result = await LyricsService.GetLyricsAsync(track, duration);
+        var result = await LyricsService.GetLyricsAsync(track, duration);
+        // Another track's load started meanwhile: its lyrics are the ones to show.
+        if (_loadedTrackId != track.Id) return;
+        _result = result;
         _loading = false;
 
         // Reset manual search; if nothing matched automatically, search by the track title

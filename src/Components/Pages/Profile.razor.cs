@@ -80,6 +80,9 @@ public class Profile : PageBase
             _isLoading = true;
             _isFollowing = false;
             _isFollowLoading = false;
+            // A load of the previous profile still running stops at its next step (see the userId checks).
+            _isLoadingLiked = false;
+            _isLoadingPlaylists = false;
             await LoadAsync();
         }
     }
@@ -100,6 +103,7 @@ public class Profile : PageBase
 
     private async Task LoadAsync()
     {
+        var userId = UserId;
         _isLoading = true;
         _error     = null;
         StateHasChanged();
@@ -144,10 +148,13 @@ public class Profile : PageBase
 
             // If the v1 body deserializes to null, _user stays null and _error is not set. In that
             // case the render shows neither the hero nor the error block.
+            // Another profile was opened meanwhile: its own loads fill the page.
+            if (userId != UserId) return;
             _user = user;
         }
         catch (Exception ex)
         {
+            if (userId != UserId) return;
             _error   = "Could not load profile: " + ex.Message;
             _isLoading = false;
             StateHasChanged();
@@ -168,6 +175,7 @@ public class Profile : PageBase
         // There is no follow state to check on one's own profile or when signed out. The follow
         // button is hidden under the same condition.
         if (!Auth.IsConnected || UserId == Auth.UserId) return;
+        var userId = UserId;
         try
         {
             var v2 = await Auth.TryBuildV2RequestAsync($"https://api-v2.soundcloud.com/me/followings/{UserId}");
@@ -178,7 +186,7 @@ public class Profile : PageBase
                     var resp = await _http.SendAsync(v2);
                     // With v2, any success status means "following". Any other status, such as
                     // 404, means not following.
-                    _isFollowing = resp.IsSuccessStatusCode;
+                    if (userId == UserId) _isFollowing = resp.IsSuccessStatusCode;
                 }
             }
             else
@@ -186,7 +194,7 @@ public class Profile : PageBase
                 // Fallback: v1, 200=following / anything else=not.
                 using var req = await Auth.BuildApiRequestAsync($"https://api.soundcloud.com/me/followings/{UserId}");
                 var resp = await _http.SendAsync(req);
-                _isFollowing = resp.IsSuccessStatusCode;
+                if (userId == UserId) _isFollowing = resp.IsSuccessStatusCode;
             }
             StateHasChanged();
         }
@@ -229,6 +237,7 @@ public class Profile : PageBase
 
     private async Task LoadTracksAsync()
     {
+        var userId = UserId;
         _isLoadingTracks = true;
         // The paging state is reset together with the list, so a stale NextHref from an earlier
         // load cannot add pages to it.
@@ -241,7 +250,7 @@ public class Profile : PageBase
         {
             // Try v2 first; fall back to v1 if the v2 request cannot be built
             // or fails.
-            if (!await FetchTracksAsync($"https://api-v2.soundcloud.com/users/{UserId}/tracks?linked_partitioning=true&limit=20"))
+            if (!await FetchTracksAsync($"https://api-v2.soundcloud.com/users/{UserId}/tracks?linked_partitioning=true&limit=20") && userId == UserId)
                 await FetchTracksAsync($"https://api.soundcloud.com/users/{UserId}/tracks?linked_partitioning=true&limit=20");
         }
         catch (Exception ex)
@@ -249,6 +258,8 @@ public class Profile : PageBase
             Logger.Log("Profile: load tracks failed — " + ex.Message, LogLevel.Warning, LogSource.App);
         }
 
+        // Another profile was opened meanwhile: its own loads fill the page.
+        if (userId != UserId) return;
         _isLoadingTracks = false;
         StateHasChanged();
     }
@@ -277,6 +288,7 @@ public class Profile : PageBase
     /// nothing, signalling the caller to try the fallback endpoint.</summary>
     private async Task<bool> FetchTracksAsync(string url)
     {
+        var userId = UserId;
         using var req = await BuildRequestAsync(url);
         if (req is null) return false;
         using var resp = await _http.SendAsync(req);
@@ -292,6 +304,8 @@ public class Profile : PageBase
         var result = System.Text.Json.JsonSerializer.Deserialize<TrackCollection>(json);
         // null is treated like a failed request so the caller may try the fallback endpoint.
         if (result is null) return false;
+        // Another profile was opened meanwhile: these tracks are not its own.
+        if (userId != UserId) return true;
 
         // Results are appended, not replaced, so each page from "Load more" extends the list.
         // LoadTracksAsync clears the list first so that a reload starts from page one.
@@ -305,6 +319,7 @@ public class Profile : PageBase
 
     private async Task LoadPlaylistsAsync()
     {
+        var userId = UserId;
         _isLoadingPlaylists = true;
         _playlists.Clear();
         StateHasChanged();
@@ -330,6 +345,8 @@ public class Profile : PageBase
                 var json   = await resp.Content.ReadAsStringAsync();
                 var result = System.Text.Json.JsonSerializer.Deserialize<PlaylistCollection>(json);
                 if (result is null) break;
+                // Another profile was opened meanwhile: its own loads fill the page.
+                if (userId != UserId) return;
                 _playlists.AddRange(result.Collection.Where(p => p is not null));
                 nextHref = result.NextHref;
                 // Re-rendering after each page shows playlists as they arrive. The "Loading more…"
@@ -339,6 +356,7 @@ public class Profile : PageBase
         }
         catch (Exception ex) { Logger.Log("Profile: load playlists failed — " + ex.Message, LogLevel.Warning, LogSource.App); }
 
+        if (userId != UserId) return;
         _isLoadingPlaylists = false;
         StateHasChanged();
     }
@@ -390,16 +408,17 @@ public class Profile : PageBase
         _activeTab = tab;
         // Each list loads lazily the first time its tab opens, and only while it is empty. If a
         // scan finds no liked tracks, the list stays empty and the scan runs again every time the
-        // liked tab is opened.
-        if (tab == "liked" && _likedTracks.Count == 0)
+        // liked tab is opened. A load still running is not started again.
+        if (tab == "liked" && _likedTracks.Count == 0 && !_isLoadingLiked)
             await LoadLikedTracksAsync();
-        else if (tab == "playlists" && _playlists.Count == 0)
+        else if (tab == "playlists" && _playlists.Count == 0 && !_isLoadingPlaylists)
             await LoadPlaylistsAsync();
         StateHasChanged();
     }
 
     private async Task LoadLikedTracksAsync()
     {
+        var userId = UserId;
         _isLoadingLiked = true;
         _likedTracks.Clear();
         StateHasChanged();
@@ -421,6 +440,8 @@ public class Profile : PageBase
 
                 var result = System.Text.Json.JsonSerializer.Deserialize<TrackCollection>(json);
                 if (result is null) break;
+                // Another profile was opened meanwhile: its own loads fill the page.
+                if (userId != UserId) return;
 
                 // Only tracks that LikeService reports as liked by the signed-in user are kept.
                 // Every other track on the page is fetched and discarded.
@@ -439,6 +460,7 @@ public class Profile : PageBase
         }
         catch (Exception ex) { Logger.Log("Profile: load liked tracks failed — " + ex.Message, LogLevel.Warning, LogSource.App); }
 
+        if (userId != UserId) return;
         _isLoadingLiked = false;
         StateHasChanged();
     }

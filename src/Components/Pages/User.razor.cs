@@ -76,11 +76,13 @@ public partial class User : PageBase
         StopTokenListener();
         // The listener gives up on its own after five minutes even if the panel stays open.
         // StopTokenListener can cancel it earlier.
-        _tokenListenerCts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
+        var cts = _tokenListenerCts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
         _tokenListenerStatus = "Waiting for browser snippet…";
         StateHasChanged();
 
-        var received = await Auth.StartWebTokenListenerAsync(_tokenListenerCts.Token);
+        var received = await Auth.StartWebTokenListenerAsync(cts.Token);
+        // Stopped or replaced meanwhile: the panel's status now belongs to whatever came after.
+        if (cts != _tokenListenerCts) return;
 
         // Reached whether a token arrived or listening ended without one, so the waiting status
         // always clears.
@@ -89,8 +91,8 @@ public partial class User : PageBase
         {
             _isRefreshing = true;
             StateHasChanged();
-            await Auth.RefreshProfileAsync();
-            _isRefreshing = false;
+            try { await Auth.RefreshProfileAsync(); }
+            finally { _isRefreshing = false; }
             _webTokenFeedback = Auth.IsGoPlus
                 ? "Go subscription detected!"
                 : "Saved (no Go detected — check the token)";

@@ -95,6 +95,13 @@ namespace Nuages.Components.Shared
             Cache.TrackProgressChanged += OnProgress;
         }
 
+        protected override void OnParametersSet()
+        {
+            // A reused icon may be handed another track: the snapshot follows what this render shows.
+            _wasCached = Cache.IsCached(TrackId);
+            _wasDownloading = Cache.IsDownloading(TrackId);
+        }
+
         /// <summary>
         /// CacheChanged carries no track id, so every icon hears every change. Comparing against
         /// the last snapshot keeps unrelated tracks from re-rendering.

@@ -561,10 +561,13 @@ namespace Nuages
                 catch (Exception) { break; }
 
                 var rawUrl = ctx.Request.QueryString["u"];
-                ctx.Response.StatusCode = 200;
+                // A web page's request names where it comes from (Origin, Sec-Fetch-Site); the desktop's
+                // nuages:// handler sends neither. Only the handler's URLs are taken.
+                var fromPage = ctx.Request.Headers["Origin"] != null || ctx.Request.Headers["Sec-Fetch-Site"] != null;
+                ctx.Response.StatusCode = fromPage ? 403 : 200;
                 ctx.Response.Close();
 
-                if (!string.IsNullOrEmpty(rawUrl))
+                if (!fromPage && !string.IsNullOrEmpty(rawUrl))
                 {
                     if (rawUrl.StartsWith("nuages://callback", StringComparison.OrdinalIgnoreCase))
                         _pendingCallback?.TrySetResult(new Uri(rawUrl));
