@@ -94,6 +94,10 @@ public sealed partial class StandInServer
     /// <summary>While set, the sign-in page waits for the user: it shows and redirects nowhere.</summary>
     public bool SignInPending { get; set; }
 
+    /// <summary>A slow server: every request but media and images waits until the returned action runs, then all are
+    /// answered in the order they came.</summary>
+    public Action Hold() { _gate.Wait(); return () => _gate.Release(); }
+
     public void PublishUpdate(string version, byte[] zipPayload) => Locked(() => _update = (version, zipPayload));
 
     void Locked(Action a) => Locked(() => { a(); return 0; });

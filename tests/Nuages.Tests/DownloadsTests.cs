@@ -123,6 +123,27 @@ public class DownloadsTests : IDisposable
     }
 
     [Fact]
+    public async Task ATrackAskedForTwiceWhileDownloadsWaitIsDownloadedOnce()
+    {
+        using var ctx = TestEnv.NewContext();
+        var cache = await ReadyAsync(ctx.Services);
+        var toasts = TestEnv.ShownToasts(ctx.Services);
+        var player = ctx.Services.GetRequiredService<PlayerService>();
+        var lib = ctx.Services.GetRequiredService<LibraryService>();
+        await lib.LoadAsync();
+        var tracks = (await lib.GetPlaylistAsync(3001))!.Tracks!;
+        var (first, twice) = (tracks[0], tracks[1]);
+        var (firstInfo, twiceInfo) = ((await player.GetStreamUrlAsync(first.Id))!, (await player.GetStreamUrlAsync(twice.Id))!);
+
+        // The first takes the next stream-resolve slot, so both requests for the second wait their turn.
+        await Task.WhenAll(cache.DownloadAsync(first, firstInfo), cache.DownloadAsync(twice, twiceInfo), cache.DownloadAsync(twice, twiceInfo));
+
+        Assert.True(cache.IsCached(twice.Id));
+        Assert.Single(toasts, t => t == "Downloaded: " + twice.Title);
+        Assert.DoesNotContain(toasts, t => t.StartsWith("Download failed"));
+    }
+
+    [Fact]
     public async Task OverBudgetEvictsLeastRecentlyUsedButKeepsThePinnedTrack()
     {
         const long GiB = 1L << 30;

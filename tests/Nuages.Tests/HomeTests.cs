@@ -141,6 +141,32 @@ public class HomeTests
         reloaded.WaitForAssertion(() => Assert.Contains("Following", reloaded.Find(".profile-follow-btn").TextContent), Wait);
     }
 
+    [Fact]
+    public async Task Profile_tabs_load_once_and_a_left_profiles_late_pages_stay_out()
+    {
+        using var ctx = TestEnv.NewContext();
+        Remote.Server.Reset();
+        await Remote.SignInAsync(ctx.Services);
+        await TestEnv.LoadedLikesAsync(ctx.Services);
+        var page = ctx.Render<Profile>(p => p.Add(x => x.UserId, 1002));
+        page.WaitForAssertion(() => Assert.Equal("Ostinato Lab", page.Find(".profile-username").TextContent), Wait);
+        Task Tab(string name) => page.InvokeAsync(() => page.FindAll(".profile-tab").Single(t => t.TextContent.Contains(name)).Click());
+
+        // My Likes left and opened again while its scan waits for the server: one scan, each liked track once.
+        var release = Remote.Server.Hold();
+        try { await Tab("My Likes"); await Tab("Tracks"); await Tab("My Likes"); }
+        finally { release(); }
+        page.WaitForAssertion(() => Assert.Equal([Title(2015), Title(2002)], page.FindAll(".liked-row__title").Select(e => e.TextContent)), Wait);
+
+        // Playlists asked for, then another profile opened, while the server waits: none of Ostinato Lab's lands there.
+        release = Remote.Server.Hold();
+        try { await Tab("Playlists"); page.Render(p => p.Add(x => x.UserId, 1004)); }
+        finally { release(); }
+        page.WaitForAssertion(() => Assert.Equal("quiet_static", page.Find(".profile-username").TextContent), Wait);
+        await Tab("Playlists");
+        page.WaitForAssertion(() => Assert.Contains("No playlists yet.", page.Markup), Wait);
+    }
+
     sealed class Viewport(int w, int h) : IJSRuntime
     {
         public ValueTask<T> InvokeAsync<T>(string id, object?[]? args) =>

@@ -134,6 +134,32 @@ public class LyricsTests
         Assert.Equal("morning on the water", (await lyrics.SearchGlobalAsync("morning", default)).Single().Snippet);
     }
 
+    [Fact]
+    public async Task A_late_answer_for_the_previous_track_leaves_the_playing_tracks_lyrics()
+    {
+        using var ctx = TestEnv.NewContext();
+        await Remote.SignInAsync(ctx.Services);
+        var lyrics = ctx.Services.GetRequiredService<LyricsService>();
+        lyrics.FlushDataCache();
+        var (lighthouse, lowTide) = (SeedTrack(2008), SeedTrack(2009));
+        await lyrics.GetLyricsAsync(lowTide, 0); // kept: its lyrics come without the server
+        var player = ctx.Services.GetRequiredService<PlayerService>();
+        await player.LoadTrackAsync(lighthouse, [lighthouse, lowTide]);
+
+        var release = Remote.Server.Hold();
+        IRenderedComponent<Lyrics> page;
+        try
+        {
+            page = ctx.Render<Lyrics>(); // the lighthouse's lookup waits for the server
+            await page.InvokeAsync(player.LoadNextAsync);
+            page.WaitForAssertion(() => Assert.Contains("The sea goes out", page.Markup), Wait);
+        }
+        finally { release(); }
+        await Task.Delay(1000); // the held answer lands
+        Assert.Contains("The sea goes out", page.Markup);
+        Assert.Empty(page.FindAll(".lyric-line"));
+    }
+
     [Theory]
     [InlineData(200, 2.0)] // the stream is twice as long as the lyrics were timed for
     [InlineData(101, 1.0)] // within 2 s: times are left alone

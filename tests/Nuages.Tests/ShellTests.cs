@@ -76,6 +76,14 @@ public class ShellTests
         page.Find("button.btn-img").Click();
 
         page.WaitForAssertion(() => Assert.EndsWith("/user", nav.Uri));
+
+        // A return address that names another site ("//host/...") is not followed.
+        await SignedOutAsync(ctx.Services);
+        var home = nav.BaseUri + "home";
+        nav.NavigateTo("/?returnUrl=%2F%2Fexample.org%2Fhome");
+        page = ctx.Render<Connect>();
+        page.Find("button.btn-img").Click();
+        page.WaitForAssertion(() => Assert.Equal(home, nav.Uri));
     }
 
     [Fact]
