@@ -205,9 +205,13 @@ public class PlayerTests
         var (ctx, player, bar) = await BarAsync();
         await using var _ = ctx;
         var toasts = TestEnv.ShownToasts(ctx.Services);
-        var list = new List<Track> { T(2015, "ctr-encrypted-hls"), T(2003) };
+        // The layout rendered again: only the new bar hears the native player, so a failure moves on once.
+        await ctx.DisposeComponentsAsync();
+        bar = ctx.Render<PlayerBar>();
+        var list = new List<Track> { T(2015, "ctr-encrypted-hls"), T(2003), T(2018) };
         await bar.InvokeAsync(() => player.LoadTrackAsync(list[0], list, 0));
-        bar.WaitForAssertion(() => Assert.Equal(2003, player.CurrentTrack!.Id));
+        bar.WaitForAssertion(() => Assert.Single(Js(ctx, "loadAndPlay")));
+        Assert.Equal(2003, player.CurrentTrack!.Id);
         Assert.Contains("This track couldn't be played", toasts);
     }
 }
