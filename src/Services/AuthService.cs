@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using Microsoft.Maui.Storage;
 
 namespace Nuages.Services;
@@ -12,7 +13,7 @@ namespace Nuages.Services;
 /// The account: OAuth tokens from sign-in (kept through AppStorage), the optional web-session
 /// token for the v2 API, and the signed-in profile. Builds every authenticated request.
 /// </summary>
-public class AuthService
+public partial class AuthService
 {
     private const string ApiBase = "https://api.soundcloud.com";
     private const string ApiV2Base = "https://api-v2.soundcloud.com";
@@ -258,11 +259,14 @@ public class AuthService
         if (_instance is not { } auth) return;
         if (url.StartsWith(WebTokenPrefix, StringComparison.OrdinalIgnoreCase))
             _ = auth.ReceiveWebTokenAsync(Uri.UnescapeDataString(url[WebTokenPrefix.Length..]));
-        else if (System.Text.RegularExpressions.Generated.SetsPathRegex.Instance.IsMatch(url))
+        else if (SetsPathRegex().IsMatch(url))
             _ = auth.OpenPlaylistLinkAsync(url);
         else
             auth._log.Log($"Auth: ignored link {url}", LogLevel.Warning, LogSource.App);
     }
+
+    [GeneratedRegex("/sets/([^/?]+)", RegexOptions.IgnoreCase)]
+    private static partial Regex SetsPathRegex();
 
     private async Task ReceiveWebTokenAsync(string token)
     {
