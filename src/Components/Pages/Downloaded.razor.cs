@@ -103,7 +103,7 @@ public partial class Downloaded : PageBase
             ContextMenuItem.Separator,
             MenuAddToPlaylist(track),
             ContextMenuItem.Separator,
-            MenuItem("Remove download", "M6 19a2 2 0 0 0 2 2h8a2 2 0 0 0 2-2V7H6v12zM19 4h-3.5l-1-1h-5l-1 1H5v2h14V4z",
+            MenuItem("Remove download", MenuIcon.RemoveDownload,
                      () => Remove(ct.Id), destructive: true),
         };
     }

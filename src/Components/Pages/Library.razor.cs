@@ -319,7 +319,7 @@ public partial class Library : PageBase
             MenuPlay(async () => { await OpenExplorerAsync(playlist); await PlayAllAsync(); }, "Play all"),
             ContextMenuItem.Separator,
             MenuItem(isLiked ? "Unlike playlist" : "Like playlist",
-                "M20.84 4.61a5.5 5.5 0 0 0-7.78 0L12 5.67l-1.06-1.06a5.5 5.5 0 0 0-7.78 7.78l1.06 1.06L12 21.23l7.78-7.78 1.06-1.06a5.5 5.5 0 0 0 0-7.78z",
+                MenuIcon.Like,
                 () => TogglePlaylistLikeAsync(playlist), isLiked)
         };
     }

@@ -41,13 +41,13 @@ public partial class Queue : PageBase
         await OpenContext(e,
         [
             MenuPlay(() => JumpToAsync(index), "Play now"),
-            MenuItem("Move up",   "M7.41 15.41L12 10.83l4.59 4.58L18 14l-6-6-6 6z", () => MoveUp(index),   false),
-            MenuItem("Move down", "M7.41 8.59L12 13.17l4.59-4.58L18 10l-6 6-6-6z", () => MoveDown(index), false),
+            MenuItem("Move up",   MenuIcon.MoveUp,   () => MoveUp(index),   false),
+            MenuItem("Move down", MenuIcon.MoveDown, () => MoveDown(index), false),
             ContextMenuItem.Separator,
             MenuLike(track, false),
             ContextMenuItem.Separator,
             MenuItem("Remove from queue",
-                "M19 6.41L17.59 5 12 10.59 6.41 5 5 6.41 10.59 12 5 17.59 6.41 19 12 13.41 17.59 19 19 17.59 13.41 12z",
+                MenuIcon.Remove,
                 () => Remove(index), false),
         ]);
     }

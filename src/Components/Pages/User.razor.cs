@@ -232,7 +232,7 @@ public partial class User : PageBase
         // A staged version needs no message, because the page then shows the ready-to-restart
         // block instead of this button.
         _updateFeedback = staged is not null ? null
-            : UpdateBootstrap.IsSupportedPlatform ? "Up to date (v0.0.4)."
+            : UpdateBootstrap.IsSupportedPlatform ? $"Up to date (v{AppVersion.Current})."
                                                   : "Updates are delivered through the app store on this platform.";
         StateHasChanged();
     }
