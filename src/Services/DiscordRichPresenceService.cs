@@ -213,13 +213,12 @@ public sealed class DiscordRichPresenceService : IDisposable
         // Best-effort album artwork (its own URL through Discord's proxy).
         var cover = await ResolveCoverAsync(track).ConfigureAwait(false) ?? LargeImageKey;
 
-        var appName = AppName();
         return new
         {
             type = 2, // listening
                       // Just the song title (128 char limit).
             details = Trunc(track.Title, 128),
-            name = appName,
+            name = AppName(),
             state = Trunc(track.Title, 128),
             timestamps,
             assets = new

@@ -767,8 +767,7 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
 
     private async Task ApplyAllEqAsync()
     {
-        var snap = EqState.Snapshot();
-        await Js.InvokeVoidAsync("window.nuages.player.applyEq", snap);
+        await Js.InvokeVoidAsync("window.nuages.player.applyEq", EqState.Snapshot());
     }
 
     /// <summary>

@@ -216,8 +216,7 @@ public class EqualizerPage : PageBase, IAsyncDisposable
     private static string FormatGain(float g)
     {
         // Zero prints as "0" with no sign, 3 prints as "+3.0" and −2.5 as "-2.5".
-        var s = g == 0f ? "0" : g > 0f ? $"+{g:F1}" : g.ToString("F1");
-        return s;
+        return g == 0f ? "0" : g > 0f ? $"+{g:F1}" : g.ToString("F1");
     }
 
     /// <summary>
@@ -484,9 +483,8 @@ public class EqualizerPage : PageBase, IAsyncDisposable
         builder.AddMarkupContent(2, "<span class=\"eq-page__section-label\">BUILT-IN PRESETS</span>");
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "eq-page__presets");
-        foreach (var preset in EqPresetService.BuiltIn)
+        foreach (var p in EqPresetService.BuiltIn)
         {
-            var p = preset;
             builder.OpenElement(5, "button");
             builder.AddAttribute(6, "class",
                 "eq-page__preset-btn " + (EqPresets.ActivePresetName == p.Name ? "eq-page__preset-btn--active" : ""));
@@ -505,9 +503,8 @@ public class EqualizerPage : PageBase, IAsyncDisposable
         builder.AddMarkupContent(2, "<span class=\"eq-page__section-label\">MY PRESETS</span>");
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "eq-page__presets");
-        foreach (var preset in EqPresets.CustomPresets)
+        foreach (var p in EqPresets.CustomPresets)
         {
-            var p = preset;
             builder.OpenElement(5, "span");
             builder.AddAttribute(6, "class",
                 "eq-page__custom-chip " + (EqPresets.ActivePresetName == p.Name ? "eq-page__custom-chip--active" : ""));

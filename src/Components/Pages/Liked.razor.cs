@@ -217,8 +217,7 @@ public class Liked : PageBase
     private async Task FetchV1Async(string url)
     {
         var req = await Auth.BuildApiRequestAsync(url);
-        var (tracks, next) = await ReadV1PageAsync(req);
-        AppendPage((tracks, next));
+        AppendPage(await ReadV1PageAsync(req));
     }
 
     /// <summary>

@@ -167,7 +167,7 @@ namespace Nuages.Components.Pages
             if (_loadingPlaylistId != null) return;
             // Tracks already on the result are used only when non-empty; otherwise they are
             // fetched.
-            var tracks = playlist.Tracks is { Count: > 0 } t ? playlist.Tracks : null;
+            var tracks = playlist.Tracks is { Count: > 0 } ? playlist.Tracks : null;
             if (tracks == null)
             {
                 // The id is set and the page re-rendered before the await, so the pending state
