@@ -185,8 +185,8 @@ namespace Nuages.Components
                 // root adds no returnUrl. Example: "library?playlist=5" becomes
                 // "/?returnUrl=%2Flibrary%3Fplaylist%3D5". replace: true keeps the page that
                 // redirected out of the back history.
-                var anchorRelative = Nav.ToBaseRelativePath(Nav.Uri);
-                var returnTo = string.IsNullOrEmpty(anchorRelative) ? "" : $"?returnUrl={Uri.EscapeDataString("/" + anchorRelative)}";
+                var relativePath = Nav.ToBaseRelativePath(Nav.Uri);
+                var returnTo = string.IsNullOrEmpty(relativePath) ? "" : $"?returnUrl={Uri.EscapeDataString("/" + relativePath)}";
                 Nav.NavigateTo($"/{returnTo}", replace: true);
             }
         }

@@ -96,10 +96,10 @@ public class CacheService : IDisposable
             var key = await _keys.GetKeyAsync();
             if (File.Exists(IndexPath))
             {
-                var blob = SecureBlob.Decrypt(await File.ReadAllBytesAsync(IndexPath), key);
+                var json = SecureBlob.Decrypt(await File.ReadAllBytesAsync(IndexPath), key);
                 // A blob that fails to decrypt yields null, and the cache starts empty instead of
                 // throwing.
-                var dict = blob == null ? null : JsonSerializer.Deserialize<Dictionary<long, CachedTrack>>(blob);
+                var dict = json == null ? null : JsonSerializer.Deserialize<Dictionary<long, CachedTrack>>(json);
                 if (dict != null)
                     foreach (var (id, track) in dict)
                         // Drop index entries whose blob is gone (evicted/cleared).

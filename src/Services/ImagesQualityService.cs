@@ -29,7 +29,7 @@ public class ImagesQualityService
     {
         try
         {
-            var vp = await js.InvokeAsync<Viewport>("getViewportSize");
+            var vp = await js.InvokeAsync<ViewportSize>("getViewportSize");
             var w = Math.Max(vp.W, vp.H);
             _auto = w < 900 ? ImagesQuality.Small : w < 1800 ? ImagesQuality.Medium : ImagesQuality.Large;
         }
@@ -54,5 +54,5 @@ public class ImagesQualityService
 
     private static readonly Regex SizeSuffix = new(@"-(?:large|small|tiny|mini|badge|crop|original|t\d+x\d+)(?=\.\w+(?:\?|$))");
 
-    private record Viewport(double W, double H);
+    private record ViewportSize(double W, double H);
 }

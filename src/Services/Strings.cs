@@ -51,7 +51,7 @@ public static class Strings
     }
 
     /// <summary>ISO or v1 ("2024/01/02 03:04:05 +0000") dates; empty when unreadable.</summary>
-    public static string TimeAgo(string? iso, bool appendSauce = false)
+    public static string TimeAgo(string? iso, bool appendAgo = false)
     {
         if (string.IsNullOrEmpty(iso)) return "";
         if (!DateTimeOffset.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
@@ -59,7 +59,7 @@ public static class Strings
                 DateTimeStyles.AssumeUniversal, out at))
             return "";
         var s = TimeAgo(at.UtcDateTime);
-        return appendSauce && s != "now" ? s + " ago" : s;
+        return appendAgo && s != "now" ? s + " ago" : s;
     }
 
     public static string? TimeAgoUnixMs(long? unixMs) =>

@@ -173,7 +173,7 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
         StateHasChanged();
     }
 
-    private void ClearUpcomingAsync()
+    private void ClearUpcoming()
     {
         Player.ClearUpcoming();
         StateHasChanged();
@@ -590,7 +590,7 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
         }
     }
 
-    private void OpenArtistPageAsync(TrackUser? user)
+    private void OpenArtistPage(TrackUser? user)
     {
         if (user is null)
         {
@@ -600,7 +600,7 @@ public partial class PlayerBar : ComponentBase, IAsyncDisposable
         Nav.NavigateTo($"/user/{user.Id}");
     }
 
-    private void OpenTrackPageAsync(Track track)
+    private void OpenTrackPage(Track track)
     {
         if (track.User?.Id is > 0)
         {

@@ -154,30 +154,30 @@ public class History : PageBase
         Microsoft.Maui.Storage.Preferences.Default.Set("history_list_view", isList);
     }
 
-    private async Task PlayTrackAsync(Nuages.Services.Track item, int index)
+    private async Task PlayTrackAsync(Nuages.Services.Track track, int index)
     {
         // Queues the whole history, not the filtered view, so index must be a position in _items
         // (see the note on _items).
         var tracks = _items.Where(i => i.Track != null).Select(i => i.Track!).ToList();
-        await PlayOrToggleAsync(item, tracks, index);
+        await PlayOrToggleAsync(track, tracks, index);
     }
 
-    private Task OpenTrackContext(MouseEventArgs e, Nuages.Services.Track item, int index)
-        => OpenContext(e, BuildTrackContextItems(item, index));
+    private Task OpenTrackContext(MouseEventArgs e, Nuages.Services.Track track, int index)
+        => OpenContext(e, BuildTrackContextItems(track, index));
 
-    private Task OpenTrackContextAt(string anchorId, Nuages.Services.Track item, int index)
-        => OpenContextAtElementAsync(anchorId, BuildTrackContextItems(item, index));
+    private Task OpenTrackContextAt(string anchorId, Nuages.Services.Track track, int index)
+        => OpenContextAtElementAsync(anchorId, BuildTrackContextItems(track, index));
 
-    private IReadOnlyList<ContextMenuItem> BuildTrackContextItems(Nuages.Services.Track item, int index) =>
+    private IReadOnlyList<ContextMenuItem> BuildTrackContextItems(Nuages.Services.Track track, int index) =>
     [
-        MenuPlay(() => PlayTrackAsync(item, index)),
-        MenuPlayNext(item),
-        MenuAddToQueue(item),
+        MenuPlay(() => PlayTrackAsync(track, index)),
+        MenuPlayNext(track),
+        MenuAddToQueue(track),
         ContextMenuItem.Separator,
-        MenuLike(item),
+        MenuLike(track),
         ContextMenuItem.Separator,
-        MenuAddToPlaylist(item),
-        MenuDownload(item),
+        MenuAddToPlaylist(track),
+        MenuDownload(track),
     ];
 
     private static string? TimeAgo(long? unixMs) => Strings.TimeAgoUnixMs(unixMs);

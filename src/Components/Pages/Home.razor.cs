@@ -110,7 +110,7 @@ public class Home : PageBase
 
     static string FormatDuration(long ms) => Strings.Duration(ms);
     static string FormatCount(long? n) => Strings.Count(n);
-    static string TimeAgo(string? createdAt) => Strings.TimeAgo(createdAt, appendSauce: true);
+    static string TimeAgo(string? createdAt) => Strings.TimeAgo(createdAt, appendAgo: true);
 
     static string SectionIcon(string path) =>
         $"<svg width=\"14\" height=\"14\" viewBox=\"0 0 24 24\" fill=\"currentColor\" style=\"opacity:.6;flex-shrink:0\"><path d=\"{path}\"></path></svg>";

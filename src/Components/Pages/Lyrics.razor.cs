@@ -79,7 +79,7 @@ public partial class Lyrics : PageBase
         if (ct.IsCancellationRequested) return;
 
         // Instant: local lyrics + matching track metadata
-        var ftsHits  = LyricsService.SearchLocal(q);
+        var localHits = LyricsService.SearchLocal(q);
         var metaHits = Stream.RecentlyPlayed
             .Where(t => t.Title?.Contains(q, StringComparison.OrdinalIgnoreCase) == true
                      || t.User?.Username?.Contains(q, StringComparison.OrdinalIgnoreCase) == true)
@@ -87,7 +87,7 @@ public partial class Lyrics : PageBase
 
         // Lyric hits come before metadata hits, so the first hit per track id keeps its snippet.
         // At most 20 hits are kept.
-        _libraryHits = ftsHits.Concat(metaHits)
+        _libraryHits = localHits.Concat(metaHits)
             .Where(h => h.Track is not null)
             .GroupBy(h => h.Track!.Id)
             .Select(g => g.First())
@@ -295,7 +295,7 @@ public partial class Lyrics : PageBase
         await InvokeAsync(StateHasChanged);
     }
 
-    private void ApplyManualMatchAsync(LrcLibMatch match)
+    private void ApplyManualMatch(LrcLibMatch match)
     {
         var track = Player.CurrentTrack;
         if (track is null) return;

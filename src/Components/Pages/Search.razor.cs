@@ -18,7 +18,7 @@ namespace Nuages.Components.Pages
         // Re-entrancy guard for opening a playlist from a result row.
         private long? _loadingPlaylistId;
 
-        [Inject] private SearchService           SearchMethod  { get; set; } = null!;
+        [Inject] private SearchService           SearchService { get; set; } = null!;
         [Inject] private LibraryService          LibraryService { get; set; } = null!;
         [Inject] private StreamService           Stream        { get; set; } = null!;
         [Inject] private SearchActivityState     SearchActivity { get; set; } = null!;
@@ -38,10 +38,10 @@ namespace Nuages.Components.Pages
         /// Both the count and HasMore follow the active picker.
         /// </summary>
         private int ResultCount =>
-            _type == "tracks" ? SearchMethod.Results.Count : SearchMethod.PlaylistResults.Count;
+            _type == "tracks" ? SearchService.Results.Count : SearchService.PlaylistResults.Count;
 
         private bool HasMore =>
-            _type == "tracks" ? SearchMethod.HasMore : SearchMethod.HasMorePlaylists;
+            _type == "tracks" ? SearchService.HasMore : SearchService.HasMorePlaylists;
 
         protected override async Task OnInitializedAsync()
         {
@@ -109,9 +109,9 @@ namespace Nuages.Components.Pages
             try
             {
                 if (_type == "tracks")
-                    await SearchMethod.SearchAsync(Q, LibraryCorpus);
+                    await SearchService.SearchAsync(Q, LibraryCorpus);
                 else
-                    await SearchMethod.SearchPlaylistsAsync(Q);
+                    await SearchService.SearchPlaylistsAsync(Q);
             }
             catch (Exception ex)
             {
@@ -127,9 +127,9 @@ namespace Nuages.Components.Pages
             try
             {
                 if (_type == "tracks")
-                    await SearchMethod.LoadMoreAsync();
+                    await SearchService.LoadMoreAsync();
                 else
-                    await SearchMethod.LoadMorePlaylistsAsync();
+                    await SearchService.LoadMorePlaylistsAsync();
             }
             catch { }
             finally { _isLoadingMore = false; }
@@ -140,7 +140,7 @@ namespace Nuages.Components.Pages
         // -------------------------------------------------------------------------
 
         private Task PlayTrackAsync(Track track, int index) =>
-            PlayOrToggleAsync(track, SearchMethod.Results, index);
+            PlayOrToggleAsync(track, SearchService.Results, index);
 
         private Task OpenTrackContext(MouseEventArgs e, Track track, int index) =>
             OpenContext(e, BuildTrackContextItems(track, index));

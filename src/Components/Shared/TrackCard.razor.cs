@@ -70,7 +70,7 @@ namespace Nuages.Components.Shared
                 // This stops the click from bubbling to the card's onclick, which would start
                 // playback.
                 builder.AddEventStopPropagationAttribute(11, "onclick", true);
-                builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RemoveAsync));
+                builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Remove));
                 builder.AddMarkupContent(13, "<svg width=\"11\" height=\"11\" viewBox=\"0 0 24 24\" fill=\"currentColor\"><path d=\"M9 16.17L4.83 12l-1.42 1.41L9 19 21 7l-1.41-1.41z\"></path></svg>");
                 builder.CloseElement();
                 return;
@@ -135,7 +135,7 @@ namespace Nuages.Components.Shared
             _ = Cache.DownloadAsync(Track, info, null);
         }
 
-        private void RemoveAsync() => Cache.RemoveTrack(TrackId);
+        private void Remove() => Cache.RemoveTrack(TrackId);
 
         /// <summary>
         /// Unsubscribing here keeps the cache service from holding removed icons alive and calling
